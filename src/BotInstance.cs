@@ -37,7 +37,7 @@ namespace SquareHeroes
         public BotDefinition BotDef {
             get
             {
-                return Character >= TournamentCharacter.DummyListStart ? null : BotDefinition.Foes[(int)Character];
+                return Character >= TournamentCharacter.Player ? null : BotDefinition.Foes[(int)Character];
             }    
         } 
 

@@ -9,6 +9,7 @@ using Gnomic.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using SquareHeroes.Entities;
+using SquareHeroes.Menu;
 using Gnomic.Audio;
 namespace SquareHeroes
 {
@@ -163,7 +164,7 @@ namespace SquareHeroes
 
 				// Input is only read in the Reading state, so presses during an animation cannot
 				// skip or double-advance.
-				if (Input.ButtonJustDownMapped(ButtonMappings.SelectOption) || 
+				if (Input.ButtonJustDownMapped(MappedButtons.A) || 
 					Input.ButtonJustDownGeneric(ButtonGeneric.LeftMouseButton))
 				{
 					AnimateOut();

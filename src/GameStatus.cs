@@ -108,7 +108,7 @@ namespace SquareHeroes
 		{
 			get
 			{
-				return Scenario.Mode == GameMode.Coop
+				return Scenario.Mode == GameMode.Survival
 					|| Scenario.Mode == GameMode.Kingslayer;
 			}
 		}

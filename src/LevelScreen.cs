@@ -400,8 +400,8 @@ namespace SquareHeroes
                     {
                         p.CurrentLoot += 20;
                         p.UnlockWeapons();
-                        p.FillAmmo();
-                        p.FillHealth();
+                        p.FillAmmo(1f);
+                        p.FillHealth(1f);
                     }
                 }
             }
@@ -714,7 +714,7 @@ namespace SquareHeroes
                 case LevelState.PostGame:
                     levelStatus.Seconds = LevelController.SecondsTillNextLevel;
                     break;
-                case LevelState.NotStarted:
+                case LevelState.WaitingForPlayers:
                 default:
                     levelStatus.Seconds = 0f;
                     break;

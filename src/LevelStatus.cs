@@ -3,10 +3,7 @@ using Gnomic.Audio;
 using Gnomic.IO;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Net;
-using SquareHeroes.GameComponent;
-using SquareHeroes.Net;
 using SquareHeroes.Entities;
-using SquareHeroes.Entities.Weapons;
 namespace SquareHeroes
 {
 	/// <summary>

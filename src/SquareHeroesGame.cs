@@ -23,10 +23,7 @@ using Gnomic.Util;
 using Gnomic.IO;
 
 using SquareHeroes.Entities;
-using SquareHeroes.CustomMaps;
-using SquareHeroes.Sim;
 using SquareHeroes.Profile;
-using SquareHeroes.Definitions;
 using SquareHeroes.Weapons;
 using SquareHeroes.Menu;
 using SquareHeroes.Audio;
@@ -783,6 +780,15 @@ namespace SquareHeroes
             MessageBoxHelper.Show(title, msg, MessageBoxClosed);
         }
 
+        /// <summary>
+        /// Text read from here on comes in the language GameOptions.ApplyLanguageChange just set.
+        /// </summary>
+        public void ApplyLanguageChange()
+        {
+            Strings.Culture = System.Globalization.CultureInfo.CurrentUICulture;
+            base.Resources = Strings.ResourceManager;
+        }
+
         #endregion
 
         internal void HandelShowSignIn(List<StoredGamer> gamers)
@@ -1491,7 +1497,7 @@ namespace SquareHeroes
                     {
                         // Outside team modes only bots whose character is set are considered for
                         // kicking.
-                        if (player2.IsBot && player2.BotInstance.Character != Character.None)
+                        if (player2.IsBot && player2.BotInstance.Character != TournamentCharacter.None)
                         {
                             NetworkLevelManager.TryGetPlayer(player2.NetworkGamerId, out player);
                             break;

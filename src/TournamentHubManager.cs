@@ -297,9 +297,9 @@ namespace SquareHeroes
                         {
                             if (player.IsLocalHumanPlayer)
                             {
-                                // In team modes, local humans join Faction.HumanHub. Otherwise
+                                // In team modes, local humans join Faction.Red. Otherwise
                                 // they have no faction.
-                                player.Faction = (GameStatus.Instance.IsAnyTeamMode ? Faction.HumanHub : Faction.None);
+                                player.Faction = (GameStatus.Instance.IsAnyTeamMode ? Faction.Red : Faction.None);
                             }
                         }
                        

@@ -43,7 +43,7 @@ namespace SquareHeroes {
 				StartVoteKickPlayer(kickPlayer, localPlayer);
 			} else {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.StartVote);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
 				packetWriter.WriteByte((byte)VoteType.KickPlayer);
 				// Kick votes send the target's NetworkId; the starter is whoever sent the packet.
 				packetWriter.WriteUInt16(kickPlayer.NetworkId);
@@ -57,7 +57,7 @@ namespace SquareHeroes {
 				// replace the target of the running vote.
 				voteData = kickPlayer;
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.VoteStarted);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
 				packetWriter.WriteByte((byte)VoteType.KickPlayer);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				packetWriter.WriteUInt16(kickPlayer.NetworkId);
@@ -99,7 +99,7 @@ namespace SquareHeroes {
 				StartVoteAddBots(localPlayer);
 			} else {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.StartVote);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
 				packetWriter.WriteByte((byte)VoteType.AddBots);
 				Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
 			}
@@ -108,7 +108,7 @@ namespace SquareHeroes {
 		private static void StartVoteAddBots(Player startingPlayer) {
 			if (StartVote(startingPlayer, VoteType.AddBots)) {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.VoteStarted);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
 				packetWriter.WriteByte((byte)VoteType.AddBots);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
@@ -132,7 +132,7 @@ namespace SquareHeroes {
 				StartVoteRemoveBots(localPlayer);
 			} else {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.StartVote);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
 				packetWriter.WriteByte((byte)VoteType.RemoveBots);
 				Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
 			}
@@ -141,7 +141,7 @@ namespace SquareHeroes {
 		private static void StartVoteRemoveBots(Player startingPlayer) {
 			if (StartVote(startingPlayer, VoteType.RemoveBots)) {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.VoteStarted);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
 				packetWriter.WriteByte((byte)VoteType.RemoveBots);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
@@ -165,7 +165,7 @@ namespace SquareHeroes {
 				StartVoteChangeMode(localPlayer, scenario);
 			} else {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.StartVote);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStartRequest);
 				packetWriter.WriteByte((byte)VoteType.ChangeScenario);
 				scenario.WriteToPacket(packetWriter);
 				Network.SendDataTo(packetWriter, SendDataOptions.ReliableInOrder, Network.FirstLocalGamer, Network.Host);
@@ -176,7 +176,7 @@ namespace SquareHeroes {
 			if (StartVote(startingPlayer, VoteType.ChangeScenario)) {
 				voteData = scenario;
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.VoteStarted);
+				packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
 				packetWriter.WriteByte((byte)VoteType.ChangeScenario);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				scenario.WriteToPacket(packetWriter);
@@ -360,7 +360,7 @@ namespace SquareHeroes {
 			if (votes.ContainsKey(player)) { return; }  //this player already voted
 			if (sendVote) {
 				PacketWriter packetWriter = Network.PacketWriter;
-				packetWriter.WriteByte((byte)PacketType.VoteSent);
+				packetWriter.WriteByte((byte)NetworkPacketType.Vote);
 				packetWriter.WriteBool(voteYes);
 				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
 			}
@@ -399,7 +399,7 @@ namespace SquareHeroes {
 
 		private static void SendVoteEnded(bool voteSucceeded) {
 			PacketWriter packetWriter = Network.PacketWriter;
-			packetWriter.WriteByte((byte)PacketType.VoteEnded);
+			packetWriter.WriteByte((byte)NetworkPacketType.VoteEnded);
 			packetWriter.WriteBool(voteSucceeded);
 			Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
 		}

@@ -12,7 +12,6 @@ using Microsoft.Xna.Framework.Content;
 using Gnomic.Gameplay;
 using System.Linq;
 using System.Xml.Serialization;
-using UID;
 
 // This class is used for anything with a dynamic physics body
 namespace SquareHeroes.Entities

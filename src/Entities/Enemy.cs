@@ -67,7 +67,7 @@ namespace SquareHeroes.Entities
           base.Faction = value;
           // Enemies collide with Walls, Players & respective Faction
           CollisionCategories = CollisionCategory.Enemy | value.CollisionCategories();
-          CollidesWith = CollisionCategory.Wall | CollisionCategory.Player | value.CollidesWith();
+          CollidesWith = CollisionCategory.Terrain | CollisionCategory.Player | value.CollidesWith();
         }
       }
     }

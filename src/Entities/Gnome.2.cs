@@ -178,7 +178,7 @@ namespace SquareHeroes.Entities
                 var list = currentPlayerCapturing.Settings.VictorySounds;
                 // Picks one of the first four victory sounds, so the list is expected to hold at
                 // least four entries.
-                game.Audio.PlayPseudo3D(list[Util.Rand.Next(4)], this);
+                game.Audio.PlayPseudo3D(list[Gnomic.Util.Rand.Next(4)], this);
             }
 
             // Reset runs before Deactivate and the manager callback so a respawned gnome does not

@@ -9,13 +9,10 @@ using Gnomic.Graphics;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
-using SquareHeroes.Entities.Hats;
 using SquareHeroes.AI;
-using SquareHeroes.Matchmaking;
 using SquareHeroes.AI.Path;
 using Gnomic.Util;
 using Gnomic.UI;
-using SquareHeroes.Parts;
 
 namespace SquareHeroes.Entities
 {

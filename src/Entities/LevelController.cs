@@ -1170,7 +1170,7 @@ namespace SquareHeroes.Entities
 					}
 
 					var pw = Network.PacketWriter;
-					pw.WriteByte((byte)PacketType.LevelStart);
+					pw.WriteByte((byte)NetworkPacketType.StartLevel);
 					// The player count is sent as one byte, so only counts up to 255 survive the
 					// trip.
 					pw.WriteByte((byte)levelScreen.AllPlayers.Count);
@@ -1685,7 +1685,7 @@ namespace SquareHeroes.Entities
                 if (IsStartMatchAuthority)
 				{
 					pw = Network.PacketWriter;
-					pw.WriteByte((byte)PacketType.LevelEnd);
+					pw.WriteByte((byte)NetworkPacketType.NotifyMatchEnded);
 					pw.WriteByte((byte)levelScreen.AllPlayers.Count);
 					foreach(Player player in levelScreen.AllPlayers)
 					{

@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
+using Gnomic;
 using Gnomic.Entities;
 using SquareHeroes.Weapons;
 using Gnomic.Xna.Framework.Animation;
-using SquareHeroes.Graphics;
 using Gnomic.Logic;
 using Gnomic.UI;
 using Microsoft.Xna.Framework.Graphics;

@@ -21,7 +21,7 @@ namespace SquareHeroes.Entities
         {
             EntityClass = "SquareHeroes.Entities.Pickup, SquareHeroesTypes";
             CollisionCategories = CollisionCategory.Pickup;
-            CollidesWith = CollisionCategory.Wall | CollisionCategory.Player;
+            CollidesWith = CollisionCategory.Terrain | CollisionCategory.Player;
         }
     }
 
@@ -112,7 +112,7 @@ namespace SquareHeroes.Entities
                 }
 
                 // dead player can't pick up another dead player's bones
-                if (PickupType == PickupType.PlayerSkull && player.Faction != PlayerFaction.Spectator &&
+                if (PickupType == PickupType.PlayerSkull && player.Faction != Faction.None &&
                     player.Faction != PlayerSoul.Faction)
                 {
                     return false;

@@ -2924,7 +2924,7 @@ namespace SquareHeroes.Entities
         }
         else if (playerProfile.Level == PlayerProfile.HighestLevel)
         {
-          if (GameStatus.Instance.Options.CurrentLanguage == Languages.English)
+          if (GameStatus.Instance.Options.CurrentLanguage == GameOptions.Languages.English)
           {
             stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgressMaxDemo, new object[] {playerProfile.GamerTag, xp, PlayerProfile.HighestLevel}));
           }

@@ -336,9 +336,9 @@ namespace SquareHeroes.Entities
         this.body.Rotation = MathHelper.ToRadians(Settings.Rotation);
 
         // None means "keep the body's own filter", so only explicit settings override it.
-        if (Settings.CollisionCategories != CollisionCategory.None)
+        if (Settings.CollisionCategories != CollisionCategory.Default)
           CollisionCategories = Settings.CollisionCategories;
-        if (Settings.CollidesWith != CollisionCategory.None)
+        if (Settings.CollidesWith != CollisionCategory.Default)
           CollidesWith = Settings.CollidesWith;
       }
     }

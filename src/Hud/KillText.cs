@@ -1,5 +1,4 @@
 using Gnomic.Entities;
-using SquareHeroes.Ai;
 using Microsoft.Xna.Framework;
 using SquareHeroes.Profile;
 using Gnomic.Util;

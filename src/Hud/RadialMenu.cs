@@ -13,10 +13,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 
 using SquareHeroes.Entities;
-using SquareHeroes.States;
-using SquareHeroes.Powerups;
 using SquareHeroes.Weapons;
-using SquareHeroes.Entities.Weapons;
 using SquareHeroes.Menu;
 
 namespace SquareHeroes.Hud

@@ -11,11 +11,9 @@ using SquareHeroes.Entities;
 using SquareHeroes.Resources;
 using Gnomic.Input;
 using Microsoft.Xna.Framework.Input;
-using SquareHeroes.Maps;
 using Gnomic.Units.Physics;
 using Gnomic.Units;
 using Gnomic.UI.Animation;
-using SquareHeroes.Graphics.PostEffects;
 using Gnomic.Util;
 
 namespace SquareHeroes.Menu

@@ -319,7 +319,7 @@ namespace SquareHeroes.Menu
             // does not close several stacked screens.
             if (SquareHeroesGame.Instance.GetTopFocusNonConsoleScreen() == this)
             {
-                if (Input.ButtonJustDownMapped(PlayerInputs.MenuBack))
+                if (Input.ButtonJustDownMapped(SquareHeroesGame.ExtraInput.ButtonCancel))
                 {
                     // Back behaves the same as pressing OK.
                     OnOkClicked(null);

@@ -1,5 +1,6 @@
 #region Using Statements
 using Microsoft.Xna.Framework;
+using Gnomic;
 using Gnomic.UI;
 using Microsoft.Xna.Framework.Input;
 using Gnomic.Input;

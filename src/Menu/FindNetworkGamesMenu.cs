@@ -442,7 +442,7 @@ namespace SquareHeroes.Menu
                 }
             }
             
-            if (SquareHeroesGame.Instance.GetTopFocusNonConsoleScreen() == this && Input.ButtonJustDownMapped(Button.Back)) {
+            if (SquareHeroesGame.Instance.GetTopFocusNonConsoleScreen() == this && Input.ButtonJustDownMapped(MappedButtons.B)) {
                 this.OnMainMenuClicked(null);
             }            
             

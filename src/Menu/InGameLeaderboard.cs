@@ -204,7 +204,7 @@ namespace SquareHeroes.Menu
 					Player = p,
 					Name = p.PlayerInstanceSettings.PlayerName,
 					Score = p.Score,
-					Kills = GameStatus.Instance.Scenario.Mode == GameMode.LastOneStanding ? p.AlienKills : p.PlayerKills,
+					Kills = GameStatus.Instance.Scenario.Mode == GameMode.StayAlive ? p.AlienKills : p.PlayerKills,
 					Deaths = p.PlayerDeaths,
 					Ping = p.Ping,
 				});
@@ -467,7 +467,7 @@ namespace SquareHeroes.Menu
 
 			// Network games keep updating underneath the menu, because the menu cannot stop the
 			// session. Offline, a plain pause (None) blocks the update.
-			PassUpdate = PauseMode != PauseMode.None || GameStatus.Instance.IsNetworkGame;
+			PassUpdate = PauseMode != PauseMode.Paused || GameStatus.Instance.IsNetworkGame;
 
 			redTeamScoreText.IsVisible = isTeamMode && PauseMode == PauseMode.EndLevel;
 			blueTeamScoreText.IsVisible = isTeamMode && PauseMode == PauseMode.EndLevel;
@@ -484,7 +484,7 @@ namespace SquareHeroes.Menu
 			// At the end of a level, the player grids and exit controls are usable only outside
 			// tournaments, and only after the pause button has toggled showExitButtonsAtEndLevel
 			// on.
-			bool endLevelMenuEnabled = PauseMode == PauseMode.None || (PauseMode == PauseMode.EndLevel && !GameStatus.Instance.IsTournament && showExitButtonsAtEndLevel);
+			bool endLevelMenuEnabled = PauseMode == PauseMode.Paused || (PauseMode == PauseMode.EndLevel && !GameStatus.Instance.IsTournament && showExitButtonsAtEndLevel);
 			mnuPlayers.MenuItemEnabled = isTeamMode ? false : endLevelMenuEnabled;
 			mnuPlayersBlue.MenuItemEnabled = !isTeamMode ? false : endLevelMenuEnabled;
 			mnuPlayersRed.MenuItemEnabled = !isTeamMode ? false : endLevelMenuEnabled;
@@ -493,10 +493,10 @@ namespace SquareHeroes.Menu
 			grdPlayersRed.CanSelectRows = endLevelMenuEnabled;
 			grdPlayersBlue.CanSelectRows = endLevelMenuEnabled;
 
-			mnuKick.MenuItemVisible = PauseMode == PauseMode.None && !GameStatus.Instance.IsTournament;
+			mnuKick.MenuItemVisible = PauseMode == PauseMode.Paused && !GameStatus.Instance.IsTournament;
 
-			mnuAddBot.MenuItemVisible = PauseMode == PauseMode.None && !GameStatus.Instance.IsTournament && !GameStatus.Instance.IsAnyStayAliveMode;
-			mnuSwitchTeams.MenuItemVisible = PauseMode == PauseMode.None && GameStatus.Instance.IsAnyTeamMode && !GameStatus.Instance.IsTournament;
+			mnuAddBot.MenuItemVisible = PauseMode == PauseMode.Paused && !GameStatus.Instance.IsTournament && !GameStatus.Instance.IsAnyStayAliveMode;
+			mnuSwitchTeams.MenuItemVisible = PauseMode == PauseMode.Paused && GameStatus.Instance.IsAnyTeamMode && !GameStatus.Instance.IsTournament;
 
 			txtAddBots.TextValue = (currentLevel != null && currentLevel.GetBotsExcludingKingCount() > 0) ? Res.PauseMenu_Item_RemoveBots : Res.PauseMenu_Item_AddBots;
 
@@ -516,7 +516,7 @@ namespace SquareHeroes.Menu
 			if (isVoteActiveAndNotVoted)
 				txtActiveVote.TextValue = Voting.ActiveVoteText;
 
-			mnuContinue.MenuItemVisible = (PauseMode == PauseMode.None && !isVoteActiveAndNotVoted);
+			mnuContinue.MenuItemVisible = (PauseMode == PauseMode.Paused && !isVoteActiveAndNotVoted);
 			mnuContinue.MenuItemEnabled = mnuContinue.MenuItemVisible;
 
 			mnuSettings.MenuItemVisible = endLevelMenuEnabled && !isVoteActiveAndNotVoted;
@@ -658,7 +658,7 @@ namespace SquareHeroes.Menu
 			// right item. In EndLevel with no vote, the previous DefaultItem is kept.
 			if (Voting.IsVoteInProgress && !Voting.HasVotedInCurrentVote)
 				DefaultItem = mnuVoteYes;
-			else if (PauseMode == PauseMode.None)
+			else if (PauseMode == PauseMode.Paused)
 				DefaultItem = mnuContinue;
 
 			base.OnActivate();
@@ -784,7 +784,7 @@ namespace SquareHeroes.Menu
 					&& SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState == LevelState.InGame;
 				// Adding or removing bots is allowed only before the high-score entry state and
 				// while no vote is running.
-				mnuAddBot.MenuItemEnabled = mnuAddBot.MenuItemVisible && !Voting.IsVoteInProgress && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < LevelState.EnteringHighScore;
+				mnuAddBot.MenuItemEnabled = mnuAddBot.MenuItemVisible && !Voting.IsVoteInProgress && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < LevelState.PostGame;
 			}
 			else
 			{

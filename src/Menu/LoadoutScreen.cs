@@ -13,7 +13,6 @@ using Gnomic.Util;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using SquareHeroes.Entities;
-using SquareHeroes.GFX;
 using SquareHeroes.Profile;
 using SquareHeroes.Weapons;
 #endregion

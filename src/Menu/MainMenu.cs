@@ -678,7 +678,7 @@ namespace SquareHeroes.Menu
 			
 			// Pressing Continue on a controller that no player has claimed yet opens sign-in.
 			// Keyboard and mouse are excluded.
-			if(Guide.IsVisible == false && Input.ButtonJustDownMapped(Controls.Continue) && 
+			if(Guide.IsVisible == false && Input.ButtonJustDownMapped(MappedButtons.A) && 
 				Input.LastNormalisedInputDevice != InputDevice.KeyboardPlusMouse && 
 				!GameStatus.Instance.IsInputDeviceInUse(Input.LastNormalisedInputDevice))
 			{

@@ -11,6 +11,11 @@ namespace SquareHeroes.Menu
     /// </summary>
     public static class MessageBoxHelper
     {
+        public static void Show(string title, string message)
+        {
+            Show(title, message, null, MessageBoxButtons.OK);
+        }
+
         /// <summary>
         /// With no buttons given, the box shows OK and Cancel.
         /// </summary>

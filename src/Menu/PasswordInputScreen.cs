@@ -1,11 +1,9 @@
-using Audio;
 using Gnomic;
 using Gnomic.Inputs;
 using Gnomic.Rendering;
 using Gnomic.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
-using SquareHeroes.GameComponent;
 namespace SquareHeroes.Menu
 {
 	/// <summary>

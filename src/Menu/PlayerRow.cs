@@ -3,8 +3,6 @@ using Gnomic.Util;
 using SquareHeroes.Entities;
 using Microsoft.Xna.Framework;
 using SquareHeroes.Menu;
-using SquareHeroes.Net;
-using SquareHeroes.Net.LiveOps;
 
 namespace SquareHeroes.Menu
 {

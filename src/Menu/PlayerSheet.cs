@@ -7,7 +7,6 @@ using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using SquareHeroes.Entities;
-using SquareHeroes.TypeSerializers;
 using SquareHeroes.Weapons;
 using Gnomic.Core.Content;
 using SquareHeroes.Resources;

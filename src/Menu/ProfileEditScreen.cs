@@ -55,7 +55,7 @@ namespace SquareHeroes.Menu
 			gamerCard = GetEntity<GamerCard>();
 			
 			// melee weapon items and graphics
-			melees = new List<MeleeWeaponSettings>(from sett in PlayerProfile.Weapons where sett.WeaponSlot == WeaponSlots.Melee && sett.IsAvailable select (MeleeWeaponSettings) sett);
+			melees = new List<MeleeWeaponSettings>(from sett in PlayerProfile.Weapons where sett.WeaponSlot == WeaponSlot.Melee && sett.IsAvailable select (MeleeWeaponSettings) sett);
 			for(int i = 0; i < 4; i++)
 			{
 				var mi = GetEntity<MenuItem>("mnuMelee"+i);
@@ -384,21 +384,21 @@ namespace SquareHeroes.Menu
 			{
 				// Shoulder buttons jump a whole page of four slots; OnHatsMoved clamps at the list
 				// ends.
-				if(Input.ButtonJustDownMapped(ButtonNames.LeftShoulder))
+				if(Input.ButtonJustDownMapped(MappedButtons.LeftShoulder))
 					OnHatsMoved(-4);
-				else if(Input.ButtonJustDownMapped(ButtonNames.RightShoulder))
+				else if(Input.ButtonJustDownMapped(MappedButtons.RightShoulder))
 					OnHatsMoved(+4);
 			}
 			else if(menuItemsMelees.Contains(CurrentItem))
 			{
-				if(Input.ButtonJustDownMapped(ButtonNames.LeftShoulder))
+				if(Input.ButtonJustDownMapped(MappedButtons.LeftShoulder))
 					OnMeleesMoved(-4);
-				else if(Input.ButtonJustDownMapped(ButtonNames.RightShoulder))
+				else if(Input.ButtonJustDownMapped(MappedButtons.RightShoulder))
 					OnMeleesMoved(+4);
 			}
 			
 			// quick exit
-			if(SquareHeroesGame.Instance.GetTopFocusNonConsoleScreen() == this && Input.ButtonJustDownMapped(ButtonNames.B))
+			if(SquareHeroesGame.Instance.GetTopFocusNonConsoleScreen() == this && Input.ButtonJustDownMapped(MappedButtons.B))
 				OnOK(null);
 		}
 	}

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Audio;
 using Gnomic;
 using Gnomic.Inputs;
 using Gnomic.Rendering;
@@ -9,8 +8,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
-using SquareHeroes.GameComponent;
-using SquareHeroes.Net;
 using SquareHeroes.Resources;
 namespace SquareHeroes.Menu
 {

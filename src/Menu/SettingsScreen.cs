@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework.Input;
 using Gnomic;
 using Gnomic.Inputs;
 using SquareHeroes.Resources;
+using SquareHeroes.Entities;
 using Gnomic.UI;
 using Gnomic.Util;
 
@@ -31,7 +32,7 @@ namespace SquareHeroes.Menu
                 // In game means a level exists and its controller has reached at least the
                 // Introducing state; this picks which music slider drives the live song volume.
                 return SquareHeroesGame.Instance.CurrentLevel != null
-                    && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState >= LevelController.LevelStates.Introducing;
+                    && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState >= LevelState.CountingDownToStartGame;
             }
         }
 

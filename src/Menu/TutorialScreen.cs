@@ -15,8 +15,8 @@ using Gnomic.UI;
 using Gnomic.Util;
 
 using SquareHeroes.Entities;
-using SquareHeroes.Entities.Messages;
 using SquareHeroes.Entities.PlayerControllers;
+using SquareHeroes.Weapons;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Net;
 
@@ -284,7 +284,7 @@ namespace SquareHeroes.Menu
                         {
                             // Each step depends on TutorialState and the compared enums being
                             // ordered, so the next state is simply value + 1.
-                            if (player.CurrentUnlock > UnlockSet.None)
+                            if (player.CurrentUnlock > WeaponSlot.Melee)
                             {
                                 TransitionTo((TutorialState)((int)currentState + 1));
                             }
@@ -294,7 +294,7 @@ namespace SquareHeroes.Menu
                     case TutorialState.WeaponToggle:
                         {
                             // Any slot above Primary counts as having toggled the weapon.
-                            if (player.ActiveWeaponSlot > WeaponSlot.Primary)
+                            if (player.ActiveWeaponSlot > WeaponSlot.Melee)
                             {
                                 TransitionTo((TutorialState)((int)currentState + 1));
                             }
@@ -303,7 +303,7 @@ namespace SquareHeroes.Menu
 
                     case TutorialState.Aiming:
                         {
-                            if (player.CurrentUnlock > UnlockSet.Melee)
+                            if (player.CurrentUnlock > WeaponSlot.Light)
                             {
                                 TransitionTo((TutorialState)((int)currentState + 1));
                             }

@@ -8,7 +8,6 @@ using Gnomic;
 using Gnomic.Input;
 using Gnomic.UI;
 using Gnomic.Entities;
-using SquareHeroes.Animation;
 using Gnomic.Anim;
 using SquareHeroes.Resources;
 using SquareHeroes.Profile;

@@ -80,7 +80,7 @@ namespace SquareHeroes.Weapons
 						if( GameStatus.Instance.IsNetworkGame )
 						{
 							var packetWriter = Network.PacketWriter;
-							packetWriter.Write( (byte) NetworkMessageType.WeaponFire );
+							packetWriter.Write( (byte) NetworkPacketType.BagWeaponFired );
 							packetWriter.Write( Holder.NetworkId );
 							// The fire detail written here is whatever Fire just recorded, so this
 							// must stay after Fire.
@@ -109,7 +109,7 @@ namespace SquareHeroes.Weapons
 				foreach( Enemy e in Holder.screen.Enemies )
 				{
 					// Enemies on another faction, or on the Cape faction, are always targetable.
-					bool targetable = e.Faction == Faction.Cape || e.Faction != Holder.Faction || (ushort) Holder.PlayerInstanceSettings.BotInstance.Character == 0;
+					bool targetable = e.Faction == Faction.None || e.Faction != Holder.Faction || (ushort) Holder.PlayerInstanceSettings.BotInstance.Character == 0;
 					if( targetable )
 					{
 						Vector2 delta = Holder.Position - e.Position;
@@ -147,7 +147,7 @@ namespace SquareHeroes.Weapons
 					if( valid )
 					{
 						// Cape players count as foes even when they share the holder's faction.
-						bool enemy = player.Faction != Holder.Faction || player.Faction == Faction.Cape;
+						bool enemy = player.Faction != Holder.Faction || player.Faction == Faction.None;
 						if( enemy )
 						{
 							// Unlike the coop branch, this uses true distance from the muzzle

@@ -1,4 +1,5 @@
 using System.Linq;
+using Gnomic;
 using Gnomic.Entities;
 using FarseerPhysics.Dynamics;
 using FarseerPhysics;
@@ -6,7 +7,6 @@ using Gnomic.Xna.Framework.Animation;
 using Microsoft.Xna.Framework;
 using SquareHeroes.Entities;
 using Gnomic.Util;
-using SquareHeroes.Graphics;
 using Gnomic.Binary;
 using SquareHeroes.Hud;
 using SquareHeroes.Resources;
@@ -53,7 +53,7 @@ namespace SquareHeroes.Weapons
                     // In MOBA mode, the Enemy bits are masked out of the Projectile part.
                     // Otherwise the mask int.MaxValue leaves Projectile unchanged.
                     CollisionCategory enemy = GameStatus.Instance.IsMobaMode ? ~CollisionCategory.Enemy : (CollisionCategory)int.MaxValue;
-                    attackBody.CollidesWith = (Category)((int)CollisionCategory.Projectile & (int)enemy | (int)faction.Next().CollisionCategories());
+                    attackBody.CollidesWith = (Category)((int)CollisionCategory.PlayerMeleeCollidesWith & (int)enemy | (int)faction.Next().CollisionCategories());
                 }
             }
         }
@@ -67,8 +67,8 @@ namespace SquareHeroes.Weapons
             // AttackBodyEnableTime window after each Fire.
             attackBody = Settings.AttackBody.CreateBody(parentScreen.Physics.World);
             attackBody.Enabled = false;
-            attackBody.CollisionCategories = (Category)CollisionCategory.TriggerOnly; // Must be otherwise it flies all over the place on impact!
-            attackBody.CollidesWith = (Category)CollisionCategory.Projectile;
+            attackBody.CollisionCategories = (Category)CollisionCategory.PlayerMelee; // Must be otherwise it flies all over the place on impact!
+            attackBody.CollidesWith = (Category)CollisionCategory.PlayerMeleeCollidesWith;
             attackBody.UserData = this;
             attackBody.OnCollision += this.attackBody_OnCollision;
             // A per-instance copy, so power-ups can change the damage without touching shared
@@ -118,7 +118,7 @@ namespace SquareHeroes.Weapons
                 }
                 this.playedHitTerrainSound = true;
             }
-            else if (!this.playedHitSound && ((int)fixtureB.CollisionCategories & (int)(CollisionCategory.HumansAndRobots | CollisionCategory.Enemy)) != 0)
+            else if (!this.playedHitSound && ((int)fixtureB.CollisionCategories & (int)(CollisionCategory.Player | CollisionCategory.Enemy)) != 0)
             {
                 if (!string.IsNullOrEmpty(Settings.HitSound))
                 {

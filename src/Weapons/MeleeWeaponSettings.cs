@@ -8,7 +8,6 @@ using Gnomic.Binary;
 using SquareHeroes.Entities;
 using Gnomic.Physics;
 using SquareHeroes.Resources;
-using SquareHeroes.Graphics;
 using SquareHeroes.Profile;
 using Gnomic.Util;
 using Gnomic.Anim;
@@ -35,7 +34,7 @@ namespace SquareHeroes.Weapons
             // English text includes the slowdown time times 10. Other languages reuse the
             // projectile text with damage and rate only. The rate is 1 / FireDelay, so a FireDelay
             // of 0.5 shows "2.00".
-            if ( GameStatus.Instance.Options.CurrentLanguage == Language.EN_GB )
+            if ( GameStatus.Instance.Options.CurrentLanguage == GameOptions.Languages.English )
                 return string.Format(Strings.StatsText_Melee, AttackDamage.ToString("f0"), (1.0f / FireDelay).ToString("f2"), (SlowDownPlayerTime * 10.0f).ToString("f2"));
             else
                 return string.Format(Strings.StatsText_Projectile, AttackDamage.ToString("f0"), (1.0f / FireDelay).ToString("f2"));

@@ -3,7 +3,6 @@ using SquareHeroes.Entities;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using FarseerPhysics.Dynamics;
-using SquareHeroes.FX.Particles;
 using Gnomic.Diagnostics;
 using Microsoft.Xna.Framework.Graphics;
 using Gnomic;

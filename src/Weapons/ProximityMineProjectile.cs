@@ -12,7 +12,6 @@ using Gnomic.Collision;
 using Gnomic.Particles;
 using Gnomic.Anim;
 
-using SquareHeroes.Collision;
 using SquareHeroes.AI.Path;
 using SquareHeroes.Entities;
 

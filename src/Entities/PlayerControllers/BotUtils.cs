@@ -5,7 +5,6 @@ using Gnomic.Util;
 using Gnomic.Inputs;
 using SquareHeroes.Weapons;
 using SquareHeroes.Profile;
-using SquareHeroes.Enemies;
 
 namespace SquareHeroes.Entities.PlayerControllers
 {
@@ -25,7 +24,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 			if(currentTargetEntity == null || currentTargetEntity is Pickup) return;
 			
 			float dist = Vector2.Distance(currentTargetEntity.Position, player.Position);
-			if(player.ActiveWeaponSlot == WeaponSlots.Melee)
+			if(player.ActiveWeaponSlot == WeaponSlot.Melee)
 			{
 				// melee, aim if close and visible
 				if(dist > 0.001f && dist < USE_MELEE_DISTANCE)

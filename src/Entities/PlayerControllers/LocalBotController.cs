@@ -492,7 +492,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             if (player.ActiveWeaponSlot != lastWeaponSlotSent)
             {
                 // write the header
-                pw.WriteByte((byte)DataType.PlayerWeaponSlot);
+                pw.WriteByte((byte)NetworkPacketType.BotWeaponType);
                 pw.WriteUInt16(player.NetworkId);
 
                 // write the data
@@ -506,7 +506,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             if (player.IsBagEquipped != lastBagEquippedSent)
             {
                 // write the header
-                pw.WriteByte((byte)DataType.PlayerEquipCrate);
+                pw.WriteByte((byte)NetworkPacketType.BotBagEquipped);
                 pw.WriteUInt16(player.NetworkId);
 
                 // write the data
@@ -521,7 +521,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             if (lastTarget != currentTarget || lastTargetType != currentTargetType)
             {
                 // write the header
-                pw.WriteByte((byte)DataType.PlayerSwitchToken);
+                pw.WriteByte((byte)NetworkPacketType.BotTargetChange);
                 pw.WriteUInt16(player.NetworkId);
 
                 // write the data
@@ -542,7 +542,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                 player.didFire = false;
 
                 // write the header
-                pw.WriteByte((byte)DataType.PlayerWeaponFire);
+                pw.WriteByte((byte)NetworkPacketType.BotFiredWeapon);
                 pw.WriteUInt16(player.NetworkId);
 
                 // write the data
@@ -586,14 +586,14 @@ namespace SquareHeroes.Entities.PlayerControllers
                 if (lastHPRatioSent != player.CurrentHP &&
                     Math.Abs(player.CurrentHPRatio - lastHPRatioSent) >= 0.05f)
                 {
-                    updates |= PlayerStates.HP;
+                    updates |= PlayerStates.HPRatio;
                 }
 
                 // check for ammo changes
                 if (lastAmmoRatioSent != player.Ammo.AmountAsRatio &&
                     Math.Abs(player.Ammo.AmountAsRatio - lastAmmoRatioSent) >= 0.05f)
                 {
-                    updates |= PlayerStates.Ammo;
+                    updates |= PlayerStates.AmmoRatio;
                 }
 
                 // check for loot (range limited)
@@ -618,22 +618,22 @@ namespace SquareHeroes.Entities.PlayerControllers
 
                 if (isDecision)
                 {
-                    updates |= PlayerStates.Decision;
+                    updates |= PlayerStates.BotPath;
                 }
 
                 if (updates != PlayerStates.None)
                 {
-                    pw.WriteByte((byte)DataType.PlayerStates);
+                    pw.WriteByte((byte)NetworkPacketType.BotState);
                     pw.WriteUInt16(player.NetworkId);
 
                     // write the data
                     pw.WriteByte((byte)updates);
-                    if ((updates & PlayerStates.HP) == PlayerStates.HP)
+                    if ((updates & PlayerStates.HPRatio) == PlayerStates.HPRatio)
                     {
                         lastHPRatioSent = player.CurrentHPRatio;
                         pw.WriteHalfSingle(lastHPRatioSent);
                     }
-                    if ((updates & PlayerStates.Ammo) == PlayerStates.Ammo)
+                    if ((updates & PlayerStates.AmmoRatio) == PlayerStates.AmmoRatio)
                     {
                         lastAmmoRatioSent = player.Ammo.AmountAsRatio;
                         pw.WriteHalfSingle(lastAmmoRatioSent);
@@ -659,7 +659,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                     }
 
                     // if it is a decision-making command, also send the new path
-                    if ((updates & PlayerStates.Decision) == PlayerStates.Decision)
+                    if ((updates & PlayerStates.BotPath) == PlayerStates.BotPath)
                     {
                         // A decision carries the whole new path so remote peers can replay the
                         // bot's movement.
@@ -929,7 +929,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                 currentState = BotState.Attack;
             }
             else if ((GameStatus.Instance.IsAnyCoopMode && !player.IsAlienKing) || 
-                        player.CurrentUnlock < WeaponSlot.Projectile ||
+                        player.CurrentUnlock < WeaponSlot.Light ||
                         (player.CurrentUnlock < WeaponSlot.Explosive && Rand.NextFloat() < 0.5f + 0.5f * player.CurrentLootLevel))
             {
                 currentState = BotState.SearchForJewels;

@@ -228,14 +228,14 @@ namespace SquareHeroes.Entities.PlayerControllers
                 // fire details.
                 if (player.justStartedHoldingDown)
                 {
-                    packetWriter.WriteByte((byte)ClientPlayerMessageType.FireBegin);
+                    packetWriter.WriteByte((byte)NetworkPacketType.WeaponStartedHoldingDown);
 
                     Weapon activeWeapon = player.ActiveWeapon;
                     packetWriter.WriteByte((byte)activeWeapon.Settings.WeaponType);
                 }
                 else
                 {
-                    packetWriter.WriteByte((byte)ClientPlayerMessageType.FireSingle);
+                    packetWriter.WriteByte((byte)NetworkPacketType.PlayerFiredWeapon);
 
                     Weapon activeWeapon = player.ActiveWeapon;
                     packetWriter.WriteByte((byte)activeWeapon.Settings.WeaponType);
@@ -277,7 +277,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             if (player.inputState.MoveDirectionDiscrete != lastInputState.MoveDirectionDiscrete ||
                 player.inputState.MoveAmount != lastInputState.MoveAmount)
             {
-                packetWriter.Write((byte)ClientPlayerMessageType.Move);
+                packetWriter.Write((byte)NetworkPacketType.PlayerInputUpdate);
                 player.inputState.Write(packetWriter);
                 lastPositionSent = player.body.Position;
                 packetWriter.Write(lastPositionSent);
@@ -289,7 +289,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             else if (player.inputState.IsAiming != lastInputState.IsAiming || 
                 (player.inputState.IsAiming && frameCountSinceAngleNetworkUpdate >= MIN_UPDATE_ANGLE_FRAMES && System.Math.Abs(approxAimAngle - lastApproxAimAngleSent) > MIN_APPROX_AIM_ANGLE_DELTA))
             {
-                packetWriter.Write((byte)ClientPlayerMessageType.SetApproxAimAngle);
+                packetWriter.Write((byte)NetworkPacketType.PlayerAngleUpdate);
                 packetWriter.Write(approxAimAngle);
                 lastApproxAimAngleSent = approxAimAngle;
                 frameCountSinceAngleNetworkUpdate = 0;
@@ -297,14 +297,14 @@ namespace SquareHeroes.Entities.PlayerControllers
 
             if (player.ActiveWeaponSlot != lastWeaponSlotSent)
             {
-                packetWriter.Write((byte)ClientPlayerMessageType.SwitchToWeaponSlot);
+                packetWriter.Write((byte)NetworkPacketType.PlayerWeaponType);
                 packetWriter.Write((byte)player.ActiveWeaponSlot);
                 lastWeaponSlotSent = player.ActiveWeaponSlot;
             }
 
             if (player.IsBagEquipped != lastBagEquippedSent)
             {
-                packetWriter.Write((byte)ClientPlayerMessageType.BagEquipped);
+                packetWriter.Write((byte)NetworkPacketType.PlayerBagEquipped);
                 packetWriter.Write(player.IsBagEquipped);
                 lastBagEquippedSent = player.IsBagEquipped;
             }
@@ -355,7 +355,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                 {
                     // Fields after the flags byte are written in flag order; the reader must read
                     // them in the same order.
-                    packetWriter.Write((byte)ClientPlayerMessageType.State);
+                    packetWriter.Write((byte)NetworkPacketType.PlayerState);
                     packetWriter.Write((byte)flags);
 
                     if ((flags & PlayerStates.Position) == PlayerStates.Position)

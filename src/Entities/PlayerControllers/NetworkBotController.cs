@@ -12,11 +12,6 @@ using Microsoft.Xna.Framework.Net;
 using Microsoft.Xna.Framework.Media;
 using SquareHeroes.AI;
 using SquareHeroes.AI.Path;
-using SquareHeroes.AI.Runtime;
-using SquareHeroes.AI.Runtime.Price;
-using SquareHeroes.AI.Setting;
-using SquareHeroes.Items;
-using SquareHeroes.Particles;
 using SquareHeroes.Weapons;
 using Gnomic.IO;
 

@@ -1,0 +1,34 @@
+// Stand-in for Gnomic engine namespaces the game only names in using directives: each needs one
+// type so the directive compiles.
+namespace Gnomic.Animation { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Binary { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Coll { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Collision { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Core.Content { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Core.ContentDef { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Debugging { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Effects { internal static class NamespacePlaceholder { } }
+namespace Gnomic.EntityServices { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Events { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Framework.Audio { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Gameplay { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Gfx { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Graphics.Anim { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Graphics.Primitives { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Graphics.Sprites { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Input { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Levels { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Logic { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Maths { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Meshes { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Net { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Noise { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Particles { internal static class NamespacePlaceholder { } }
+namespace Gnomic.ProceduralAnim { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Rendering { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Sound { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Sprites { internal static class NamespacePlaceholder { } }
+namespace Gnomic.UI.Animation { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Units { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Units.Physics { internal static class NamespacePlaceholder { } }
+namespace Gnomic.Xna.Framework.Animation { internal static class NamespacePlaceholder { } }
