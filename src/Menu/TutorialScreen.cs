@@ -147,6 +147,7 @@ namespace SquareHeroes.Menu
 
                 stateEntities[(int)state] = entities;
             }
+            stateEntities[(int)TutorialState.Goodbye] = new TutorialStateEntities();
 
         }
 
@@ -374,7 +375,8 @@ namespace SquareHeroes.Menu
         private void SetStateEntitiesVisible(TutorialState state, bool vis)
         {
             TutorialStateEntities entities = stateEntities[(int)state];            
-            entities.Dialog.IsVisible = vis;
+            if (entities.Dialog != null)
+                entities.Dialog.IsVisible = vis;
 
             if (entities.ButtonMouseKB != null)
                 entities.ButtonMouseKB.IsVisible = vis && IsUsingMouseKeyboard;

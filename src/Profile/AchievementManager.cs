@@ -750,6 +750,14 @@ namespace SquareHeroes.Profile
 		
 		private static void CheckEventCompletionStatus( AchievementEvent achievementEvent, Player player )
 		{
+			foreach( Achievement achievement in s_achievementsOnEvent[achievementEvent] )
+			{
+				if( !player.Profile.Achievements.GetIsComplete( achievement.Key ) 
+					&& achievement.IsCompleteChecker( player, player.Profile.Stats ) )
+				{
+					AwardAchievement( player, achievement );
+				}
+			}
 		}
 		
 		static Action<Player, Achievement> achievementCompletedDelegate = null;
