@@ -260,7 +260,7 @@ namespace SquareHeroes
                     }
                     if (gamerDataProfile == null)
                     {
-                        Instance.ShowMessage(Strings.MessageBox_Error_Title, Strings.MessageBox_ProfileParseError_Corrupted);
+                        Instance.ShowMessage(Strings.MessageBox_Error_Title, string.Format(Strings.MessageBox_ProfileParseError_Corrupted, gamer.Gamertag));
                         Guide.SignOut(gamer);
                         return;
                     }
