@@ -44,7 +44,7 @@ namespace Gnomic.Core
             {
                 using (FileStream stream = File.OpenRead(file))
                 {
-                    return (T)XmlSerializerUtil.Read(typeof(T), stream);
+                    return (T)XmlSerializerUtil.Read(typeof(T), stream, true);
                 }
             }
             if (typeof(T) == typeof(List<EntitySettings>))
@@ -87,7 +87,7 @@ namespace Gnomic.Core
             {
                 root = Path.Combine(AppContext.BaseDirectory, root);
             }
-            return Path.Combine(root, path.Replace('\\', '/') + ".xml");
+            return Path.Combine(root, (path ?? "").Replace('\\', '/') + ".xml");
         }
 
         private object CreatePlaceholder(Type type, string path)

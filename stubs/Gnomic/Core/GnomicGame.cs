@@ -111,11 +111,20 @@ namespace Gnomic
             {
                 first--;
             }
+            bool drawn = false;
             foreach (GameScreen screen in ActiveScreens.Skip(Math.Max(first, 0)).ToArray())
             {
                 if (screen.DrawEnabled)
                 {
+                    if (drawn && !screen.PassFocus)
+                    {
+                        // Layouts have no backgrounds: screens below a menu are dimmed so it stays readable.
+                        spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
+                        Gnomic.UI.StandInDraw.FillRect(spriteBatch, graphicsDevice.Viewport.Bounds, new Color(0, 0, 0, 200));
+                        spriteBatch.End();
+                    }
                     screen.Draw(spriteBatch);
+                    drawn = true;
                 }
             }
         }

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Microsoft.Xna.Framework.Content;
 
 namespace Gnomic.IO
 {
@@ -80,6 +81,8 @@ namespace Gnomic.IO
     {
         private static Type[] extraTypes;
         private static readonly Dictionary<Type, XmlSerializer> serializers = new Dictionary<Type, XmlSerializer>();
+        private static readonly Dictionary<Type, XmlSerializer> contentSerializers = new Dictionary<Type, XmlSerializer>();
+        private static XmlAttributeOverrides contentOverrides;
 
         public static T Load<T>(string path)
         {
@@ -107,11 +110,15 @@ namespace Gnomic.IO
             }
         }
 
-        internal static object Read(Type type, Stream stream)
+        /// <summary>
+        /// content: read as the content pipeline does, which skips [ContentSerializerIgnore] members
+        /// and reads the game's [XmlIgnore] ones.
+        /// </summary>
+        internal static object Read(Type type, Stream stream, bool content = false)
         {
             if (!type.IsGenericType || type.GetGenericTypeDefinition() != typeof(Dictionary<,>))
             {
-                return GetSerializer(type).Deserialize(stream);
+                return GetSerializer(type, content).Deserialize(stream);
             }
             Type[] kv = type.GetGenericArguments();
             IDictionary dict = (IDictionary)Activator.CreateInstance(type);
@@ -131,27 +138,69 @@ namespace Gnomic.IO
             }
         }
 
-        private static XmlSerializer GetSerializer(Type type)
+        private static XmlSerializer GetSerializer(Type type, bool content = false)
         {
             lock (serializers)
             {
+                Dictionary<Type, XmlSerializer> cache = content ? contentSerializers : serializers;
                 XmlSerializer serializer;
-                if (!serializers.TryGetValue(type, out serializer))
+                if (!cache.TryGetValue(type, out serializer))
                 {
-                    try
+                    if (content)
                     {
-                        serializer = new XmlSerializer(type, GetExtraTypes());
+                        serializer = new XmlSerializer(type, GetContentOverrides(), GetExtraTypes(), null, null);
                     }
-                    catch (InvalidOperationException)
+                    else
                     {
-                        // One extra type XmlSerializer cannot handle spoils the set: keep only those it can.
-                        extraTypes = extraTypes.Where(CanSerialize).ToArray();
-                        serializer = new XmlSerializer(type, extraTypes);
+                        try
+                        {
+                            serializer = new XmlSerializer(type, GetExtraTypes());
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            // One extra type XmlSerializer cannot handle spoils the set: keep only those it can.
+                            extraTypes = extraTypes.Where(CanSerialize).ToArray();
+                            serializer = new XmlSerializer(type, extraTypes);
+                        }
                     }
-                    serializers[type] = serializer;
+                    cache[type] = serializer;
                 }
                 return serializer;
             }
+        }
+
+        private static XmlAttributeOverrides GetContentOverrides()
+        {
+            if (contentOverrides == null)
+            {
+                contentOverrides = new XmlAttributeOverrides();
+                foreach (Type t in GetAssemblyTypes())
+                {
+                    foreach (MemberInfo m in t.GetMembers(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+                    {
+                        if (m.IsDefined(typeof(ContentSerializerIgnoreAttribute), true))
+                        {
+                            contentOverrides.Add(t, m.Name, new XmlAttributes { XmlIgnore = true });
+                        }
+                        else if (t.Assembly != typeof(XmlSerializerUtil).Assembly && m.IsDefined(typeof(XmlIgnoreAttribute), true))
+                        {
+                            contentOverrides.Add(t, m.Name, new XmlAttributes());
+                        }
+                    }
+                }
+            }
+            return contentOverrides;
+        }
+
+        private static IEnumerable<Type> GetAssemblyTypes()
+        {
+            Assembly game = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "SquareHeroesTypes");
+            IEnumerable<Type> types = typeof(XmlSerializerUtil).Assembly.GetExportedTypes();
+            if (game != null && game != typeof(XmlSerializerUtil).Assembly)
+            {
+                types = types.Concat(game.GetExportedTypes());
+            }
+            return types;
         }
 
         private static bool CanSerialize(Type t)
@@ -172,13 +221,7 @@ namespace Gnomic.IO
         {
             if (extraTypes == null)
             {
-                Assembly game = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "SquareHeroesTypes");
-                IEnumerable<Type> types = typeof(XmlSerializerUtil).Assembly.GetExportedTypes();
-                if (game != null && game != typeof(XmlSerializerUtil).Assembly)
-                {
-                    types = types.Concat(game.GetExportedTypes());
-                }
-                extraTypes = types.Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null
+                extraTypes = GetAssemblyTypes().Where(t => t.IsClass && !t.IsAbstract && !t.IsGenericType && t.GetConstructor(Type.EmptyTypes) != null
                     && (typeof(Gnomic.Entities.EntitySettings).IsAssignableFrom(t) || typeof(Gnomic.Entities.IEditableObject).IsAssignableFrom(t))).ToArray();
             }
             return extraTypes;

@@ -188,6 +188,27 @@ namespace Gnomic.Entities
 
         public T GetChildByName<T>(string name, bool recursive = false) where T : Entity
         {
+            T found = FindChildByName<T>(name, recursive);
+            Gnomic.UI.UIEntity ui = this as Gnomic.UI.UIEntity;
+            if (found == null && ui != null && parentScreen != null)
+            {
+                // UI layouts are not shipped: a missing child is made like the screen's missing entities.
+                found = Activator.CreateInstance<T>();
+                found.Name = name;
+                found.Parent = this;
+                Children.Add(found);
+                Gnomic.UI.UIEntity childUI = found as Gnomic.UI.UIEntity;
+                if (childUI != null)
+                {
+                    childUI.Position = ui.Position + new Vector2(12, 24 * Children.Count);
+                }
+                found.Initialize(parentScreen);
+            }
+            return found;
+        }
+
+        private T FindChildByName<T>(string name, bool recursive) where T : Entity
+        {
             foreach (Entity child in Children)
             {
                 T typed = child as T;
@@ -195,7 +216,7 @@ namespace Gnomic.Entities
                     return typed;
                 if (recursive)
                 {
-                    T found = child.GetChildByName<T>(name, true);
+                    T found = child.FindChildByName<T>(name, true);
                     if (found != null)
                         return found;
                 }

@@ -15,6 +15,14 @@ namespace Gnomic.UI
         public bool IsHidden { get; set; }
     }
 
+    /// <summary>A grid cell: text that can be clicked, as the layouts' button cells are.</summary>
+    internal class GridCell : Text, IClickable
+    {
+        public Action<IClickable> ClickedAction { get; set; }
+        public Action<IClickable> MouseDownAction { get; set; }
+        public Rectangle DestRectForClick { get; set; }
+    }
+
     public class GridSettings : UIEntitySettings
     {
         public List<GridColumn> Columns { get; set; } = new List<GridColumn>();
@@ -142,7 +150,7 @@ namespace Gnomic.UI
             {
                 List<UIEntity> row = new List<UIEntity>();
                 foreach (GridColumn col in Settings.Columns)
-                    row.Add(new Text());
+                    row.Add(new GridCell());
                 rows.Add(row);
             }
             RefreshCells();
@@ -187,6 +195,9 @@ namespace Gnomic.UI
                 FocusedRowId = row;
             if (clicked && CanSelectRows)
                 SelectedRowId = row;
+            foreach (GridCell cell in rows[row])
+                if (clicked && cell.ClickedAction != null && cell.DestRectForClick.Contains(mouse))
+                    cell.ClickedAction(cell);
         }
 
         internal bool HandleMenuInput(MenuInputs m)
@@ -229,6 +240,8 @@ namespace Gnomic.UI
                     Text cell = row < 0 ? GetHeaderCell(c) : (Text)rows[row][c];
                     Color colour = row < 0 ? StandInDraw.Fade(DrawColour, 0.7f) : new Color(cell.Tint.R, cell.Tint.G, cell.Tint.B, DrawColour.A);
                     StandInDraw.DrawString(sb, cell.TextValue, new Vector2(r.X + 4 + shown * colWidth, y), colour, h * 0.8f);
+                    if (row >= 0)
+                        ((GridCell)cell).DestRectForClick = new Rectangle((int)(r.X + shown * colWidth), (int)y, (int)colWidth, (int)h);
                     shown++;
                 }
             }
