@@ -1,6 +1,7 @@
 // Stand-in for the Gnomic engine's host: the MonoGame Game with window and graphics device that
 // builds the GnomicGame once the device exists and drives its Update/Draw and exit.
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.Xna.Framework;
 
 namespace Gnomic
@@ -14,8 +15,16 @@ namespace Gnomic
         private readonly GraphicsDeviceManager graphics;
         private GnomicGame game;
 
+        [DllImport("libc")]
+        private static extern int setenv(string name, string value, int overwrite);
+
         public GameHost(Func<GnomicGame> create)
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // Every sound of the stand-in is silent: OpenAL's null output lets them play without audio hardware.
+                setenv("ALSOFT_DRIVERS", "null", 0);
+            }
             this.create = create;
             graphics = new GraphicsDeviceManager(this);
             graphics.PreferredBackBufferWidth = WindowedWidth;
@@ -23,6 +32,7 @@ namespace Gnomic
             IsMouseVisible = true;
             Window.AllowUserResizing = true;
             Window.ClientSizeChanged += OnClientSizeChanged;
+            Window.TextInput += (s, e) => { if (!char.IsControl(e.Character)) Gnomic.Inputs.Input.PendingChars.Add(e.Character); };
         }
 
         protected override void LoadContent()

@@ -27,7 +27,7 @@ namespace Gnomic
 
         private readonly HashSet<Entity> registered = new HashSet<Entity>();
         private readonly List<PendingCommand> pendingCommands = new List<PendingCommand>();
-        private int fallbackCount;
+        private Vector2 fallbackPos = new Vector2(80, 60);
         private float deactivateTimer;
 
         protected GnomicGame parentGame;
@@ -75,9 +75,16 @@ namespace Gnomic
                 content = game.Content;
             }
             LoadObjectSettings();
-            foreach (EntitySettings settings in ObjectSettings)
+            // All of the layout's entities exist before any initializes, so each can find the others.
+            List<Entity> created = ObjectSettings.Select(s => s.CreateEntity()).ToList();
+            created.ForEach(RegisterEntity);
+            for (int i = 0; i < created.Count; i++)
             {
-                CreateAndInitialiseEntity(settings);
+                created[i].Initialize(this);
+                if (ObjectSettings[i].ActivateByDefault)
+                {
+                    created[i].Activate();
+                }
             }
             ProcessAddRemoves();
             foreach (Entity entity in AllEntities.ToArray())
@@ -345,7 +352,8 @@ namespace Gnomic
 
         public T GetActiveEntity<T>(string name) where T : Entity
         {
-            return AllEntities.OfType<T>().FirstOrDefault(e => e.Name == name && e.IsActivated);
+            return AllEntities.OfType<T>().FirstOrDefault(e => e.Name == name && e.IsActivated)
+                ?? (AllEntities.OfType<T>().Any(e => e.Name == name) ? null : CreateFallbackEntity<T>(name));
         }
 
         public List<T> GetAllEntities<T>() where T : Entity
@@ -361,13 +369,19 @@ namespace Gnomic
         {
             T entity = Activator.CreateInstance<T>();
             entity.Name = name ?? typeof(T).Name;
-            AddEntity(entity);
+            AddEntity(entity, false);
             UIEntity ui = entity as UIEntity;
             if (ui != null)
             {
-                ui.Position = new Vector2(80, 60 + 28 * fallbackCount);
+                // Down the left, taking each one's height, then further columns to the right.
+                float h = Math.Max(28f, ui.PixelSize.Y + 4);
+                if (fallbackPos.Y + h > ui.ScreenSize.Y)
+                    fallbackPos = new Vector2(fallbackPos.X + 400, 60);
+                ui.Position = fallbackPos;
+                fallbackPos.Y += h;
             }
-            fallbackCount++;
+            // Activated once placed, so children it makes on activation are placed beside it.
+            entity.Activate();
             return entity;
         }
 
@@ -385,11 +399,11 @@ namespace Gnomic
 
         public Text AddText(string font, string text, Color color, Vector2 size, Vector2 position, bool activate)
         {
-            return AddText(font, text, color, size, position, Vector2.Zero, default(HorizontalAlignment), activate, false);
+            return AddText(font, text, color, size, position, Vector2.Zero, default(HorizontalAlignment), false, activate);
         }
 
-        /// <summary>area, align and b2 have no counterpart in the stand-in's text settings.</summary>
-        public Text AddText(string font, string text, Color color, Vector2 size, Vector2 position, Vector2 area, HorizontalAlignment align, bool activate, bool b2, string entityClass = null)
+        /// <summary>area, align and centred have no counterpart in the stand-in's text settings.</summary>
+        public Text AddText(string font, string text, Color color, Vector2 size, Vector2 position, Vector2 area, HorizontalAlignment align, bool centred, bool activate, string entityClass = null)
         {
             TextSettings settings = new TextSettings();
             settings.Text = text;

@@ -80,6 +80,7 @@ namespace Gnomic.IO
     public static class XmlSerializerUtil
     {
         private static Type[] extraTypes;
+        private static readonly Type[][] usableTypes = new Type[2][];
         private static readonly Dictionary<Type, XmlSerializer> serializers = new Dictionary<Type, XmlSerializer>();
         private static readonly Dictionary<Type, XmlSerializer> contentSerializers = new Dictionary<Type, XmlSerializer>();
         private static XmlAttributeOverrides contentOverrides;
@@ -146,22 +147,17 @@ namespace Gnomic.IO
                 XmlSerializer serializer;
                 if (!cache.TryGetValue(type, out serializer))
                 {
-                    if (content)
+                    XmlAttributeOverrides overrides = content ? GetContentOverrides() : null;
+                    try
                     {
-                        serializer = new XmlSerializer(type, GetContentOverrides(), GetExtraTypes(), null, null);
+                        serializer = new XmlSerializer(type, overrides, GetExtraTypes(), null, null);
                     }
-                    else
+                    catch (InvalidOperationException)
                     {
-                        try
-                        {
-                            serializer = new XmlSerializer(type, GetExtraTypes());
-                        }
-                        catch (InvalidOperationException)
-                        {
-                            // One extra type XmlSerializer cannot handle spoils the set: keep only those it can.
-                            extraTypes = extraTypes.Where(CanSerialize).ToArray();
-                            serializer = new XmlSerializer(type, extraTypes);
-                        }
+                        // One extra type XmlSerializer cannot handle spoils the set: keep only those it can.
+                        int k = content ? 1 : 0;
+                        usableTypes[k] = usableTypes[k] ?? GetExtraTypes().Where(t => CanSerialize(t, overrides)).ToArray();
+                        serializer = new XmlSerializer(type, overrides, usableTypes[k], null, null);
                     }
                     cache[type] = serializer;
                 }
@@ -203,11 +199,11 @@ namespace Gnomic.IO
             return types;
         }
 
-        private static bool CanSerialize(Type t)
+        private static bool CanSerialize(Type t, XmlAttributeOverrides overrides)
         {
             try
             {
-                new XmlSerializer(t);
+                new XmlSerializer(t, overrides);
                 return true;
             }
             catch (InvalidOperationException)

@@ -203,6 +203,7 @@ namespace Gnomic.Entities
                     childUI.Position = ui.Position + new Vector2(12, 24 * Children.Count);
                 }
                 found.Initialize(parentScreen);
+                found.Activate();
             }
             return found;
         }

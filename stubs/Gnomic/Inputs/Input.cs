@@ -27,6 +27,7 @@ namespace Gnomic.Inputs
         public static List<int> UpdatePadIds = new List<int>();
         public static Keys[][] GundashKeys;
         internal static readonly List<char> TypedChars = new List<char>();
+        internal static readonly List<char> PendingChars = new List<char>();
 
         internal static void Update(float dt)
         {
@@ -62,41 +63,10 @@ namespace Gnomic.Inputs
             if (CurrentKeyboardState.GetPressedKeyCount() > 0 || MouseJustDown(MouseButton.Left) || MouseJustDown(MouseButton.Right))
                 LastNormalisedInputDevice = InputDevice.KeyMouse;
 
+            // Characters come from the window's text events (the OS keyboard layout), gathered since the last frame.
             TypedChars.Clear();
-            bool shift = CurrentKeyboardState.IsKeyDown(Keys.LeftShift) || CurrentKeyboardState.IsKeyDown(Keys.RightShift);
-            foreach (Keys k in CurrentKeyboardState.GetPressedKeys())
-            {
-                if (LastKeyboardState.IsKeyDown(k))
-                    continue;
-                char c = KeyToChar(k, shift);
-                if (c != '\0')
-                    TypedChars.Add(c);
-            }
-        }
-
-        static char KeyToChar(Keys k, bool shift)
-        {
-            if (k >= Keys.A && k <= Keys.Z)
-                return (char)((shift ? 'A' : 'a') + (k - Keys.A));
-            if (k >= Keys.D0 && k <= Keys.D9)
-                return shift ? ")!\"#$%^&*("[k - Keys.D0] : (char)('0' + (k - Keys.D0));
-            if (k >= Keys.NumPad0 && k <= Keys.NumPad9)
-                return (char)('0' + (k - Keys.NumPad0));
-            switch (k)
-            {
-                case Keys.Space: return ' ';
-                case Keys.OemPeriod: return shift ? '>' : '.';
-                case Keys.OemComma: return shift ? '<' : ',';
-                case Keys.OemMinus: return shift ? '_' : '-';
-                case Keys.OemPlus: return shift ? '+' : '=';
-                case Keys.OemQuestion: return shift ? '?' : '/';
-                case Keys.OemSemicolon: return shift ? ':' : ';';
-                case Keys.OemQuotes: return shift ? '@' : '\'';
-                case Keys.OemOpenBrackets: return shift ? '{' : '[';
-                case Keys.OemCloseBrackets: return shift ? '}' : ']';
-                case Keys.OemPipe: case Keys.OemBackslash: return shift ? '|' : '\\';
-            }
-            return '\0';
+            TypedChars.AddRange(PendingChars);
+            PendingChars.Clear();
         }
 
         public static bool KeyDown(Keys k)

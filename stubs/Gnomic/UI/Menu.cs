@@ -34,9 +34,24 @@ namespace Gnomic.UI
         public Action<MenuItem> OnItemExecuted { get; set; }
 
         // The layout puts the item's entity and text as its children.
-        public Entity ItemEntity
+        Entity LayoutEntity
         {
             get { return itemEntity ?? (Children != null && Children.Count > 0 ? Children[0] : null); }
+        }
+
+        // Without a layout, the item's entity is the one named alike after the prefix (mnuProfile0 / grpProfile0).
+        public Entity ItemEntity
+        {
+            get
+            {
+                if (LayoutEntity != null || parentScreen == null || Name == null || Name.Length < 4)
+                    return LayoutEntity;
+                string key = Name.Substring(3);
+                foreach (Entity e in parentScreen.AllEntities)
+                    if (!(e is MenuItem) && e.Name != null && e.Name.Length == Name.Length && e.Name.EndsWith(key, StringComparison.Ordinal))
+                        return e;
+                return null;
+            }
             set { itemEntity = value; }
         }
 
@@ -56,7 +71,7 @@ namespace Gnomic.UI
         {
             get
             {
-                UIEntity ue = ItemEntity as UIEntity;
+                UIEntity ue = LayoutEntity as UIEntity;
                 if (ue != null)
                     return ue.DestRect;
                 Vector2 size = StandInDraw.MeasureString(LabelText);
@@ -119,7 +134,7 @@ namespace Gnomic.UI
             StandInDraw.DrawFrame(sb, r, StandInDraw.Fade(c, isSelected ? 1f : 0.4f));
             if (toggled)
                 StandInDraw.FillRect(sb, new Rectangle(r.X - 10, r.Center.Y - 3, 6, 6), c);
-            if (ItemEntity == null && ItemText == label)
+            if (LayoutEntity == null && ItemText == label)
                 StandInDraw.DrawString(sb, LabelText, Position, c);
         }
     }

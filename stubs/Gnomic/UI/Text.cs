@@ -172,9 +172,10 @@ namespace Gnomic.UI
         public Action<bool> OnTabMoveFocus { get; set; }
         public Action<TextInput> OnTextEntered { get; set; }
 
+        // Enter goes to a focused input that handles it, otherwise to the menu.
         internal static bool AnyFocused
         {
-            get { return focused != null && focused.IsActivated; }
+            get { return focused != null && focused.IsActivated && focused.OnTextEntered != null; }
         }
 
         internal override float FontPx
