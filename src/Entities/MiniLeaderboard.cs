@@ -54,8 +54,8 @@ namespace SquareHeroes.Entities
                             for (int i = 0; i < playerRows.Count; i++)
                             {
                                 PlayerRow playerRow = playerRows[i];
-                                // Points still needed to win. Deathmatch counts kills, which
-                                // RefreshGrid fills from AlienKills; other modes count score.
+                                // Points still needed to win. Deathmatch counts kills; other
+                                // modes count score.
                                 int scoreToWin = GameStatus.Instance.Scenario.WinConditionOption.Value -
                                                  (GameStatus.Instance.Scenario.Mode == GameMode.Deathmatch
                                                       ? playerRow.Kills
@@ -111,7 +111,7 @@ namespace SquareHeroes.Entities
                                            Player = p,
                                            Name = p.PlayerInstanceSettings.PlayerName,                                           
                                            Score = p.Score,
-                                           Kills = GameStatus.Instance.Scenario.Mode == GameMode.Deathmatch
+                                           Kills = GameStatus.Instance.Scenario.Mode == GameMode.Survival
                                                        ? p.AlienKills
                                                        : p.PlayerKills,
                                            Deaths = p.PlayerDeaths

@@ -204,7 +204,7 @@ namespace SquareHeroes.Menu
 					Player = p,
 					Name = p.PlayerInstanceSettings.PlayerName,
 					Score = p.Score,
-					Kills = GameStatus.Instance.Scenario.Mode == GameMode.StayAlive ? p.AlienKills : p.PlayerKills,
+					Kills = GameStatus.Instance.Scenario.Mode == GameMode.Survival ? p.AlienKills : p.PlayerKills,
 					Deaths = p.PlayerDeaths,
 					Ping = p.Ping,
 				});

@@ -68,7 +68,8 @@ namespace Gnomic
 
         private void OnClientSizeChanged(object sender, EventArgs e)
         {
-            if (game == null || graphics.IsFullScreen || Window.ClientBounds.Width == 0 || Window.ClientBounds.Height == 0)
+            if (game == null || graphics.IsFullScreen || Window.ClientBounds.Width == 0 || Window.ClientBounds.Height == 0
+                || (graphics.PreferredBackBufferWidth == Window.ClientBounds.Width && graphics.PreferredBackBufferHeight == Window.ClientBounds.Height))
             {
                 return;
             }

@@ -106,6 +106,11 @@ namespace Gnomic
         {
             graphicsDevice.SetRenderTarget(null);
             graphicsDevice.Clear(Color.Black);
+            if (IsNoAvi)
+            {
+                // The dedicated server shows nothing (its post-processing is off).
+                return;
+            }
             int first = ActiveScreens.Count - 1;
             while (first > 0 && ActiveScreens[first].PassDraw)
             {
@@ -116,7 +121,7 @@ namespace Gnomic
             {
                 if (screen.DrawEnabled)
                 {
-                    if (drawn && !screen.PassFocus)
+                    if (drawn && screen is Gnomic.UI.MenuScreen)
                     {
                         // Layouts have no backgrounds: screens below a menu are dimmed so it stays readable.
                         spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);

@@ -189,7 +189,7 @@ namespace Gnomic.Inputs
             {
                 case MappedButtons.A: return key(Keys.Enter) || key(Keys.Space) || AnyPad(Buttons.A, justDown);
                 case MappedButtons.B: return key(Keys.Escape) || AnyPad(Buttons.B, justDown);
-                case MappedButtons.Start: return key(Keys.Escape) || AnyPad(Buttons.Start, justDown);
+                case MappedButtons.Start: return key(Keys.Pause) || AnyPad(Buttons.Start, justDown);
                 case MappedButtons.Select: return key(Keys.Tab) || AnyPad(Buttons.Back, justDown);
                 case MappedButtons.LeftShoulder: return key(Keys.PageUp) || AnyPad(Buttons.LeftShoulder, justDown);
                 case MappedButtons.RightShoulder: return key(Keys.PageDown) || AnyPad(Buttons.RightShoulder, justDown);

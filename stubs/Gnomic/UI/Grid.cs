@@ -193,11 +193,15 @@ namespace Gnomic.UI
                 return;
             if (Inputs.Input.MouseStaticTime == 0 || clicked)
                 FocusedRowId = row;
-            if (clicked && CanSelectRows)
-                SelectedRowId = row;
             foreach (GridCell cell in rows[row])
                 if (clicked && cell.ClickedAction != null && cell.DestRectForClick.Contains(mouse))
+                {
+                    // A clickable cell (e.g. a delete button) takes the click instead of the row.
                     cell.ClickedAction(cell);
+                    return;
+                }
+            if (clicked && CanSelectRows)
+                SelectedRowId = row;
         }
 
         internal bool HandleMenuInput(MenuInputs m)
