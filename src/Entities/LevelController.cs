@@ -1644,7 +1644,6 @@ namespace SquareHeroes.Entities
 			}
 
 			SquareHeroesGame.Instance.PersistPlayerProfiles();
-			System.Console.WriteLine("TMPLOG PostGame " + GameStatus.Instance.Scenario.Mode + " lvl=" + GameStatus.Instance.Scenario.LevelId + " draw=" + IsDrawnMatch + " team=" + WinningFaction + " " + string.Join(",", System.Linq.Enumerable.Select(levelScreen.AllPlayers, p => p.PlayerInstanceSettings.PlayerName + ":" + p.PlayerInstanceSettings.Faction + " s" + p.Score + " k" + p.PlayerKills + " a" + p.AlienKills + " d" + p.PlayerDeaths + " w" + p.IsWinner)));
 
 			LevelState = LevelState.PostGame;
 

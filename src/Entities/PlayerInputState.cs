@@ -154,7 +154,7 @@ namespace SquareHeroes.Entities
             SetAim(aim == Vector2.Zero ? aim : Vector2.Normalize(aim), true);
 
             SetButtons(IsKeyDown(keys, PlayerInputs.Attack) || keyAim != Vector2.Zero,
-                IsKeyDown(keys, PlayerInputs.ToggleMelee), IsKeyDown(keys, PlayerInputs.CycleWeapons));
+                IsKeyDown(keys, PlayerInputs.CycleWeapons), IsKeyDown(keys, PlayerInputs.ToggleMelee));
         }
 
         /// <summary>
@@ -186,8 +186,8 @@ namespace SquareHeroes.Entities
             SetAim(aiming ? Vector2.Normalize(aim) : AimDirection, aiming);
 
             SetButtons(IsPadDown(ref padState, BUTTONS[(int)PlayerInputs.Attack]),
-                IsPadDown(ref padState, BUTTONS[(int)PlayerInputs.ToggleMelee]),
-                IsPadDown(ref padState, BUTTONS[(int)PlayerInputs.CycleWeapons]));
+                IsPadDown(ref padState, BUTTONS[(int)PlayerInputs.CycleWeapons]),
+                IsPadDown(ref padState, BUTTONS[(int)PlayerInputs.ToggleMelee]));
         }
 
         void SetMove(Vector2 direction, float amount)
