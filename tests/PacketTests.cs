@@ -1,4 +1,3 @@
-using System.Reflection;
 using Gnomic;
 using Gnomic.Physics;
 using Microsoft.Xna.Framework;
@@ -24,7 +23,7 @@ namespace SquareHeroes.Tests
         public void PlayerInputStateFromPadIsReadBackEqual()
         {
             var sent = new PlayerInputState();
-            GamePadState pad = Pad(new Vector2(0.6f, 0.3f), new Vector2(-0.2f, -0.9f), Buttons.LeftShoulder, 1f);
+            GamePadState pad = Pad(new Vector2(0.6f, 0.3f), new Vector2(-0.2f, -0.9f), Buttons.RightShoulder, 1f);
             sent.FromGamePad(0, ref pad);
 
             var writer = new PacketWriter();
@@ -150,7 +149,7 @@ namespace SquareHeroes.Tests
             };
 
             var writer = new PacketWriter();
-            typeof(LevelScenario).GetMethod("WriteToPacket", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(scenario, new object[] { writer });
+            scenario.WriteToPacket(writer);
             writer.WriteByte(1);
             human.WriteToPacket(writer);
             status.WriteToPacket(writer);
@@ -159,7 +158,7 @@ namespace SquareHeroes.Tests
             // The client reads the level status in the mode of the scenario it has just read.
             GameStatus.Instance.Scenario = null;
             PacketReader reader = Deliver(writer);
-            var s = (LevelScenario)typeof(LevelScenario).GetMethod("ReadFromPacket", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { reader });
+            LevelScenario s = LevelScenario.ReadFromPacket(reader);
             Assert.Equal(1, reader.ReadByte());
             PlayerInstanceSettings p = PlayerInstanceSettings.ReadFromPacket(reader);
             GameStatus.Instance.Scenario = s;

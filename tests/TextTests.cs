@@ -10,7 +10,7 @@ namespace SquareHeroes.Tests
 {
     public class TextTests
     {
-        static readonly ResourceManager Res = new ResourceManager("SquareHeroes.Resources.Strings", typeof(PlayerProfile).Assembly);
+        static readonly ResourceManager Res = SquareHeroes.Resources.Strings.ResourceManager;
 
         /// <summary>
         /// Each key the game formats, with the number of arguments its call site passes (found by

@@ -1,0 +1,246 @@
+using System;
+using System.Linq;
+using Gnomic;
+using Gnomic.UI;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using SquareHeroes.Entities;
+using SquareHeroes.Entities.PlayerControllers;
+using SquareHeroes.Menu;
+using SquareHeroes.Profile;
+using SquareHeroes.Resources;
+using SquareHeroes.Weapons;
+using Xunit;
+
+namespace SquareHeroes.Tests
+{
+    /// <summary>The jobs of the game, done as its menus do them, one game for the whole class.</summary>
+    [Collection("Game")]
+    [TestCaseOrderer("SquareHeroes.Tests.WrittenOrder", "Tests")]
+    public class GameTests
+    {
+        readonly GameFixture g;
+
+        public GameTests(GameFixture fixture)
+        {
+            g = fixture;
+        }
+
+        SquareHeroesGame Game { get { return g.Game; } }
+
+        T Screen<T>() where T : GameScreen
+        {
+            return g.Get(() => Game.GetScreen<T>());
+        }
+
+        bool Active<T>() where T : GameScreen
+        {
+            return g.Get(() => Game.GetActiveScreen<T>() != null);
+        }
+
+        [Fact]
+        public void StartUpShowsSplashThenMainMenuWithEveryScreen()
+        {
+            g.Run(GameFixture.Dt);
+            Assert.True(Active<SplashScreen>() && Active<MainMenu>());
+            Assert.True(g.RunUntil(() => !Game.GetScreen<SplashScreen>().IsActivated, 5));
+
+            // First run: the firewall note, then the sign-in guide.
+            MessageBoxScreen box = g.Get(() => Game.GetActiveScreen<MessageBoxScreen>());
+            Assert.Equal(Strings.MessageBox_CheckFirewall_Title, box.txtTitle.TextValue);
+            g.Choose(box, "mnu2");
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<ProfileSelectScreen>() != null, 2));
+            Assert.True(Active<MainMenu>());
+            Assert.False(GameStatus.Instance.Options.IsFirstRunEver);
+
+            string[] missing = g.Get(() => Game.Settings.GameScreens.Where(s => Game.GetScreen(s.ScreenName) == null).Select(s => s.ScreenName).ToArray());
+            Assert.Empty(missing);
+        }
+
+        [Fact]
+        public void NewHeroFromProfileCreateScreenIsSignedIn()
+        {
+            // With fewer than two heroes stored (other tests may have stored one), creation opens by itself.
+            if (!Active<ProfileCreateScreen>())
+                g.Choose(Screen<ProfileSelectScreen>(), "mnuNewProfile");
+            g.Run(0.1f);
+            ProfileCreateScreen create = g.Get(() => Game.GetActiveScreen<ProfileCreateScreen>());
+            g.Do(() => create.GetEntity<TextInput>("txtNameInput").TextValue = " Tester ");
+            g.Choose(create, "mnuOK");
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<ProfileSelectScreen>() == null, 3));
+
+            PlayerInstanceSettings hero = GameStatus.Instance.Players.Single();
+            Assert.Equal(("Tester", true, 1), (hero.PlayerName, hero.IsLocalHumanPlayer, (int)hero.Profile.Level));
+            Assert.Contains(Guide.ReadGamerData(), d => PlayerProfile.TryReadFromBytes(d, out PlayerProfile p) == ParseProfileResult.Success && p.GamerTag == "Tester");
+            Assert.True(g.Get(() => Game.GetScreen<MainMenu>().GetEntity<MenuItem>("mnuPlay").MenuItemEnabled));
+        }
+
+        LevelScreen Level { get { return Game.CurrentLevel; } }
+
+        Player Human { get { return Level.AllPlayers.First(p => p.IsLocalHumanPlayer); } }
+
+        /// <summary>Back to the menus at once, should an earlier test have left a level behind.</summary>
+        void LeaveLevel()
+        {
+            g.Do(() => { if (Level != null) Game.ReturnToMenuInternal(); GameStatus.Instance.IsTournament = false; });
+        }
+
+        /// <summary>
+        /// What a player does in CreateGameMenu: steps to offline, mode and level to the wanted ones, bots to
+        /// auto-fill, then Play; then Ready on the loadout, and the round's countdown.
+        /// </summary>
+        void StartOfflineGame(GameMode mode, int levelId)
+        {
+            LeaveLevel();
+            if (!Active<CreateGameMenu>())
+                g.Choose(Screen<MainMenu>(), "mnuCreateGame");
+            CreateGameMenu menu = Screen<CreateGameMenu>();
+            g.Do(() =>
+            {
+                Func<string, string> text = name => menu.GetEntity<Text>("txt" + name + "Option").TextValue;
+                Action<string, bool> step = (name, right) => { var mi = menu.GetEntity<MenuOptionItem>("mnu" + name); mi.OnOptionChanged(mi, right); };
+                for (int i = 0; i < 3 && text("SessionType") != GameSessionType.Offline.GetTranslatedValue(Game.Resources); i++)
+                    step("SessionType", true);
+                for (int i = 0; i < 8 && text("Mode") != mode.GetTranslatedValue(Game.Resources); i++)
+                    step("Mode", true);
+                for (int i = 0; i < 8 && text("Level") != Game.GetMapName(levelId); i++)
+                    step("Level", true);
+                for (int i = 0; i < 10; i++)
+                    step("Bots", false);
+            });
+            g.Choose(menu, "mnuPlay");
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<LoadoutScreen>() != null, 5), "loadout of " + mode);
+            g.Choose(Game.GetActiveScreen<LoadoutScreen>(), "mnuReady");
+            Assert.True(g.RunUntil(() => Level.LevelController.LevelState == LevelState.InGame, 10), mode + " did not start");
+        }
+
+        [Fact]
+        public void OfflineGameOfEveryModeLoadsItsLevelAndBotsThatMove()
+        {
+            int levels = g.Get(() => Game.Settings.Levels.Count);
+            GameMode[] modes = (GameMode[])Enum.GetValues(typeof(GameMode));
+            for (int m = 0; m < modes.Length; m++)
+            {
+                // Each level comes up in turn, so every level is loaded too.
+                int levelId = m % levels;
+                StartOfflineGame(modes[m], levelId);
+                g.Do(() =>
+                {
+                    Assert.Equal((modes[m], levelId), (GameStatus.Instance.Scenario.Mode, GameStatus.Instance.Scenario.LevelId));
+                    Assert.Equal(Game.Settings.Levels[levelId].Path.Replace('\\', '/'), Level.ObjectSettingsFile.Replace('\\', '/'));
+                    Assert.True(GameStatus.Instance.Scenario.Bots.Count > 0, modes[m] + ": no bots");
+                    Assert.Equal(GameStatus.Instance.Scenario.Bots.Count, Level.AllPlayers.Count(p => p.IsBot));
+                });
+                var bots = g.Get(() => Level.AllPlayers.Where(p => p.IsBot).ToDictionary(p => p, p => p.Position));
+                float spawnY = g.Get(() => Human.Position.Y);
+                g.Run(2);
+                g.Run(1);
+                g.Do(() =>
+                {
+                    // With no input, the hero stays on the floor (bots may knock it about).
+                    Assert.True(Human.IsAlive, modes[m] + ": hero died");
+                    Assert.True(Human.Position.Y > spawnY - 0.5f, modes[m] + ": hero fell from " + spawnY + " to " + Human.Position);
+                    Assert.True(bots.Any(b => Vector2.Distance(b.Value, b.Key.Position) > 1), modes[m] + ": no bot moved");
+                });
+                g.Do(() => Game.ReturnToMenu());
+                Assert.True(g.RunUntil(() => Level == null && Game.GetTopScreenThatCanFocus() is CreateGameMenu, 3));
+            }
+        }
+
+        [Fact]
+        public void FirstKillIsAwardedOnceAndNotAgain()
+        {
+            StartOfflineGame(GameMode.Deathmatch, 0);
+            Text shown = g.Get(() => Game.GetScreen<AchievementScreen>().GetEntity<Text>("txtAchievement"));
+            Func<bool> showingFirstKill = () => Game.GetActiveScreen<AchievementScreen>() != null && shown.TextValue == Strings.Achievement_FirstKill_Name;
+            Action killABot = () => g.Do(() =>
+            {
+                Player bot = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
+                bot.DoHit(bot.CurrentHP + 100, DamageType.Melee, Human.Position, Human, Human, null);
+                Assert.False(bot.IsAlive);
+            });
+
+            killABot();
+            Assert.True(g.RunUntil(showingFirstKill, 2));
+            Assert.True(g.Get(() => Human.Profile.Achievements.GetIsComplete(AchievementKey.FirstKill) && Level.LevelController.IsFirstKillDone));
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<AchievementScreen>() == null, 10));
+
+            killABot();
+            Assert.False(g.RunUntil(showingFirstKill, 3));
+            Assert.Equal(1, g.Get(() => (int)Human.Profile.Stats.FirstKills));
+            Assert.Equal(2, g.Get(() => Human.PlayerKills));
+        }
+
+        [Fact]
+        public void PauseFreezesTheOfflineGameAndExitReturnsToTheMenu()
+        {
+            if (g.Get(() => Level == null || Level.LevelController.LevelState != LevelState.InGame))
+                StartOfflineGame(GameMode.Deathmatch, 0);
+            InGameLeaderboard pause = Screen<InGameLeaderboard>();
+
+            // Start pressed in a level.
+            g.Do(() => Game.ShowPause(PauseMode.Paused));
+            double time = g.Get(() => Level.TotalTime);
+            g.Run(1);
+            Assert.True(g.Get(() => Game.IsPaused && Level.TotalTime == time));
+            g.Choose(pause, "mnuContinue");
+            g.Run(0.5f);
+            Assert.True(g.Get(() => !Game.IsPaused && Level.TotalTime > time));
+
+            g.Do(() => Game.ShowPause(PauseMode.Paused));
+            g.Run(0.2f);
+            g.Choose(pause, "mnuExit");
+            g.Run(0.1f);
+            MessageBoxScreen sure = g.Get(() => Game.GetActiveScreen<MessageBoxScreen>());
+            Assert.Equal(Strings.MessageBox_ExitLevel_Title, sure.txtTitle.TextValue);
+            g.Choose(sure, "mnu1");
+            Assert.True(g.RunUntil(() => Level == null && Game.GetTopScreenThatCanFocus() is CreateGameMenu, 3));
+            g.Choose(Screen<CreateGameMenu>(), "mnuBack");
+            g.Run(0.2f);
+        }
+
+        [Fact]
+        public void TutorialInTheHubCompletesAndOpensTheFirstDoor()
+        {
+            LeaveLevel();
+            g.Choose(Screen<MainMenu>(), "mnuPlay");
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<TutorialScreen>() != null, 8));
+            Assert.True(g.Get(() => GameStatus.Instance.IsTournamentHubLevel && Level.GetEntity<CollidableModel>("Bay_A").IsActivated));
+
+            // The player picks up loot (unlocking weapon tiers), then keeps switching weapons with
+            // the radial wheel, away from melee, until each step has seen what it waits for.
+            g.Do(() => Human.CollectLoot(100, PickupType.Coin));
+            for (int i = 0; i < 30 && Active<TutorialScreen>(); i++)
+            {
+                g.Run(1);
+                g.Do(() =>
+                {
+                    Human.SwitchToWeapon(Human.ActiveWeaponSlot == WeaponSlot.Light ? WeaponSlot.Heavy : WeaponSlot.Light);
+                    ((LocalPlayerController)Human.playerController).RadialMenu.OnRadialMenuUsedToSwitchWeapons?.Invoke();
+                });
+            }
+            Assert.False(Active<TutorialScreen>());
+            Assert.True(g.Get(() => Human.Profile.IsTutorialComplete && !Level.GetEntity<CollidableModel>("Bay_A").IsActivated));
+        }
+
+        [Fact]
+        public void TournamentLevelZeroStartsFromTheHub()
+        {
+            if (g.Get(() => !GameStatus.Instance.IsTournamentHubLevel))
+            {
+                g.Choose(Screen<MainMenu>(), "mnuPlay");
+                Assert.True(g.RunUntil(() => Level != null && Level.ActivePlayers.Count > 0, 8));
+            }
+            g.Run(2);
+            // The hero walks into level 0's zone, whose description shows, and presses attack there.
+            Sensor zone = g.Get(() => Level.GetEntity<Sensor>("zone0"));
+            g.Do(() => ((Gnomic.Diagnostics.IEditableTransform2D)Human).Position = zone.Position);
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<ScenarioDescriptionScreen>() != null, 2));
+            g.Do(() => zone.Settings.OnButtonPressedCommands.ForEach(c => Level.AddPendingCommand(c)));
+
+            Assert.True(g.RunUntil(() => Level != null && !GameStatus.Instance.IsTournamentHubLevel, 6));
+            Assert.True(g.Get(() => GameStatus.Instance.TournamentLevelId == 0 && GameStatus.Instance.Scenario == TournamentHubManager.GetScenario(0)));
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<DialogFoeScreen>() != null, 5));
+        }
+    }
+}
