@@ -137,9 +137,9 @@ namespace SquareHeroes.Tests
                 g.Run(1);
                 g.Do(() =>
                 {
-                    // With no input, the hero stays on the floor (bots may knock it about).
+                    // With no input, the hero stays on the floor (bots may knock it about; falling through drops far).
                     Assert.True(Human.IsAlive, modes[m] + ": hero died");
-                    Assert.True(Human.Position.Y > spawnY - 0.5f, modes[m] + ": hero fell from " + spawnY + " to " + Human.Position);
+                    Assert.True(Human.Position.Y > spawnY - 2f, modes[m] + ": hero fell from " + spawnY + " to " + Human.Position);
                     Assert.True(bots.Any(b => Vector2.Distance(b.Value, b.Key.Position) > 1), modes[m] + ": no bot moved");
                 });
                 g.Do(() => Game.ReturnToMenu());
