@@ -2,11 +2,16 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Text;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Gnomic;
 using Gnomic.UI;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Net;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -129,6 +134,94 @@ namespace SquareHeroes.Tests
         public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
         {
             return testCases.OrderBy(t => ((IReflectionMethodInfo)t.TestMethod.Method).MethodInfo.MetadataToken);
+        }
+    }
+
+    /// <summary>
+    /// A second machine in this process: its own load of the session layer (and of this assembly, for Peer),
+    /// so its signed-in gamers and sessions are apart from the game's, as in another game process.
+    /// </summary>
+    sealed class RemoteMachine : AssemblyLoadContext
+    {
+        internal const string ContextName = "remote machine";
+        readonly Type peer;
+
+        internal RemoteMachine() : base(ContextName)
+        {
+            peer = LoadFromAssemblyPath(typeof(Peer).Assembly.Location).GetType(typeof(Peer).FullName, true);
+        }
+
+        protected override Assembly Load(AssemblyName name)
+        {
+            return name.Name == typeof(NetworkSession).Assembly.GetName().Name ? LoadFromAssemblyPath(typeof(NetworkSession).Assembly.Location) : null;
+        }
+
+        internal object Call(string method, params object[] args)
+        {
+            return peer.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
+        }
+    }
+
+    /// <summary>What a joining game does, run in a RemoteMachine: signs in, finds the host, joins and chats.</summary>
+    static class Peer
+    {
+        static IAsyncResult find, join;
+        static NetworkSession session;
+        static string state = "finding";
+
+        static void Start(int localPort, int remotePort)
+        {
+            NetworkSession.SetEndPoints(localPort, remotePort, null);
+            Version v = Assembly.GetEntryAssembly().GetName().Version;
+            NetworkSession.SetUniqueGameName(string.Format("SquareHeroes{0}.{1}", v.Major, v.Minor));
+            NetworkSession.SetGameVersion((ushort)(v.Major << 8 | v.Minor));
+            // The guest account is the last one the sign-in offers.
+            Guide.HookUpUICallbacks(null, null, list => Guide.SignInGamer(list.Last(), null, null, null, SignInOptions.LocalOnly));
+            Guide.ShowSignIn(1, false);
+            GamerServicesDispatcher.Update();
+            GamerServicesDispatcher.Update();
+            find = NetworkSession.BeginFind(NetworkSessionType.SystemLink, 1, null, null, null);
+        }
+
+        /// <summary>One frame of the joiner: finishes the find and the join, then reads the session.</summary>
+        static string Poll()
+        {
+            if (find != null && find.IsCompleted)
+            {
+                AvailableNetworkSession host = NetworkSession.EndFind(find).FirstOrDefault();
+                find = null;
+                state = host == null ? "not found" : "joining";
+                join = host == null ? null : NetworkSession.BeginJoin(host, null, null, null);
+            }
+            if (join != null && join.IsCompleted)
+            {
+                session = NetworkSession.EndJoin(join);
+                join = null;
+                session.SessionEnded += (s, e) => state = "ended " + e.EndReason;
+                state = "joined";
+            }
+            if (session != null)
+            {
+                session.Update();
+                var reader = new PacketReader();
+                while (session.LocalGamers.Count > 0 && session.LocalGamers[0].IsDataAvailable)
+                    session.LocalGamers[0].ReceiveData(reader, out NetworkGamer sender);
+            }
+            return state;
+        }
+
+        /// <summary>A chat line laid out as Network.SendChatMsg writes it.</summary>
+        static void Chat(string text)
+        {
+            var w = new PacketWriter();
+            w.WriteByte((byte)NetworkPacketType.Chat);
+            w.WriteStringPrefixSize(text, Encoding.UTF8);
+            session.LocalGamers[0].SendData(w, SendDataOptions.Reliable);
+        }
+
+        static void Leave()
+        {
+            session?.Dispose();
         }
     }
 }

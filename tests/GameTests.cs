@@ -4,6 +4,7 @@ using Gnomic;
 using Gnomic.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using SquareHeroes.Entities.PlayerControllers;
 using SquareHeroes.Menu;
@@ -91,6 +92,11 @@ namespace SquareHeroes.Tests
         /// </summary>
         void StartOfflineGame(GameMode mode, int levelId)
         {
+            StartGame(GameSessionType.Offline, mode, levelId);
+        }
+
+        void StartGame(GameSessionType session, GameMode mode, int levelId)
+        {
             LeaveLevel();
             if (!Active<CreateGameMenu>())
                 g.Choose(Screen<MainMenu>(), "mnuCreateGame");
@@ -99,7 +105,7 @@ namespace SquareHeroes.Tests
             {
                 Func<string, string> text = name => menu.GetEntity<Text>("txt" + name + "Option").TextValue;
                 Action<string, bool> step = (name, right) => { var mi = menu.GetEntity<MenuOptionItem>("mnu" + name); mi.OnOptionChanged(mi, right); };
-                for (int i = 0; i < 3 && text("SessionType") != GameSessionType.Offline.GetTranslatedValue(Game.Resources); i++)
+                for (int i = 0; i < 3 && text("SessionType") != session.GetTranslatedValue(Game.Resources); i++)
                     step("SessionType", true);
                 for (int i = 0; i < 8 && text("Mode") != mode.GetTranslatedValue(Game.Resources); i++)
                     step("Mode", true);
@@ -241,6 +247,93 @@ namespace SquareHeroes.Tests
             Assert.True(g.RunUntil(() => Level != null && !GameStatus.Instance.IsTournamentHubLevel, 6));
             Assert.True(g.Get(() => GameStatus.Instance.TournamentLevelId == 0 && GameStatus.Instance.Scenario == TournamentHubManager.GetScenario(0)));
             Assert.True(g.RunUntil(() => Game.GetActiveScreen<DialogFoeScreen>() != null, 5));
+        }
+
+        [Fact]
+        public void HerosGunShotHitsABotAndIsUsedUp()
+        {
+            StartOfflineGame(GameMode.Deathmatch, 0);
+            Player bot = null;
+            g.Do(() =>
+            {
+                // Loot unlocks the guns and the weapon key takes the light one.
+                Human.CollectLoot(100, PickupType.Coin);
+                Human.SelectWeaponSlot(WeaponSlot.Light);
+                // The hero flies beside a bot, on its side free of terrain, and turns to it.
+                bot = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
+                Vector2 side = Level.Physics.RayTerrainCollide(bot.Position, bot.Position - 2 * Vector2.UnitX, FarseerPhysics.Dynamics.Category.Cat1) ? -Vector2.UnitX : Vector2.UnitX;
+                ((Gnomic.Diagnostics.IEditableTransform2D)Human).Position = bot.Position - 2 * side;
+                Human.aimDirection = side;
+            });
+            g.Run(GameFixture.Dt);
+            float hp = 0;
+            Projectile shot = g.Get(() =>
+            {
+                hp = bot.CurrentHP;
+                Human.aimDirection = Vector2.Normalize(bot.Position - Human.Position);
+                Human.ActiveWeapon.Fire();
+                return Human.lastProjectileFired;
+            });
+            Assert.True(g.RunUntil(() => bot.CurrentHP < hp || !bot.IsAlive, 0.5f));
+            Assert.False(g.Get(() => shot.IsAlive));
+        }
+
+        [Fact]
+        public void HealthPickupIsTakenByTheHeroThatReachesIt()
+        {
+            if (g.Get(() => Level == null || Level.LevelController.LevelState != LevelState.InGame))
+                StartOfflineGame(GameMode.Deathmatch, 0);
+            Pickup pickup = g.Get(() =>
+            {
+                Player bot = Level.AllPlayers.First(p => p.IsBot);
+                Human.DoHit(Human.CurrentHP / 2, DamageType.Melee, bot.Position, bot, bot, null);
+                return Level.LevelController.SpawnPickup(PickupType.Health, Human.Position);
+            });
+            // It drops to the floor below the hovering hero, which then flies onto it.
+            g.Run(1);
+            Assert.True(g.Get(() => pickup.IsActivated && Human.CurrentHPRatio < 0.7f));
+            g.Do(() => ((Gnomic.Diagnostics.IEditableTransform2D)Human).Position = pickup.Position);
+            Assert.True(g.RunUntil(() => !pickup.IsActivated, 0.5f));
+            Assert.Equal(1f, g.Get(() => Human.CurrentHPRatio));
+        }
+
+        /// <summary>Frames until the condition holds, for up to 10 s of real time, as sockets take.</summary>
+        bool RunUntilInRealTime(Func<bool> condition)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(10);
+            return g.RunUntil(() => condition() || DateTime.UtcNow > end, 3600) && g.Get(condition);
+        }
+
+        [Fact]
+        public void LanGameHostedHereGetsAJoinersChatAndKicksIt()
+        {
+            LeaveLevel();
+            g.Do(() => NetworkSession.SetEndPoints(38101, 38102, null));
+            StartGame(GameSessionType.LAN, GameMode.Deathmatch, 0);
+            Assert.True(g.Get(() => Network.IsHost));
+
+            var peer = new RemoteMachine();
+            try
+            {
+                peer.Call("Start", 38102, 38101);
+                Assert.True(RunUntilInRealTime(() => (string)peer.Call("Poll") == "joined"), g.Get(() => (string)peer.Call("Poll")));
+                Assert.True(RunUntilInRealTime(() => Level.AllPlayers.Any(p => p.IsRemoteNetworkPlayer && p.PlayerName == "Guest")));
+
+                peer.Call("Chat", "hello host");
+                Assert.True(RunUntilInRealTime(() => Game.GetScreen<ConsoleScreen>().GetAllEntities<Text>().Any(t => t.TextValue == "hello host")));
+
+                // The host kicks the joiner from its level, as the pause menu's kick does.
+                g.Do(() => Game.KickPlayer(Level.AllPlayers.First(p => p.IsRemoteNetworkPlayer)));
+                Assert.True(RunUntilInRealTime(() => (string)peer.Call("Poll") == "ended RemovedByHost"), g.Get(() => (string)peer.Call("Poll")));
+                Assert.True(RunUntilInRealTime(() => Network.Session.RemoteGamers.Count == 0));
+                Assert.DoesNotContain(g.Get(() => GameStatus.Instance.Players), p => p.IsRemoteNetworkPlayer);
+            }
+            finally
+            {
+                peer.Call("Leave");
+                LeaveLevel();
+                g.Do(() => Network.LeaveAnyNetworkSession());
+            }
         }
     }
 }

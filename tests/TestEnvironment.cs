@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Runtime.Loader;
 using Microsoft.Xna.Framework.Net;
 using Xunit;
 
@@ -17,6 +18,9 @@ namespace SquareHeroes.Tests
         [ModuleInitializer]
         internal static void Init()
         {
+            // A RemoteMachine's load of this assembly shares the folder.
+            if (AssemblyLoadContext.GetLoadContext(typeof(TestEnvironment).Assembly).Name == RemoteMachine.ContextName)
+                return;
             string dir = Path.Combine(Path.GetTempPath(), "sh-tests-" + Path.GetRandomFileName());
             Directory.CreateDirectory(dir);
             System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);

@@ -276,8 +276,9 @@ namespace FarseerPhysics.Dynamics
             }
         }
 
-        // Stops a body that moved further than its own half size this step just before the first solid
-        // fixture on its path, so fast projectiles don't pass through thin terrain or sink into targets.
+        // Stops a body that moved further than its own half size this step with its centre on the first
+        // solid fixture on its path, so fast projectiles don't pass through thin terrain; the overlap is
+        // found next step and the pair's handler decides whether it is solid.
         void Sweep(Body b, Vector2 from)
         {
             Vector2 d = b.Center - from;
@@ -303,7 +304,7 @@ namespace FarseerPhysics.Dynamics
                     if (Collider.RayCast(fo, from, from + d, best, out frac, out n)) best = frac;
                 }
             }
-            if (best < 1) b.Move(-(1 - Math.Max(0, best - core / len)) * d, 0);
+            if (best < 1) b.Move(-(1 - best) * d, 0);
         }
 
         bool Solid(Fixture f, Fixture g)

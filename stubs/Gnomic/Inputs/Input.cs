@@ -200,7 +200,8 @@ namespace Gnomic.Inputs
         static bool Mapped(Enum button, bool justDown)
         {
             if (button is Buttons)
-                return AnyPad((Buttons)button, justDown);
+                // The pad's A is mapped: it also answers to its keys.
+                return (Buttons)button == Buttons.A ? Mapped(MappedButtons.A, justDown) : AnyPad((Buttons)button, justDown);
             return Mapped((MappedButtons)Convert.ToInt32(button), justDown);
         }
 
