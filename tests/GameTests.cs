@@ -297,6 +297,22 @@ namespace SquareHeroes.Tests
             Assert.Equal(1f, g.Get(() => Human.CurrentHPRatio));
         }
 
+        [Fact]
+        public void ExplosionHurtsWithinItsRadiusAndNotBeyond()
+        {
+            if (g.Get(() => Level == null || Level.LevelController.LevelState != LevelState.InGame))
+                StartOfflineGame(GameMode.Deathmatch, 0);
+            g.Do(() =>
+            {
+                Player near = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
+                Player far = Level.AllPlayers.First(p => p.IsBot && p.IsAlive && Vector2.Distance(p.Position, near.Position) > 3);
+                float nearHp = near.CurrentHP, farHp = far.CurrentHP;
+                Level.DoExplosion(Human, Human, near.Position, 1, 50, 2, 3, null);
+                Assert.True(near.CurrentHP < nearHp || !near.IsAlive);
+                Assert.Equal(farHp, far.CurrentHP);
+            });
+        }
+
         /// <summary>Frames until the condition holds, for up to 10 s of real time, as sockets take.</summary>
         bool RunUntilInRealTime(Func<bool> condition)
         {
