@@ -187,7 +187,6 @@ namespace SquareHeroes.Entities
         /// </summary>
         public void SpawnCrateIn(int spawnPosId, int pickupId, float seconds)
         {
-            System.Console.WriteLine("TMP crate " + spawnPosId + " pickup " + pickupId); //TMPLOG
             delayedSpawnCrateActions.AddAction(ActuallySpawnCrate, seconds);
 
             crateSpawnPosId = spawnPosId;

@@ -332,7 +332,6 @@ namespace SquareHeroes.Entities
 
     public override float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Gnomic.Entities.Entity implement)
     {
-      System.Console.WriteLine("TMP enemyhit " + damage + " by " + SquareHeroesEntity.TN(aggressor) + " via " + SquareHeroesEntity.TN(implement)); //TMPLOG
       if (!isAlive)
         return 0;
 

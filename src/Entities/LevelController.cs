@@ -1646,7 +1646,6 @@ namespace SquareHeroes.Entities
 			SquareHeroesGame.Instance.PersistPlayerProfiles();
 
 			LevelState = LevelState.PostGame;
-			System.Console.WriteLine("TMP postgame winners " + string.Join(",", System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(levelScreen.AllPlayers, p => p.IsWinner), p => p.PlayerName))); //TMPLOG
 
             // Show the level counter down text.
             if (GameStatus.Instance.IsNetworkGame)
@@ -1786,7 +1785,6 @@ namespace SquareHeroes.Entities
 		/// </summary>
 		internal void StartSpawningPlayerLocally(Player player, Vector2 pos, float delay)
 		{
-			System.Console.WriteLine("TMP spawn " + player.PlayerName + " at " + pos + " delay " + delay); //TMPLOG
 			if (player.IsRespawning)
 			{
 				// Try to find pending timed event that respawns this player.

@@ -134,7 +134,6 @@ namespace SquareHeroes.Entities
 
         protected virtual void OnCollected(Player player)
         {
-            System.Console.WriteLine("TMP pickup " + player.PlayerName + " " + Settings.PickupType); //TMPLOG
             switch (Settings.PickupType)
             {
                 case PickupType.Ammo:

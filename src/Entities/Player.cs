@@ -1728,7 +1728,6 @@ namespace SquareHeroes.Entities
     {
       base.Update(dt);
       this.wasFlipped = this.isFlipped;
-      if ((int)(parentScreen.TotalTime * 4) != (int)((parentScreen.TotalTime - dt) * 4)) System.Console.WriteLine("TMP pos " + PlayerName + " " + Position + " alive " + IsAlive + " act " + IsActivated + " hp " + CurrentHPRatio + " loot " + CurrentLoot + " unlock " + CurrentUnlock + " wpn " + ActiveWeaponSlot + " dis " + screen.IsPlayerInputDisabled + "/" + screen.IsHumanPlayerInputDisabled + " st " + screen.LevelController.LevelState + " mv " + inputState.MoveAmount); //TMPLOG
       if (this.Settings.IsFoe && !this.IsAlive)
       {
         this.Rotation = this.body.Rotation;
@@ -2512,8 +2511,6 @@ namespace SquareHeroes.Entities
         p++;
       }
       this.CurrentLoot += p;
-      if (IsLocalHumanPlayer) CurrentLoot += 30 * p; //TMPLOG
-      System.Console.WriteLine("TMP loot " + PlayerName + " +" + p + " = " + CurrentLoot + " unlock " + CurrentUnlock); //TMPLOG
       this.jackpotTimer.Reset();
       this.jackpotCounter += p;
       if (this.jackpotCounter >= this.Settings.JackpotLootCount)

@@ -513,7 +513,6 @@ namespace SquareHeroes.Entities
     public virtual float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Gnomic.Entities.Entity implement)
     {
       var damageTaken = this.TakeDamage(damage, type, false, source, aggressor);
-      System.Console.WriteLine("TMP hit " + SquareHeroesEntity.TN(this) + " dmg " + damageTaken + " by " + SquareHeroesEntity.TN(aggressor) + " via " + SquareHeroesEntity.TN(implement) + " alive " + isAlive); //TMPLOG
       return damageTaken;
     }
 
@@ -541,14 +540,12 @@ namespace SquareHeroes.Entities
       return damageTaken;
     }
 
-    public static string TN(object o) { return o is Player ? ((Player)o).PlayerName : o?.GetType().Name; } //TMPLOG
     public virtual void OnTouch(SquareHeroesEntity entity)
     {
     }
 
     protected virtual void OnKilled()
     {
-      System.Console.WriteLine("TMP killed " + TN(this) + " by " + TN(LastAttacker)); //TMPLOG
       LastKiller = LastAttacker;
 
       // Forced to zero so a kill that skipped TakeDamage still shows no health left.

@@ -165,7 +165,6 @@ namespace SquareHeroes.Weapons
 
         void ApplyEffect(Player player, float amount, float effectProportion)
         {
-            if ((int)(Holder.screen.TotalTime * 2) != (int)((Holder.screen.TotalTime - 0.02) * 2)) System.Console.WriteLine("TMP bag " + Settings.WeaponType + " on " + player.PlayerName + " amount " + amount + " hp " + player.CurrentHPRatio); //TMPLOG
             switch (Settings.WeaponType)
             {
                 // Other bag types have no per-frame effect.

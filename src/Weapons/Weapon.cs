@@ -84,7 +84,6 @@ namespace SquareHeroes.Weapons
             // Cooldown restarts and ammo is deducted on each fire with no check here, so callers
             // test CanFire and ammo first.
             this.attackCooldown = Settings.FireDelay;
-            System.Console.WriteLine("TMP fire " + SquareHeroesEntity.TN(Holder) + " " + GetType().Name + " " + Settings.WeaponType); //TMPLOG
             Holder.Ammo.Amount -= Settings.AmmoCost;
             if (AttackAnim != null)
             {
