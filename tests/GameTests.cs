@@ -95,7 +95,7 @@ namespace SquareHeroes.Tests
             StartGame(GameSessionType.Offline, mode, levelId);
         }
 
-        void StartGame(GameSessionType session, GameMode mode, int levelId)
+        void StartGame(GameSessionType session, GameMode mode, int levelId, bool fewestKills = false)
         {
             LeaveLevel();
             if (!Active<CreateGameMenu>())
@@ -113,6 +113,11 @@ namespace SquareHeroes.Tests
                     step("Level", true);
                 for (int i = 0; i < 10; i++)
                     step("Bots", false);
+                // The Kills win condition, its value stepped down to the least.
+                for (int i = 0; i < 3 && fewestKills && text("WinCondition") != WinCondition.Kills.GetTranslatedValue(Game.Resources); i++)
+                    step("WinCondition", true);
+                for (int i = 0; i < 10 && fewestKills; i++)
+                    step("WinValue", false);
             });
             g.Choose(menu, "mnuPlay");
             Assert.True(g.RunUntil(() => Game.GetActiveScreen<LoadoutScreen>() != null, 5), "loadout of " + mode);
@@ -350,6 +355,69 @@ namespace SquareHeroes.Tests
                 LeaveLevel();
                 g.Do(() => Network.LeaveAnyNetworkSession());
             }
+        }
+
+        [Fact]
+        public void HostsChangeOfModeFromThePauseMenuPassesItsVoteAndLoads()
+        {
+            LeaveLevel();
+            g.Do(() => NetworkSession.SetEndPoints(38103, 38104, null));
+            StartGame(GameSessionType.LAN, GameMode.Deathmatch, 0);
+            try
+            {
+                LevelScreen before = g.Get(() => Level);
+                InGameLeaderboard pause = Screen<InGameLeaderboard>();
+                g.Do(() => Game.ShowPause(PauseMode.Paused));
+                g.Run(0.2f);
+                Assert.True(g.Get(() => pause.GetEntity<MenuItem>("mnuChangeScenario").MenuItemVisible));
+                g.Choose(pause, "mnuChangeScenario");
+                g.Run(0.1f);
+                EditScenarioMenu edit = g.Get(() => Game.GetActiveScreen<EditScenarioMenu>());
+                string mode = g.Get(() =>
+                {
+                    var mi = edit.GetEntity<MenuOptionItem>("mnuMode");
+                    mi.OnOptionChanged(mi, true);
+                    return edit.GetEntity<Text>("txtModeOption").TextValue;
+                });
+                // Alone in the session, the host's own yes carries the vote.
+                g.Choose(edit, "mnuPlay");
+                Assert.True(g.RunUntil(() => Level != null && Level != before && Game.GetActiveScreen<LoadoutScreen>() != null, 5));
+                Assert.Equal(mode, g.Get(() => GameStatus.Instance.Scenario.Mode.GetTranslatedValue(Game.Resources)));
+                Assert.NotEqual(GameMode.Deathmatch, g.Get(() => GameStatus.Instance.Scenario.Mode));
+            }
+            finally
+            {
+                LeaveLevel();
+                g.Do(() => Network.LeaveAnyNetworkSession());
+            }
+        }
+
+        [Fact]
+        public void WinningADeathmatchByKillsEarnsXPAndStatsThatAreSaved()
+        {
+            StartGame(GameSessionType.Offline, GameMode.Deathmatch, 0, true);
+            PlayerProfile profile = g.Get(() => Human.Profile);
+            var before = g.Get(() => (profile.Level, profile.XP, profile.Stats.KillsBot, profile.Stats.GamesPlayedLocal, profile.Stats.GamesWonLocal));
+            int kills = g.Get(() => GameStatus.Instance.Scenario.WinConditionOption.Value);
+            for (int k = 0; k < kills; k++)
+            {
+                // Killed bots come back after a few seconds.
+                Assert.True(g.RunUntil(() => Level.AllPlayers.Any(p => p.IsBot && p.IsAlive), 10));
+                g.Do(() =>
+                {
+                    Player bot = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
+                    bot.DoHit(bot.CurrentHP + 100, DamageType.Melee, Human.Position, Human, Human, null);
+                });
+            }
+            Assert.True(g.RunUntil(() => Level.LevelController.LevelState == LevelState.PostGame, 2));
+            // The round won (and any level gained) is shown on the unlock cards.
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<UnlocksScreen>() != null, 3));
+            var after = g.Get(() => (profile.Level, profile.XP, profile.Stats.KillsBot, profile.Stats.GamesPlayedLocal, profile.Stats.GamesWonLocal));
+            // Kills, their combos and the win pay more XP than the first level asks.
+            Assert.True(after.Level > before.Level, before + " to " + after);
+            Assert.Equal((before.KillsBot + kills, before.GamesPlayedLocal + 1, before.GamesWonLocal + 1), ((int)after.KillsBot, (int)after.GamesPlayedLocal, (int)after.GamesWonLocal));
+            Assert.Contains(Guide.ReadGamerData(), d => PlayerProfile.TryReadFromBytes(d, out PlayerProfile p) == ParseProfileResult.Success
+                && p.GamerTag == profile.GamerTag && (p.Level, p.XP, p.Stats.GamesWonLocal) == (after.Level, after.XP, after.GamesWonLocal));
         }
     }
 }
