@@ -312,6 +312,8 @@ namespace SquareHeroes
                 {
                     game.KickSurplusBots(0);
                 }
+                // Joiners after the countdown of a co-op or stay-alive round watch, as local ones do.
+                pis.JoinedAsSpectator = level.LevelController.NewPlayersShouldJoinAsSpectators;
                 Player player = level.CreatePlayerFromInstance(pis);
                 level.LevelController.OnNewPlayerJoinedActiveLevel(player);
             }

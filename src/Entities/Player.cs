@@ -1485,7 +1485,7 @@ namespace SquareHeroes.Entities
           return;
         }
       }
-      else if (!GameStatus.Instance.IsAnyCoopMode)
+      else if (!GameStatus.Instance.IsAnyCoopMode || victim.IsAlienKing)
       {
         this.DoDeathmatchKill(victim);
       }

@@ -113,6 +113,15 @@ namespace SquareHeroes.Menu
         }
 
         /// <summary>
+        /// The scenario may have moved on in place (map rotation) while a level was played.
+        /// </summary>
+        protected override void OnFocus()
+        {
+            base.OnFocus();
+            UpdateGui();
+        }
+
+        /// <summary>
         /// Steps the session type; Internet is skipped while nobody is signed in to Live.
         /// </summary>
         protected virtual bool OnConnectionTypeOptionChanged(bool inc)

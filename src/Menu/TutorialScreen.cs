@@ -81,9 +81,9 @@ namespace SquareHeroes.Menu
 
             TutorialState state;
 
-            // Relies on TutorialState values from Hello to RadialMenu being contiguous, because
+            // Relies on TutorialState values from Hello to Goodbye being contiguous, because
             // state entities are looked up by integer cast.
-            for (state = TutorialState.Hello; state <= TutorialState.RadialMenu; state++)
+            for (state = TutorialState.Hello; state <= TutorialState.Goodbye; state++)
             {
                 TutorialStateEntities entities = new TutorialStateEntities();
 
@@ -147,7 +147,6 @@ namespace SquareHeroes.Menu
 
                 stateEntities[(int)state] = entities;
             }
-            stateEntities[(int)TutorialState.Goodbye] = new TutorialStateEntities();
 
         }
 
@@ -168,7 +167,7 @@ namespace SquareHeroes.Menu
 
             TutorialState state;
 
-            for (state = TutorialState.Hello; state <= TutorialState.RadialMenu; state++)
+            for (state = TutorialState.Hello; state <= TutorialState.Goodbye; state++)
             {
                 SetStateEntitiesVisible(state, false);
             }
@@ -375,8 +374,7 @@ namespace SquareHeroes.Menu
         private void SetStateEntitiesVisible(TutorialState state, bool vis)
         {
             TutorialStateEntities entities = stateEntities[(int)state];            
-            if (entities.Dialog != null)
-                entities.Dialog.IsVisible = vis;
+            entities.Dialog.IsVisible = vis;
 
             if (entities.ButtonMouseKB != null)
                 entities.ButtonMouseKB.IsVisible = vis && IsUsingMouseKeyboard;

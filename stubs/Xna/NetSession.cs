@@ -564,8 +564,13 @@ namespace Microsoft.Xna.Framework.Net
             return s;
         }
 
-        /// <summary>Leaves the session (the host ends it for everyone). SessionEnded is not raised here.</summary>
+        /// <summary>Leaves the session (the host ends it for everyone), raising SessionEnded with ClientSignedOut.</summary>
         public void Dispose()
+        {
+            End(NetworkSessionEndReason.ClientSignedOut);
+        }
+
+        void End(NetworkSessionEndReason reason)
         {
             if (ended)
             {
@@ -581,15 +586,7 @@ namespace Microsoft.Xna.Framework.Net
             pendingLinks.ForEach(l => l.Close());
             HostLink?.Close();
             listener?.Stop();
-        }
-
-        void End(NetworkSessionEndReason reason)
-        {
-            if (!ended)
-            {
-                Dispose();
-                SessionEnded?.Invoke(this, new NetworkSessionEndedEventArgs(reason));
-            }
+            SessionEnded?.Invoke(this, new NetworkSessionEndedEventArgs(reason));
         }
 
         internal static void OnGamerSignedOut(SignedInGamer gamer)

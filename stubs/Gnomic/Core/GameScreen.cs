@@ -373,10 +373,11 @@ namespace Gnomic
             UIEntity ui = entity as UIEntity;
             if (ui != null)
             {
-                // Down the left, taking each one's height, then further columns to the right.
+                // Down the left, taking each one's height, then further columns to the right while
+                // a whole column fits on the screen, then again from the left, half a row lower.
                 float h = Math.Max(28f, ui.PixelSize.Y + 4);
                 if (fallbackPos.Y + h > ui.ScreenSize.Y)
-                    fallbackPos = new Vector2(fallbackPos.X + 400, 60);
+                    fallbackPos = fallbackPos.X + 800 <= ui.ScreenSize.X ? new Vector2(fallbackPos.X + 400, 60) : new Vector2(80, 74);
                 ui.Position = fallbackPos;
                 fallbackPos.Y += h;
             }

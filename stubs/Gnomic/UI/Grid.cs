@@ -1,8 +1,10 @@
-// Stand-in for the Gnomic engine's data grid: rows of text cells bound to a list by each column's
-// DataMember (a property or field name), with a focused row (cursor) and a selected row.
+// Stand-in for the Gnomic engine's data grid: a fixed number of row slots of text cells, the first
+// ones bound to a list by each column's DataMember (a property or field name), with a focused row
+// (cursor) and a selected row. A slot keeps its colour when the data change.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -36,7 +38,11 @@ namespace Gnomic.UI
 
     public class Grid : UIEntity
     {
-        protected List<List<UIEntity>> rows = new List<List<UIEntity>>();
+        /// <summary>Row slots a grid shows, whatever its data: enough for a ranking page.</summary>
+        const int RowSlots = 20;
+
+        protected List<List<UIEntity>> rows = Enumerable.Range(0, RowSlots).Select(i => new List<UIEntity>()).ToList();
+        readonly Color[] rowColours = Enumerable.Repeat(Color.White, RowSlots).ToArray();
         readonly List<Text> headers = new List<Text>();
         IList dataSource;
         int selectedRowId = -1;
@@ -63,7 +69,12 @@ namespace Gnomic.UI
 
         public int VisibleRowCount
         {
-            get { return rows.Count; }
+            get { return RowSlots; }
+        }
+
+        int ShownRowCount
+        {
+            get { return Math.Min(RowSlots, DataRowCount); }
         }
 
         public IList DataSource
@@ -110,6 +121,7 @@ namespace Gnomic.UI
 
         public void SetRowColour(int row, Color c)
         {
+            rowColours[row] = c;
             foreach (UIEntity cell in rows[row])
                 cell.Tint = c;
         }
@@ -143,25 +155,18 @@ namespace Gnomic.UI
                     if (p.GetIndexParameters().Length == 0)
                         Settings.Columns.Add(new GridColumn { DataMember = p.Name });
             EnsureHeaders();
-            int count = DataRowCount;
-            while (rows.Count > count)
-                rows.RemoveAt(rows.Count - 1);
-            while (rows.Count < count)
-            {
-                List<UIEntity> row = new List<UIEntity>();
-                foreach (GridColumn col in Settings.Columns)
-                    row.Add(new GridCell());
-                rows.Add(row);
-            }
+            for (int r = 0; r < RowSlots; r++)
+                while (rows[r].Count < Settings.Columns.Count)
+                    rows[r].Add(new GridCell { Tint = rowColours[r] });
             RefreshCells();
         }
 
         void RefreshCells()
         {
-            for (int r = 0; r < rows.Count && r < DataRowCount; r++)
+            for (int r = 0; r < RowSlots; r++)
                 for (int c = 0; c < rows[r].Count && c < Settings.Columns.Count; c++)
                 {
-                    object v = ValueOf(dataSource[r], Settings.Columns[c].DataMember);
+                    object v = r < DataRowCount ? ValueOf(dataSource[r], Settings.Columns[c].DataMember) : null;
                     ((Text)rows[r][c]).TextValue = v == null ? "" : v.ToString();
                 }
         }
@@ -183,7 +188,7 @@ namespace Gnomic.UI
             if (p.X < r.Left || p.X > r.Right || p.Y < r.Top + RowHeight)
                 return -1;
             int row = (int)((p.Y - r.Top - RowHeight) / RowHeight);
-            return row < rows.Count ? row : -1;
+            return row < ShownRowCount ? row : -1;
         }
 
         internal void HandleMouse(Point mouse, bool clicked)
@@ -208,7 +213,7 @@ namespace Gnomic.UI
         {
             if (m == MenuInputs.Up && FocusedRowId > 0)
                 FocusedRowId--;
-            else if (m == MenuInputs.Down && FocusedRowId < rows.Count - 1)
+            else if (m == MenuInputs.Down && FocusedRowId < ShownRowCount - 1)
                 FocusedRowId++;
             else
             {
@@ -229,7 +234,7 @@ namespace Gnomic.UI
                     visibleCols++;
             float colWidth = r.Width / (float)Math.Max(1, visibleCols);
             StandInDraw.DrawFrame(sb, r, StandInDraw.Fade(DrawColour, 0.3f));
-            for (int row = -1; row < rows.Count; row++)
+            for (int row = -1; row < ShownRowCount; row++)
             {
                 float y = r.Top + (row + 1) * h;
                 if (row == FocusedRowId && row >= 0)

@@ -139,9 +139,10 @@ namespace Gnomic.UI
         protected virtual void LoadClipInstance()
         {
             ContentTracker ct = parentScreen.ParentGame.Content as ContentTracker;
-            if (ct == null || Settings == null || string.IsNullOrEmpty(Settings.ClipFile))
+            if (ct == null || Settings == null)
                 return;
-            Clip clip = ct.LoadFromData<Clip>(Settings.ClipFile);
+            // A clip entity without a clip file (a placeholder) plays a placeholder clip.
+            Clip clip = string.IsNullOrEmpty(Settings.ClipFile) ? new Clip() : ct.LoadFromData<Clip>(Settings.ClipFile);
             clip.Init(parentScreen.ParentGame.Content, System.IO.Path.GetDirectoryName(Settings.ClipFile));
             ClipInstance = new ClipInstance(clip);
         }
