@@ -221,9 +221,13 @@ namespace SquareHeroes.Tests
             // The player picks up loot (unlocking weapon tiers), then keeps switching weapons with
             // the radial wheel, away from melee, until each step has seen what it waits for.
             g.Do(() => Human.CollectLoot(100, PickupType.Coin));
+            Text goodbye = g.Get(() => Game.GetActiveScreen<TutorialScreen>().GetEntity<Text>("text06"));
+            Assert.False(g.Get(() => goodbye.IsVisible));
+            bool saidGoodbye = false;
             for (int i = 0; i < 30 && Active<TutorialScreen>(); i++)
             {
                 g.Run(1);
+                saidGoodbye |= g.Get(() => goodbye.IsVisible && goodbye.TextValue == Strings.Tutorial_text06);
                 g.Do(() =>
                 {
                     Human.SwitchToWeapon(Human.ActiveWeaponSlot == WeaponSlot.Light ? WeaponSlot.Heavy : WeaponSlot.Light);
@@ -231,6 +235,7 @@ namespace SquareHeroes.Tests
                 });
             }
             Assert.False(Active<TutorialScreen>());
+            Assert.True(saidGoodbye);
             Assert.True(g.Get(() => Human.Profile.IsTutorialComplete && !Level.GetEntity<CollidableModel>("Bay_A").IsActivated));
         }
 
@@ -410,14 +415,124 @@ namespace SquareHeroes.Tests
                 });
             }
             Assert.True(g.RunUntil(() => Level.LevelController.LevelState == LevelState.PostGame, 2));
-            // The round won (and any level gained) is shown on the unlock cards.
+            // The round won and the level gained are shown on the unlock cards, which then close.
             Assert.True(g.RunUntil(() => Game.GetActiveScreen<UnlocksScreen>() != null, 3));
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<UnlocksScreen>() == null, 30));
             var after = g.Get(() => (profile.Level, profile.XP, profile.Stats.KillsBot, profile.Stats.GamesPlayedLocal, profile.Stats.GamesWonLocal));
             // Kills, their combos and the win pay more XP than the first level asks.
             Assert.True(after.Level > before.Level, before + " to " + after);
             Assert.Equal((before.KillsBot + kills, before.GamesPlayedLocal + 1, before.GamesWonLocal + 1), ((int)after.KillsBot, (int)after.GamesPlayedLocal, (int)after.GamesWonLocal));
             Assert.Contains(Guide.ReadGamerData(), d => PlayerProfile.TryReadFromBytes(d, out PlayerProfile p) == ParseProfileResult.Success
                 && p.GamerTag == profile.GamerTag && (p.Level, p.XP, p.Stats.GamesWonLocal) == (after.Level, after.XP, after.GamesWonLocal));
+        }
+
+        [Fact]
+        public void KingslayersSlayerWinsTheRound()
+        {
+            StartOfflineGame(GameMode.Kingslayer, 1);
+            g.Do(() =>
+            {
+                Player king = Level.AllPlayers.First(p => p.IsAlienKing);
+                king.DoHit(king.CurrentHP + 100, DamageType.Melee, Human.Position, Human, Human, null);
+            });
+            Assert.True(g.RunUntil(() => Level.LevelController.LevelState == LevelState.PostGame, 6));
+            Assert.True(g.Get(() => Human.PlayerKills == 1 && Human.IsWinner));
+        }
+
+        [Fact]
+        public void CreateGameShowsTheLevelTheMapRotationMovedTo()
+        {
+            StartOfflineGame(GameMode.Deathmatch, 0);
+            CreateGameMenu menu = Screen<CreateGameMenu>();
+            g.Do(() =>
+            {
+                GameStatus.Instance.Scenario.MapRotation = MapRotation.On;
+                Game.LoadNextScenario();
+            });
+            Assert.True(g.RunUntil(() => Game.GetActiveScreen<LoadoutScreen>() != null, 5));
+            LeaveLevel();
+            Assert.True(g.RunUntil(() => Game.GetTopScreenThatCanFocus() == menu, 3));
+            Assert.Equal(g.Get(() => Game.GetMapName(1)), g.Get(() => menu.GetEntity<Text>("txtLevelOption").TextValue));
+        }
+
+        [Fact]
+        public void MidRoundJoinerOfAStayAliveGameSpectatesOnTheHostUntilItLeaves()
+        {
+            g.Do(() => NetworkSession.SetEndPoints(38105, 38106, null));
+            StartGame(GameSessionType.LAN, GameMode.StayAlive, 0);
+            var peer = new RemoteMachine();
+            try
+            {
+                peer.Call("Start", 38106, 38105);
+                Assert.True(RunUntilInRealTime(() => (string)peer.Call("Poll") == "joined"), g.Get(() => (string)peer.Call("Poll")));
+                Assert.True(RunUntilInRealTime(() => Level.AllPlayers.Any(p => p.IsRemoteNetworkPlayer)));
+                Assert.True(g.Get(() => Level.AllPlayers.Single(p => p.IsRemoteNetworkPlayer).PlayerInstanceSettings.JoinedAsSpectator));
+                Assert.False(g.Get(() => Human.PlayerInstanceSettings.JoinedAsSpectator));
+
+                // Leaving by itself ends the joiner's session as its own leave, not as the host's.
+                peer.Call("Leave");
+                Assert.Equal("ended ClientSignedOut", (string)peer.Call("Poll"));
+                Assert.True(RunUntilInRealTime(() => !Level.AllPlayers.Any(p => p.IsRemoteNetworkPlayer)));
+            }
+            finally
+            {
+                peer.Call("Leave");
+                LeaveLevel();
+                g.Do(() => Network.LeaveAnyNetworkSession());
+            }
+        }
+
+        [Fact]
+        public void GlobalRankingHighlightsTheOwnRowOnItsFirstPage()
+        {
+            LeaveLevel();
+            g.Choose(Screen<MainMenu>(), "mnuLeaderboard");
+            Grid grid = Screen<GlobalRankingScreen>().GetEntity<Grid>("grdPlayers");
+            Assert.True(g.RunUntil(() => grid.DataRowCount > 0, 2));
+            string me = g.Get(() => GameStatus.Instance.FirstLocalHuman.PlayerName);
+            g.Do(() =>
+            {
+                for (int i = 0; i < grid.DataRowCount; i++)
+                    Assert.Equal(((RankEntry)grid.DataSource[i]).Name == me ? Color.WhiteSmoke : Color.Green, grid.GetCell(i, 0).Tint);
+            });
+            g.Choose(Screen<GlobalRankingScreen>(), "mnuBack");
+        }
+
+        [Fact]
+        public void ChosenLanguageShowsItsTextsAndIsKeptForTheNextStart()
+        {
+            SettingsScreen settings = Screen<SettingsScreen>();
+            Action<GameOptions.Languages> choose = language =>
+            {
+                g.Choose(Screen<MainMenu>(), "mnuSettings");
+                g.Run(0.1f);
+                g.Do(() =>
+                {
+                    var mi = settings.GetEntity<MenuOptionItem>("mnuLanguage");
+                    while (GameStatus.Instance.Options.CurrentLanguage != language)
+                        mi.OnOptionChanged(mi, language > GameStatus.Instance.Options.CurrentLanguage);
+                });
+                g.Choose(settings, "mnuOk");
+                g.Run(0.2f);
+            };
+            LeaveLevel();
+            choose(GameOptions.Languages.French);
+            try
+            {
+                var french = System.Globalization.CultureInfo.GetCultureInfo("fr");
+                g.Choose(Screen<MainMenu>(), "mnuExit");
+                g.Run(0.1f);
+                ExitGameDemo box = g.Get(() => Game.GetActiveScreen<ExitGameDemo>());
+                Assert.Equal(Strings.ResourceManager.GetString("Demo_Upsell", french), g.Get(() => box.txtMessage.TextValue));
+                Assert.NotEqual(Strings.ResourceManager.GetString("Demo_Upsell", System.Globalization.CultureInfo.InvariantCulture), g.Get(() => box.txtMessage.TextValue));
+                g.Choose(box, "mnu2");
+                g.Do(() => GameOptionsStorage.Load());
+                Assert.Equal(("fr", "fr-FR"), g.Get(() => (GameStatus.Instance.Options.LanguageCode, System.Globalization.CultureInfo.CurrentUICulture.Name)));
+            }
+            finally
+            {
+                choose(GameOptions.Languages.English);
+            }
         }
     }
 }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Resources;
 using SquareHeroes.Entities;
@@ -34,23 +36,36 @@ namespace SquareHeroes.Tests
             ["Tutorial_text03Controller"] = 1, ["Tutorial_text05MouseKB"] = 1, ["Tutorial_text05Controller"] = 1,
         };
 
+        /// <summary>Each language the settings offer, in the culture its code names.</summary>
+        static IEnumerable<CultureInfo> OfferedCultures
+        {
+            get { return Enum.GetValues<GameOptions.Languages>().Select(l => CultureInfo.GetCultureInfo(new GameOptions { CurrentLanguage = l }.LanguageCode)); }
+        }
+
         [Fact]
-        public void EachFormatStringShowsEveryArgumentItsCallerPasses()
+        public void EachLanguageHoldsEveryTextAndItsFormatsShowEveryArgumentItsCallerPasses()
         {
             var faults = new List<string>();
+            string[] keys = Res.GetResourceSet(CultureInfo.InvariantCulture, true, false).Cast<DictionaryEntry>().Select(e => (string)e.Key).ToArray();
+            foreach (CultureInfo culture in OfferedCultures.Where(c => c.TwoLetterISOLanguageName != "en"))
+            {
+                ResourceSet own = Res.GetResourceSet(culture, true, true);
+                faults.AddRange(keys.Where(k => own.GetString(k) == null).Select(k => culture + " lacks " + k));
+            }
+            foreach (CultureInfo culture in OfferedCultures)
             foreach (var (key, count) in FormatCallers)
             {
-                string format = Res.GetString(key);
+                string format = Res.GetString(key, culture);
                 object[] args = Enumerable.Range(0, count).Select(i => (object)("<arg" + i + ">")).ToArray();
                 try
                 {
                     string text = string.Format(format ?? "", args);
                     if (format == null || args.Any(a => !text.Contains((string)a)))
-                        faults.Add(key + ": " + (format ?? "missing"));
+                        faults.Add(culture + " " + key + ": " + (format ?? "missing"));
                 }
                 catch (FormatException)
                 {
-                    faults.Add(key + ": " + format);
+                    faults.Add(culture + " " + key + ": " + format);
                 }
             }
             Assert.Empty(faults);
