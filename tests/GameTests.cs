@@ -427,6 +427,35 @@ namespace SquareHeroes.Tests
         }
 
         [Fact]
+        public void HeroEditorShowsEveryPartOnTheScreen()
+        {
+            // In a window made smaller than the one the screens were laid out for.
+            Action<int, int> resize = (w, h) => g.Do(() =>
+            {
+                Game.Graphics.PreferredBackBufferWidth = w;
+                Game.Graphics.PreferredBackBufferHeight = h;
+                Game.Graphics.ApplyChanges();
+            });
+            LeaveLevel();
+            resize(1024, 600);
+            try
+            {
+                g.Choose(Screen<MainMenu>(), "mnuProfile0");
+                g.Run(0.2f);
+                ProfileEditScreen edit = g.Get(() => Game.GetActiveScreen<ProfileEditScreen>());
+                string[] outside = g.Get(() => edit.GetAllEntities<UIEntity>()
+                    .Where(e => !new Rectangle(0, 0, Game.ScreenWidth, Game.ScreenHeight).Contains(e.DestRect.Location)).Select(e => e.Name).ToArray());
+                Assert.Empty(outside);
+                g.Choose(edit, "mnuOK");
+                g.Run(0.2f);
+            }
+            finally
+            {
+                resize(1280, 720);
+            }
+        }
+
+        [Fact]
         public void KingslayersSlayerWinsTheRound()
         {
             StartOfflineGame(GameMode.Kingslayer, 1);

@@ -27,7 +27,9 @@ namespace Gnomic
 
         private readonly HashSet<Entity> registered = new HashSet<Entity>();
         private readonly List<PendingCommand> pendingCommands = new List<PendingCommand>();
-        private Vector2 fallbackPos = new Vector2(80, 60);
+        /// <summary>The placeholders in the order made, each with the slot it was given.</summary>
+        private readonly List<(UIEntity Entity, Vector2 Slot)> fallbackSlots = new List<(UIEntity, Vector2)>();
+        private Point fallbackScreenSize;
         private float deactivateTimer;
 
         protected GnomicGame parentGame;
@@ -210,6 +212,10 @@ namespace Gnomic
         public virtual void Update(float dt)
         {
             totalTime += dt;
+            if (fallbackSlots.Count > 0 && fallbackSlots[0].Entity.ScreenSize != fallbackScreenSize)
+            {
+                PlaceFallbackEntities();
+            }
             if (IsDeactivating && (deactivateTimer -= dt) <= 0)
             {
                 Deactivate();
@@ -373,17 +379,34 @@ namespace Gnomic
             UIEntity ui = entity as UIEntity;
             if (ui != null)
             {
-                // Down the left, taking each one's height, then further columns to the right while
-                // a whole column fits on the screen, then again from the left, half a row lower.
-                float h = Math.Max(28f, ui.PixelSize.Y + 4);
-                if (fallbackPos.Y + h > ui.ScreenSize.Y)
-                    fallbackPos = fallbackPos.X + 800 <= ui.ScreenSize.X ? new Vector2(fallbackPos.X + 400, 60) : new Vector2(80, 74);
-                ui.Position = fallbackPos;
-                fallbackPos.Y += h;
+                fallbackSlots.Add((ui, ui.Position));
+                PlaceFallbackEntities();
             }
             // Activated once placed, so children it makes on activation are placed beside it.
             entity.Activate();
             return entity;
+        }
+
+        /// <summary>
+        /// Down the left, taking each one's height, then further columns to the right while a whole
+        /// column fits on the screen, then again from the left, half a row lower. Laid anew when the
+        /// screen's size changes; a placeholder the game has moved from its slot stays where it is.
+        /// </summary>
+        private void PlaceFallbackEntities()
+        {
+            Vector2 pos = new Vector2(80, 60);
+            for (int i = 0; i < fallbackSlots.Count; i++)
+            {
+                UIEntity ui = fallbackSlots[i].Entity;
+                fallbackScreenSize = ui.ScreenSize;
+                float h = Math.Max(28f, ui.PixelSize.Y + 4);
+                if (pos.Y + h > fallbackScreenSize.Y)
+                    pos = pos.X + 800 <= fallbackScreenSize.X ? new Vector2(pos.X + 400, 60) : new Vector2(80, 74);
+                if (ui.Position == fallbackSlots[i].Slot)
+                    ui.Position = pos;
+                fallbackSlots[i] = (ui, pos);
+                pos.Y += h;
+            }
         }
 
         public Image AddSprite(string texture, Vector2 size, Vector2 position, Vector2 pivot)
