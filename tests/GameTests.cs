@@ -141,6 +141,12 @@ namespace SquareHeroes.Tests
                     Assert.Equal(Game.Settings.Levels[levelId].Path.Replace('\\', '/'), Level.ObjectSettingsFile.Replace('\\', '/'));
                     Assert.True(GameStatus.Instance.Scenario.Bots.Count > 0, modes[m] + ": no bots");
                     Assert.Equal(GameStatus.Instance.Scenario.Bots.Count, Level.AllPlayers.Count(p => p.IsBot));
+                    // The mini leaderboard of a free-for-all mode, frame and grid, lies inside the screen (to the
+                    // pixel that the stand-in's sizes round up).
+                    UIEntity[] board = Level.AllEntities.OfType<UIEntity>().Where(e => e.Name != null && e.Name.StartsWith("miniLeaderboard")).ToArray();
+                    Assert.Equal(GameStatus.Instance.IsAnyTeamMode || GameStatus.Instance.IsKingslayerMode ? 0 : 2, board.Length);
+                    foreach (UIEntity e in board)
+                        Assert.True(new Rectangle(0, 0, Game.ScreenWidth + 1, Game.ScreenHeight + 1).Contains(e.DestRect), modes[m] + ": " + e.Name + " at " + e.DestRect);
                 });
                 var bots = g.Get(() => Level.AllPlayers.Where(p => p.IsBot).ToDictionary(p => p, p => p.Position));
                 float spawnY = g.Get(() => Human.Position.Y);

@@ -249,8 +249,10 @@ namespace Gnomic.UI
                     Text cell = row < 0 ? GetHeaderCell(c) : (Text)rows[row][c];
                     Color colour = row < 0 ? StandInDraw.Fade(DrawColour, 0.7f) : new Color(cell.Tint.R, cell.Tint.G, cell.Tint.B, DrawColour.A);
                     StandInDraw.DrawString(sb, cell.TextValue, new Vector2(r.X + 4 + shown * colWidth, y), colour, h * 0.8f);
+                    // The cell's click area covers every pixel RowAt counts in its row and column.
+                    int left = (int)(r.X + shown * colWidth), top = (int)y;
                     if (row >= 0)
-                        ((GridCell)cell).DestRectForClick = new Rectangle((int)(r.X + shown * colWidth), (int)y, (int)colWidth, (int)h);
+                        ((GridCell)cell).DestRectForClick = new Rectangle(left, top, (int)Math.Ceiling(r.X + (shown + 1) * colWidth) - left, (int)Math.Ceiling(y + h) - top);
                     shown++;
                 }
             }
