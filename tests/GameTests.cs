@@ -159,6 +159,21 @@ namespace SquareHeroes.Tests
                     Assert.True(Human.Position.Y > spawnY - 2f, modes[m] + ": hero fell from " + spawnY + " to " + Human.Position);
                     Assert.True(bots.Any(b => Vector2.Distance(b.Value, b.Key.Position) > 1), modes[m] + ": no bot moved");
                 });
+                // The pause board shows only its mode's grids, inside the screen, clear of each other and of the menu.
+                g.Do(() => Game.ShowPause(PauseMode.Paused));
+                g.Run(0.1f);
+                g.Do(() =>
+                {
+                    InGameLeaderboard pause = Game.GetScreen<InGameLeaderboard>();
+                    Grid[] grids = pause.AllEntities.OfType<Grid>().Where(e => e.IsActivated).OrderBy(e => e.Name).ToArray();
+                    Assert.Equal(GameStatus.Instance.IsAnyTeamMode ? new[] { "grdPlayersBlue", "grdPlayersRed" } : new[] { "grdPlayers" }, grids.Select(e => e.Name));
+                    Rectangle[] items = pause.AllEntities.OfType<MenuItem>().Where(mi => mi.MenuItemVisible).Select(mi => mi.ItemRect).ToArray();
+                    foreach (Grid grid in grids)
+                    {
+                        Assert.True(new Rectangle(0, 0, Game.ScreenWidth, Game.ScreenHeight).Contains(grid.DestRect), modes[m] + ": " + grid.Name + " at " + grid.DestRect);
+                        Assert.DoesNotContain(grids.Where(e => e != grid).Select(e => e.DestRect).Concat(items), r => r.Intersects(grid.DestRect));
+                    }
+                });
                 g.Do(() => Game.ReturnToMenu());
                 Assert.True(g.RunUntil(() => Level == null && Game.GetTopScreenThatCanFocus() is CreateGameMenu, 3));
             }
