@@ -82,9 +82,8 @@ namespace SquareHeroes
             // 300 minutes arrives as 44.
             packet.WriteByte((byte)winCondition.Condition);
             packet.WriteByte(   (byte)winCondition.Value);
-            // LevelId goes out unsigned, so -1 arrives as 65535. A receiver's LevelId == -1 check
-            // then fails.
-            packet.WriteUInt16( (ushort)LevelId );
+            // LevelId goes out signed, so the unknown level -1 arrives as -1.
+            packet.WriteInt16(   (short)LevelId );
             packet.WriteUInt16( (ushort)MaxPlayers );
             packet.WriteInt32(          PseudoRandSeed );
             packet.WriteInt16(   (short)BotCount );
@@ -143,7 +142,7 @@ namespace SquareHeroes
             ret.Mode             =          (GameMode)packet.ReadByte();
             ret.winCondition.Condition         = (WinCondition)packet.ReadByte();
             ret.winCondition.Value             = packet.ReadByte();
-            ret.LevelId          =                       packet.ReadUInt16();
+            ret.LevelId          =                       packet.ReadInt16();
             ret.MaxPlayers       =                       packet.ReadUInt16();
             ret.PseudoRandSeed   =                       packet.ReadInt32();
             ret.BotCount         =                       packet.ReadInt16();

@@ -251,12 +251,10 @@ namespace SquareHeroes
                             Instance.ShowMessage(Strings.MessageBox_ProfileParseError_Title, string.Format(Strings.MessageBox_ProfileParseError_Corrupted, gamer.Gamertag));
                             Guide.SignOut(gamer);
                             return;
-                        // This case only breaks after signing out; the profile stays null, so the
-                        // null check below shows a second message and returns.
                         case ParseProfileResult.FailedProfileForNewerVersion:
                             Instance.ShowMessage(Strings.MessageBox_ProfileParseError_Title, string.Format(Strings.MessageBox_ProfileParseError_NewerVersion, gamer.Gamertag));
                             Guide.SignOut(gamer); // Sign out since the user will consider attempting a new profile (will fail)
-                            break;
+                            return;
                     }
                     if (gamerDataProfile == null)
                     {

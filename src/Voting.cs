@@ -67,8 +67,8 @@ namespace SquareHeroes {
 				OnVoteKickPlayerStarted(kickPlayer, startingPlayer);
 				// Sending VoteStarted before the starter's own yes lets clients set up the vote
 				// first; clients then count that yes from the VoteStarted packet itself.
-				Vote(startingPlayer, true, false);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
+				Vote(startingPlayer, true, false);
 			}
 		}
 
@@ -113,8 +113,8 @@ namespace SquareHeroes {
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
 				OnVoteAddBotsStarted(startingPlayer);
-				Vote(startingPlayer, true, false);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
+				Vote(startingPlayer, true, false);
 			}
 		}
 
@@ -146,8 +146,8 @@ namespace SquareHeroes {
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
 				OnVoteRemoveBotsStarted(startingPlayer);
-				Vote(startingPlayer, true, false);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
+				Vote(startingPlayer, true, false);
 			}
 		}
 
@@ -182,8 +182,8 @@ namespace SquareHeroes {
 				scenario.WriteToPacket(packetWriter);
 				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
 				OnVoteChangeModeStarted(startingPlayer, scenario);
-				Vote(startingPlayer, true, false);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
+				Vote(startingPlayer, true, false);
 			}
 		}
 
@@ -330,6 +330,8 @@ namespace SquareHeroes {
 
 		internal static void ProcessVote(PacketReader packetReader, NetworkGamer sender, Player player) {
 			bool voteYes = packetReader.ReadBoolean();
+			// A vote arriving after the vote ended is dropped, as Vote does locally.
+			if (!activeVote.HasValue) { return; }
 			OnPlayerVoted(player, voteYes);
 		}
 

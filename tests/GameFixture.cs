@@ -219,6 +219,15 @@ namespace SquareHeroes.Tests
             session.LocalGamers[0].SendData(w, SendDataOptions.Reliable);
         }
 
+        /// <summary>A vote laid out as Voting.Vote sends it.</summary>
+        static void Vote(bool yes)
+        {
+            var w = new PacketWriter();
+            w.WriteByte((byte)NetworkPacketType.Vote);
+            w.WriteBool(yes);
+            session.LocalGamers[0].SendData(w, SendDataOptions.ReliableInOrder);
+        }
+
         static void Leave()
         {
             session?.Dispose();

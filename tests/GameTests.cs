@@ -1,13 +1,16 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Gnomic;
 using Gnomic.UI;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Net;
 using SquareHeroes.Entities;
 using SquareHeroes.Entities.PlayerControllers;
 using SquareHeroes.Menu;
+using SquareHeroes.PostProcess;
 using SquareHeroes.Profile;
 using SquareHeroes.Resources;
 using SquareHeroes.Weapons;
@@ -221,12 +224,17 @@ namespace SquareHeroes.Tests
 
             g.Do(() => Game.ShowPause(PauseMode.Paused));
             g.Run(0.2f);
+            PostProcessManager post = g.Get(() => Level.PostProcess);
             g.Choose(pause, "mnuExit");
             g.Run(0.1f);
             MessageBoxScreen sure = g.Get(() => Game.GetActiveScreen<MessageBoxScreen>());
             Assert.Equal(Strings.MessageBox_ExitLevel_Title, sure.txtTitle.TextValue);
             g.Choose(sure, "mnu1");
             Assert.True(g.RunUntil(() => Level == null && Game.GetTopScreenThatCanFocus() is CreateGameMenu, 3));
+            // The level's post-processing released its render targets; a bloom preset can be set before any update.
+            Assert.All(typeof(PostProcessManager).GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.FieldType == typeof(RenderTarget2D)),
+                f => Assert.True(((RenderTarget2D)f.GetValue(post)).IsDisposed, f.Name));
+            Assert.Equal(BloomSettings.Desaturated, new PostProcessManager { BloomSettingId = BloomSettings.Desaturated }.BloomSettingId);
             g.Choose(Screen<CreateGameMenu>(), "mnuBack");
             g.Run(0.2f);
         }
@@ -366,8 +374,21 @@ namespace SquareHeroes.Tests
                 Assert.True(RunUntilInRealTime(() => (string)peer.Call("Poll") == "joined"), g.Get(() => (string)peer.Call("Poll")));
                 Assert.True(RunUntilInRealTime(() => Level.AllPlayers.Any(p => p.IsRemoteNetworkPlayer && p.PlayerName == "Guest")));
 
+                Func<string, Func<bool>> shown = text => () => Game.GetScreen<ConsoleScreen>().GetAllEntities<Text>().Any(t => t.TextValue == text);
                 peer.Call("Chat", "hello host");
-                Assert.True(RunUntilInRealTime(() => Game.GetScreen<ConsoleScreen>().GetAllEntities<Text>().Any(t => t.TextValue == "hello host")));
+                Assert.True(RunUntilInRealTime(shown("hello host")));
+
+                // The joiner's yes, sent after the host's vote ran out, does not carry the next vote;
+                // its yes in that vote does.
+                Func<bool> voteStarts = () => g.Get(() => { Voting.VoteAddBots(); return Voting.IsVoteInProgress; });
+                Assert.True(voteStarts());
+                g.Do(() => Voting.Update(21));
+                peer.Call("Vote", true);
+                peer.Call("Chat", "late");
+                Assert.True(RunUntilInRealTime(shown("late")));
+                Assert.True(voteStarts());
+                peer.Call("Vote", true);
+                Assert.True(RunUntilInRealTime(() => !Voting.IsVoteInProgress));
 
                 // The host kicks the joiner from its level, as the pause menu's kick does.
                 g.Do(() => Game.KickPlayer(Level.AllPlayers.First(p => p.IsRemoteNetworkPlayer)));
@@ -583,6 +604,19 @@ namespace SquareHeroes.Tests
             {
                 choose(GameOptions.Languages.English);
             }
+        }
+
+        [Fact]
+        public void MainMenuTickerMessageScrollsBackAfterItsPause()
+        {
+            // Statistics with a ticker text come every 9 s; a message scrolls in, stays 8 s and
+            // scrolls back, moving right frame after frame (a restart only jumps back).
+            LeaveLevel();
+            MainMenu menu = Screen<MainMenu>();
+            Text ticker = g.Get(() => menu.GetEntity<Text>("txtTickerText"));
+            var xs = new System.Collections.Generic.List<float>();
+            g.RunUntil(() => { xs.Add(ticker.Position.X); return false; }, 25);
+            Assert.Contains(Enumerable.Range(2, xs.Count - 2), i => xs[i - 2] < xs[i - 1] && xs[i - 1] < xs[i]);
         }
     }
 }

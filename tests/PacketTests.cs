@@ -178,6 +178,12 @@ namespace SquareHeroes.Tests
             Assert.Equal(status.GnomeSpawnManagerStatus, l.GnomeSpawnManagerStatus);
             Assert.Equal((0.5f, Faction.Red, 1, (ushort)3), (l.GnomeStatus.AmountCaptured, l.GnomeStatus.FactionCapturing, l.GnomeStatus.RedInZone, l.GnomeStatus.PlayersInZone[0]));
             Assert.Equal(status.CrateManagerStatus.CratesPositions, l.CrateManagerStatus.CratesPositions);
+
+            // The unknown level stays unknown on the client.
+            scenario.LevelId = -1;
+            writer = new PacketWriter();
+            scenario.WriteToPacket(writer);
+            Assert.Equal(-1, LevelScenario.ReadFromPacket(Deliver(writer)).LevelId);
         }
     }
 }

@@ -57,6 +57,28 @@ namespace SquareHeroes.Tests
             Assert.True(stored.Tournament.GetIsComplete(2) && stored.Tournament.GetIsComplete(5));
         }
 
+        [Fact]
+        public void XPShownDuringALevelPaysEachWinAndAlienOnce()
+        {
+            LevelScenario before = GameStatus.Instance.Scenario;
+            GameStatus.Instance.Scenario = new LevelScenario { Mode = GameMode.Survival };
+            try
+            {
+                // The alien count of a saved profile need not be a multiple of three.
+                var last = new PlayerStats { KillsAlien = 5 };
+                PlayerStats now = last.Clone();
+                now.GamesWonLocal++;
+                now.KillsAlien += 3;
+                Assert.Equal(15 + 1, now.GetXPDifferenceAndApplyTo(last));
+                now.KillsAlien++;
+                Assert.Equal(0, now.GetXPDifferenceAndApplyTo(last));
+            }
+            finally
+            {
+                GameStatus.Instance.Scenario = before;
+            }
+        }
+
         /// <summary>Fresh copies of the game and the layer, as on the next start of the program.</summary>
         class NextStart : AssemblyLoadContext
         {

@@ -206,7 +206,7 @@ namespace SquareHeroes.Menu
 
 		public override void Draw2D( SpriteBatch spriteBatch )
 		{
-			// Nothing is drawn when ClippingRect is null.
+			// Without a ClippingRect the card is drawn unclipped.
 			if( ClippingRect != null )
 			{
 				// The clip rect is first cut to the screen; an empty result falls back to an
@@ -241,9 +241,9 @@ namespace SquareHeroes.Menu
 					spriteBatch.Begin( SpriteSortMode.Deferred, BlendState.NonPremultiplied );
 					return;
 				}
-
-				base.Draw2D( spriteBatch );
 			}
+
+			base.Draw2D( spriteBatch );
 		}
 
 		internal void PlayAnim( string animName )

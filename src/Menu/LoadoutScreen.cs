@@ -181,7 +181,7 @@ namespace SquareHeroes.Menu
                 EnsureSlotValid(WeaponSlot.Special);
             }
             
-            base.SetSelectedItem(itemId,direction, false);
+            base.SetSelectedItem(itemId,direction, silently);
            
 			// show weapon details
 			UpdateItemNameAndStats();

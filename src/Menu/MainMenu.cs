@@ -410,7 +410,7 @@ namespace SquareHeroes.Menu
 		{
 			if(IsActivated)
 			{
-				if(txtNotConnected.IsVisible)
+				if(isConnected && txtNotConnected.IsVisible)
 				{
 					SetServerStatsLabelsIsVisible(true);
 					txtGamersOnline.TextValue = "";
@@ -488,7 +488,9 @@ namespace SquareHeroes.Menu
 					}
 				}
 				
-				NextTickerText();
+				// Only the first texts start the ticker; later ones are taken up by its own cycle.
+				if(tickerTextIndex < 0)
+					NextTickerText();
 			}
 			
 			if(chatMsgAgeInSeconds != float.MaxValue)

@@ -200,7 +200,7 @@ namespace SquareHeroes.Menu
                 grdProfiles.FocusedRowId = 0;
             }
 
-            // Added with += on each activation and never removed in the code here.
+            // Added on each activation and removed in OnDeactivate.
             grdProfiles.OnSelectedRowChanged += ProfileRowSelected;
 
             // Column 1 of each row is taken to be the delete cell; the cast result is used without
@@ -298,6 +298,7 @@ namespace SquareHeroes.Menu
         protected override void OnDeactivate()
         {
             base.OnDeactivate();
+            grdProfiles.OnSelectedRowChanged -= ProfileRowSelected;
 
             // Leaving the screen stops any pending sign-in.
             Guide.StopSignIn();

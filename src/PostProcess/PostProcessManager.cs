@@ -69,6 +69,8 @@ public class PostProcessManager
         set 
         {
             bloomSettingId = value;
+            if (bloomSettings == null)
+                bloomSettings = new BloomSettings();
             bloomSettings.SetFrom(BloomSettings.PresetSettings[bloomSettingId]);
         }
     }
@@ -489,11 +491,13 @@ public class PostProcessManager
 
     /// <summary>
     /// Must be called when the screen is torn down so the size-change event drops its reference to
-    /// this manager.
+    /// this manager and the render targets are released.
     /// </summary>
     internal void Deinitialize()
     {
         screen.ParentGame.OnScreenSizeChanged -= OnScreenSizeChanged;
+        if (isInitialised)
+            DisposeRenderTargets();
     }
 }
 }

@@ -108,9 +108,13 @@ namespace SquareHeroes.Profile
             prevStats.StreaksBroken = StreaksBroken;
             prevStats.FirstKills = FirstKills;
             prevStats.GnomesCaptured = GnomesCaptured;
+            prevStats.GamesWonInternet = GamesWonInternet;
+            prevStats.GamesWonLan = GamesWonLan;
+            prevStats.GamesWonLocal = GamesWonLocal;
+            prevStats.GamesWonTournament = GamesWonTournament;
             if( KillsAlien - prevStats.KillsAlien >= 3u)
-            {   //prev is always less than or equal, at points of equality, floor, but after overflow truncate
-                prevStats.KillsAlien = KillsAlien - (KillsAlien % 3u);
+            {   //prev is always less than or equal; it moves up by the whole threes credited, keeping the rest for later
+                prevStats.KillsAlien += (KillsAlien - prevStats.KillsAlien) / 3u * 3u;
             }
 
             return ret;
