@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Gnomic;
 using Gnomic.UI;
 using Microsoft.Xna.Framework;
@@ -342,6 +344,123 @@ namespace SquareHeroes.Tests
                 Assert.True(near.CurrentHP < nearHp || !near.IsAlive);
                 Assert.Equal(farHp, far.CurrentHP);
             });
+        }
+
+        [Fact]
+        public void LateCountdownStillStartsTheRoundAndARestartedTimerCountsFromItsRestart()
+        {
+            StartOfflineGame(GameMode.Deathmatch, 0);
+            // The round has just started. A joiner's countdown shown with 4.5 s or 7 s of its 5 already gone.
+            MatchStartingText countdown = g.Get(() => Level.GetEntity<MatchStartingText>());
+            foreach (float late in new[] { 4.5f, 7f })
+            {
+                int started = 0;
+                g.Do(() => countdown.Show(() => started++, late));
+                Assert.True(g.RunUntil(() => !countdown.IsActivated, 2), late + " s late, still shows " + g.Get(() => countdown.TextValue));
+                Assert.Equal(1, started);
+            }
+            // The round timer deactivated, then activated again a second later for a minute.
+            LevelTimer timer = g.Get(() => Level.GetEntity<LevelTimer>());
+            g.Do(() => timer.Deactivate());
+            System.Threading.Thread.Sleep(1000);
+            g.Do(() => { timer.Activate(); timer.TimeRemaining = 60; });
+            g.Run(GameFixture.Dt);
+            Assert.InRange(g.Get(() => timer.TimeRemaining), 59.5f, 60f);
+        }
+
+        [Fact]
+        public void TeamWithMorePlayersAtTheGnomeCapturesIt()
+        {
+            StartOfflineGame(GameMode.TeamGnomeHunt, 0);
+            Gnome gnome = g.Get(() => Level.LevelController.GnomeSpawnManager.Gnome);
+            g.Do(() => Level.LevelController.GnomeSpawnManager.TimeSinceStartSpawningGnome = 100);
+            Assert.True(g.RunUntil(() => gnome.IsActivated, 2));
+            // One Blue and two Red players stand at the gnome, still; everyone else is dead.
+            Player[] atGnome = g.Get(() =>
+            {
+                var players = Level.AllPlayers.OrderBy(p => !p.IsLocalHumanPlayer).ToArray();
+                Player[] chosen = players.Where(p => p.Faction == Faction.Blue).Take(1).Concat(players.Where(p => p.Faction == Faction.Red).Take(2)).ToArray();
+                foreach (Player p in players.Except(chosen).Where(p => p.IsAlive))
+                    p.DoHit(p.CurrentHP + 100, DamageType.Melee, Human.Position, Human, Human, null);
+                Level.IsPlayerInputDisabled = true;
+                return chosen;
+            });
+            try
+            {
+                g.RunUntil(() =>
+                {
+                    foreach (Player p in atGnome)
+                        ((Gnomic.Diagnostics.IEditableTransform2D)p).Position = gnome.Position;
+                    return false;
+                }, 1);
+                GnomeStatus status = g.Get(() => gnome.GetGnomeStatus());
+                Assert.True(status.IsBeingCaptured && status.FactionCapturing == Faction.Red);
+            }
+            finally
+            {
+                g.Do(() => Level.IsPlayerInputDisabled = false);
+            }
+        }
+
+        [Fact]
+        public void SurvivalZonesSpawnOnceAPeriodFromTheRoundsStart()
+        {
+            StartOfflineGame(GameMode.Survival, 0);
+            // Spawning waits through the countdown and the first five seconds; that wait is not made up in a row.
+            EnemySpawnZone[] zones = g.Get(() => Level.GetAllEntities<EnemySpawnZone>().Where(z => z.IsActivated).ToArray());
+            Assert.NotEmpty(zones);
+            var spawnTimes = zones.ToDictionary(z => z, z => new HashSet<double> { g.Get(() => z.NextSpawnTime) });
+            g.RunUntil(() =>
+            {
+                foreach (EnemySpawnZone z in zones)
+                    spawnTimes[z].Add(z.NextSpawnTime);
+                return false;
+            }, 2);
+            Assert.All(zones, z => Assert.Equal(2, spawnTimes[z].Count));
+        }
+
+        [Fact]
+        public void LevelEntityWithoutABodyActivatesAndItsClipBodyKeepsUnits()
+        {
+            if (g.Get(() => Level == null || Level.LevelController.LevelState != LevelState.InGame))
+                StartOfflineGame(GameMode.Deathmatch, 0);
+            var settings = new SquareHeroesEntitySettings
+            {
+                EntityClass = typeof(SquareHeroesEntity).FullName,
+                ActivateByDefault = false,
+                ThrusterSettings = new ThrusterSettings { SmokeParticles = @"Particles\ThrusterSmoke", ThrustSoundStart = "TestThrustStart" },
+            };
+            var e = (SquareHeroesEntity)settings.CreateEntity();
+            g.Do(() =>
+            {
+                // No physics settings, no death animations.
+                e.Initialize(Level);
+                e.Activate();
+                e.Deactivate();
+                e.Activate();
+                Assert.Equal(0f, e.DeathAnimDuration);
+                // The editor turns it a quarter turn, then its body is rebuilt from a clip shape 64 px
+                // wide, 64 to 128 px down the screen (1 to 2 m below the origin).
+                ((Gnomic.Diagnostics.IEditableTransform2D)e).Rotation = MathHelper.PiOver2;
+                e.ClipInstance.Clip.Physics = new List<Gnomic.Anim.ClipJointPhysics> { new Gnomic.Anim.ClipJointPhysics() };
+                e.ClipInstance.Clip.Physics[0].BodyShapes.Add(new Gnomic.Anim.ClipBodyShape());
+                e.ClipInstance.Clip.Physics[0].BodyShapes[0].Polygons.Add(new[] { new Vector2(0, 64), new Vector2(64, 64), new Vector2(64, 128), new Vector2(0, 128) });
+                settings.UseClipCollisions = true;
+                e.CreatePhysics();
+                Assert.Equal(MathHelper.PiOver2, e.body.Rotation, 3);
+                Vector2 centroid = ((FarseerPhysics.Collision.Shapes.PolygonShape)e.body.FixtureList[0].Shape).Vertices.GetCentroid();
+                Assert.True(Vector2.Distance(new Vector2(0.5f, -1.5f), centroid) < 0.001f, "centroid " + centroid);
+                // Its settings applied again.
+                e.ApplySettings(settings);
+                Assert.Equal(MathHelper.PiOver2, e.body.Rotation, 3);
+                e.ApplyForce(10 * Vector2.UnitY);
+            });
+            // Thrusting up for a few frames, its start sound (no loop) plays once.
+            var cues = (System.Collections.IList)typeof(Gnomic.Audio.AudioManager).GetField("cues", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(g.Get(() => Game.Audio));
+            var name = typeof(Gnomic.Audio.Cue).GetProperty("Name", BindingFlags.NonPublic | BindingFlags.Instance);
+            g.Run(0.1f);
+            Assert.Equal(1, g.Get(() => cues.Cast<object>().Count(c => (string)name.GetValue(c) == "TestThrustStart")));
+            g.Do(() => e.Deactivate());
         }
 
         /// <summary>Frames until the condition holds, for up to 10 s of real time, as sockets take.</summary>

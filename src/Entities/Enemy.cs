@@ -372,8 +372,9 @@ namespace SquareHeroes.Entities
         }
         else
         {
-          // Normalising a zero velocity yields NaN, which then reaches the blood spurt direction.
-          forceDirection = Vector2.Normalize(source.GetVelocity());
+          // A still source (a melee hit) has no direction of its own, so the spurt goes up.
+          Vector2 sourceVelocity = source.GetVelocity();
+          forceDirection = sourceVelocity == Vector2.Zero ? Vector2.UnitY : Vector2.Normalize(sourceVelocity);
         }
         screen.LevelController.SpawnBloodSpurt(origin, forceDirection * 6, this, 0.12f, 0.3f);
 

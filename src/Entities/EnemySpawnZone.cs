@@ -222,7 +222,8 @@ namespace SquareHeroes.Entities
                 // The Math.Min clamp holds progress at 1 once TotalTime passes
                 // EnemiesPerSecondMaxTime, so the rate stops rising. Example: 1/s base, 2 extra,
                 // 60s max time, at 30s the rate is 2/s and the period 0.5s.
-                double progress = Math.Min(this.Settings.EnemiesPerSecondMaxTime, parentScreen.TotalTime) / this.Settings.EnemiesPerSecondMaxTime; //ranges 0 to 1
+                // A max time of 0 reaches the full rate at once.
+                double progress = this.Settings.EnemiesPerSecondMaxTime > 0 ? Math.Min(this.Settings.EnemiesPerSecondMaxTime, parentScreen.TotalTime) / this.Settings.EnemiesPerSecondMaxTime : 1.0; //ranges 0 to 1
                 // The lerp is over enemies per second, so the value is a rate and its reciprocal
                 // is returned as the period.
                 var spawnPeriod = MathHelper.Lerp(this.Settings.EnemiesPerSecond, this.Settings.EnemiesPerSecond + this.Settings.EnemiesPerSecondMaxExtra, (float) progress);
@@ -314,7 +315,10 @@ namespace SquareHeroes.Entities
 
                     // NextSpawnTime moves on by the period even when no enemy was fetched or the
                     // controller is inactive, so a missed spawn is skipped, not retried next
-                    // frame.
+                    // frame. A time left more than a period behind while spawning waited (intro,
+                    // first seconds) moves on from now, so no spawns are made to catch up.
+                    if (this.NextSpawnTime < level.TotalTime - spawnPeriod)
+                        this.NextSpawnTime = level.TotalTime;
                     this.NextSpawnTime += spawnPeriod;
                 }
             }

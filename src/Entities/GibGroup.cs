@@ -60,8 +60,9 @@ namespace SquareHeroes.Entities
                     continue;
 
                 float a = angle - (angleInc * i);
-                gib.Activate(parentScreen);
+                // Placed before activation, so the gib and its trail start at the burst.
                 gib.SetPosition(Position);
+                gib.Activate(parentScreen);
                 gib.SetVelocity(new Vector2((float)Math.Cos(a), (float)Math.Sin(a)) * Settings.GibSpeed);
                 // Spin impulse lies in [-0.5, 0.5), taken from the fractional part of angle*10, so
                 // all gibs in a burst share it.

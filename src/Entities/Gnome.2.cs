@@ -246,7 +246,8 @@ namespace SquareHeroes.Entities
                     {
                         highestFaction = (Faction)pair.Key;
                         highestFactionCount = pair.Value;
-                        opponentCount = playersInZone.Count - opponentCount;
+                        // The leader's margin over everyone else in range.
+                        opponentCount = highestFactionCount - (playersInZone.Count - highestFactionCount);
                     }
                 }
 
@@ -447,7 +448,7 @@ namespace SquareHeroes.Entities
                 }
 
                 // Save first value to indicate that we've changed hands.
-                if (currentPlayerCapturing != null)
+                if (PreviousPlayerCapturing == null)
                 {
                     PreviousPlayerCapturing = currentPlayerCapturing;
                     PreviousAmountCaptured = amountCaptured;

@@ -108,6 +108,12 @@ namespace SquareHeroes.Entities
 
 			internal Vector2 GetAverageSpawnPos()
 			{
+				// With no spawns for this faction the caller gets the origin.
+				if (_playerSpawns.Count == 0)
+				{
+					return Vector2.Zero;
+				}
+
 				Vector2 averagePos = Vector2.Zero;
 				for(int i = 0; i < _playerSpawns.Count; i++)
 				{
@@ -1425,7 +1431,7 @@ namespace SquareHeroes.Entities
 								{
 									player.BeHappy();
 
-									player.ShowGnomesText(player.PlayerKills, 5f);
+									player.ShowGnomesText(player.Score, 5f);
 								}
 							}
 						}
@@ -1868,9 +1874,8 @@ namespace SquareHeroes.Entities
             switch (levelStatus.LevelState)
             {
                 case LevelState.CountingDownToStartGame:
-                    // The host's elapsed seconds are shifted by the latency before the client
-                    // countdown is set up.
-                    TransitionToCountingDownToLevelStart(levelStatus.Seconds + Network.HostLatency);
+                    // The client countdown adds the host latency to the host's elapsed seconds itself.
+                    TransitionToCountingDownToLevelStart(levelStatus.Seconds);
                     break;
                 case LevelState.InGame:
                     SecondsRemainingTillMatchEnd = levelStatus.Seconds - Network.HostLatency;

@@ -41,7 +41,8 @@ namespace SquareHeroes.Entities
         {
             base.OnActivate();
             elapsedAtLastUpdate = TimeSpan.Zero;
-            stopwatch.Start();
+            // Restarted from zero like the mark, so time from an earlier activation is not taken off.
+            stopwatch.Restart();
         }
 
         private Color Flash(float timeLeft)

@@ -32,8 +32,9 @@ namespace SquareHeroes.Entities
         private void UpdateText()
         {
             // Floor gives -1 once time passes zero. That value triggers deactivation one second
-            // after "Fight".
-            int seconds = (int)Math.Floor(timeRemaining);
+            // after "Fight". Time further past is held at 0 until the callback has fired, and at
+            // -1 after.
+            int seconds = Math.Max((int)Math.Floor(timeRemaining), onTimeUpCallback != null ? 0 : -1);
 
             // Text is rebuilt only when the whole-second value changes, not every frame.
             if (seconds != secondsRemainingLast)
@@ -95,7 +96,9 @@ namespace SquareHeroes.Entities
             // 3.5, so the display starts at 3.
             this.timeRemaining = DURATION - secondsAlreadyEllapsed;
             // Updating before showing avoids one frame of stale text. If the time is already 0 or
-            // less, the callback fires here.
+            // less, the callback fires here. No second equals the last value set here, so the
+            // text is always rebuilt.
+            this.secondsRemainingLast = int.MaxValue;
             this.UpdateText();
             this.IsVisible = true;
             if (!this.IsActivated)

@@ -30,6 +30,9 @@ namespace SquareHeroes.Entities
         public void TrackEntity(Entity entity, Vector2 offset)
         {
             worldOffset = offset;
+            // A reused arrow lets go of its previous target, whose deactivation no longer reaches it.
+            if (trackingEntity != null)
+                trackingEntity.Deactivated -= new System.Action<Entity>(trackingEntity_Deactivated);
             trackingEntity = entity;
             // The handler unhooks itself and deactivates the arrow when the target is deactivated.
             trackingEntity.Deactivated += new System.Action<Entity>(trackingEntity_Deactivated);

@@ -74,7 +74,7 @@ namespace SquareHeroes.Entities
       if (body != null)
       {
         SetPosition(Settings.Position);
-        SetRotation(Settings.Rotation);
+        SetRotation(MathHelper.ToRadians(Settings.Rotation));
       }
     }
 
@@ -294,11 +294,11 @@ namespace SquareHeroes.Entities
                 var centroid = verts.GetCentroid();
                 verts.Translate(-centroid);
 
-                // Converts pixels to meters around the centroid and negates Y because screen Y
-                // points down. With a scale of 64, a vertex 64 px right of the centroid ends up 1
-                // m right of it.
+                // Converts pixels to meters around the centroid and negates Y, the centroid's too,
+                // because screen Y points down. With a scale of 64, a vertex 64 px right of the
+                // centroid ends up 1 m right of it.
                 verts.Scale(new Vector2(1f / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER, -1f / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER));
-                verts.Translate(centroid / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER);
+                verts.Translate(new Vector2(centroid.X, -centroid.Y) / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER);
 
                 settings.Fixtures[i].Verts = verts.ToArray();
               }
@@ -331,8 +331,7 @@ namespace SquareHeroes.Entities
         this.body.UserData = this;
 
         this.body.Position = Settings.Position;
-        // Settings hold rotation in degrees here, while SetRotation and the editor setter pass the
-        // value straight through.
+        // Settings hold rotation in degrees, while SetRotation and the editor setter take radians.
         this.body.Rotation = MathHelper.ToRadians(Settings.Rotation);
 
         // None means "keep the body's own filter", so only explicit settings override it.
@@ -384,10 +383,8 @@ namespace SquareHeroes.Entities
       if (body != null)
       {
         body.Enabled = true;
+        this.Position = body.Position;
       }
-
-      // This runs even when body is null, so an entity without physics throws here.
-      this.Position = body.Position;
 
       this.hitPointsMaximum = Settings.HitPointsMax;
       this.hitPointsCurrent = hitPointsMaximum;
@@ -403,10 +400,13 @@ namespace SquareHeroes.Entities
     {
       base.OnDeactivate();
 
-      this.body.Enabled = false;
-      // called when the ship is killed
-      //  Needed for cases when the ship is killed in mid air...
-      this.body.ResetDynamics();
+      if (body != null)
+      {
+        this.body.Enabled = false;
+        // called when the ship is killed
+        //  Needed for cases when the ship is killed in mid air...
+        this.body.ResetDynamics();
+      }
       hud.Deactivate();
     }
 
@@ -609,7 +609,7 @@ namespace SquareHeroes.Entities
       get { return Rotation; }
       set
       {
-        Settings.Rotation = value;
+        Settings.Rotation = MathHelper.ToDegrees(value);
         Rotation = value;
 
         if (body != null)
@@ -668,7 +668,7 @@ namespace SquareHeroes.Entities
       {
         if (Settings.DeathDurationOverride >= 0f)
           return Settings.DeathDurationOverride;
-        else if (deathAnims.Anims.Count > 0)
+        else if (deathAnims != null && deathAnims.Anims.Count > 0)
           return deathAnims.Anims[0].DurationInSeconds;
         else
           return 0f;

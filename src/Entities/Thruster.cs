@@ -243,10 +243,11 @@ namespace SquareHeroes.Entities
 			// Otherwise start thrust and thrust loop if not already playing.
 			else if ((thrustSound == null) || (!thrustSound.IsPlaying))
 			{
-				// Play the thrust sound when thrusting starts.
+				// Play the thrust sound when thrusting starts. Its cue is kept when there is no loop,
+				// so it is not started again while it plays.
 				if (!string.IsNullOrEmpty(Settings.ThrustSoundStart))
 				{
-					parentEntity.ParentScreen.ParentGame.Audio.PlayPseudo3D(Settings.ThrustSoundStart, parentEntity);
+					thrustSound = parentEntity.ParentScreen.ParentGame.Audio.PlayPseudo3D(Settings.ThrustSoundStart, parentEntity);
 				}
 
 				// Start looping sound.
@@ -262,8 +263,8 @@ namespace SquareHeroes.Entities
 			// Emit fire when direction is up and very fast.
 			EnableEmitter(emitRocketFire, (dot > 0.2f), (dot > 0.8f) ? emitRateFire : emitRateFire * Math.Max(0.2f, (float)Math.Pow(dot + 0.2f, Settings.FirePower)));
 
-			// Emit distortion same as fire
-			EnableEmitter(emitDistortion, (dot > 0.2f), (dot > 0.8f) ? emitRateDistort : emitRateDistort * Math.Max(0.2f, (float)Math.Pow(dot + 0.2f, Settings.FirePower)));
+			// Emit distortion same as fire, scaled by its own power
+			EnableEmitter(emitDistortion, (dot > 0.2f), (dot > 0.8f) ? emitRateDistort : emitRateDistort * Math.Max(0.2f, (float)Math.Pow(dot + 0.2f, Settings.DistortPower)));
 
 			// Keep track of flipping direction.
 			wasFlipped = parentEntity.FlipX;
