@@ -344,6 +344,39 @@ namespace SquareHeroes.Tests
             });
         }
 
+        [Fact]
+        public void RemoteBagAndBombStatesAreApplied()
+        {
+            if (g.Get(() => Level == null || Level.LevelController.LevelState != LevelState.InGame))
+                StartOfflineGame(GameMode.Deathmatch, 0);
+            Projectile bomb = null;
+            Vector2 sent = Vector2.Zero;
+            g.Do(() =>
+            {
+                // A routine state sync that reports the bag a player already holds keeps it.
+                Player bot = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
+                bot.NetworkBagEquipped(true);
+                bot.ApplyState(bot.GetState());
+                Assert.True(bot.IsBagEquipped);
+
+                // A bomb that came in on time, fired straight up, then its sender's state one unit aside.
+                Human.CreateWeaponInSlotIfRequired((int)WeaponSlot.Explosive, PlayerProfile.GetWeaponForSlotAndSlotValue(WeaponSlot.Explosive, 5));
+                var detail = new ProjectileFireDetail { Pos = Human.Position, Rotation = -MathHelper.PiOver2, FiredSeq = 7 };
+                float lag = 0, speedUp = 2;
+                ((ProjectileWeapon)Human.Weapons[(int)WeaponSlot.Explosive]).NetworkFire(ref lag, ref detail, ref speedUp);
+                bomb = Human.lastProjectileFired;
+            });
+            g.Run(GameFixture.Dt);
+            g.Do(() =>
+            {
+                Vector2 side = Level.Physics.RayTerrainCollide(bomb.Position, bomb.Position + 2 * Vector2.UnitX, FarseerPhysics.Dynamics.Category.Cat1) ? -Vector2.UnitX : Vector2.UnitX;
+                sent = bomb.Position + side;
+                Human.NetworkBombState(7, sent, bomb.GetVelocity(), 0);
+            });
+            g.Run(0.15f);
+            Assert.True(g.Get(() => Math.Abs(bomb.Position.X - sent.X)) < 0.2f, g.Get(() => bomb.Position + " sent " + sent));
+        }
+
         /// <summary>Frames until the condition holds, for up to 10 s of real time, as sockets take.</summary>
         bool RunUntilInRealTime(Func<bool> condition)
         {
@@ -378,6 +411,31 @@ namespace SquareHeroes.Tests
             finally
             {
                 peer.Call("Leave");
+                LeaveLevel();
+                g.Do(() => Network.LeaveAnyNetworkSession());
+            }
+        }
+
+        [Fact]
+        public void RemoteBotsPathReadBeforeTheLevelsFirstUpdateIsTaken()
+        {
+            g.Do(() => NetworkSession.SetEndPoints(38107, 38108, null));
+            StartGame(GameSessionType.LAN, GameMode.Deathmatch, 0);
+            try
+            {
+                // As a joiner reads a host's bot and, in the same frame, the path it sends for it.
+                g.Do(() =>
+                {
+                    Player bot = Level.CreatePlayerFromInstance(PlayerInstanceSettings.CreateBot(new BotInstance { Name = "Far", NetworkId = 32000 }, false));
+                    var path = new SquareHeroes.AI.Path.BezierSegment(Level.GetEntity<SquareHeroes.AI.Path.AIPathManager>(), false, 5);
+                    path.GeneratePathStartingAt(Human.Position, 2);
+                    var w = new PacketWriter();
+                    path.Write(w);
+                    ((NetworkBotController)bot.playerController).NetworkBotPath(0, TestEnvironment.Deliver(w));
+                });
+            }
+            finally
+            {
                 LeaveLevel();
                 g.Do(() => Network.LeaveAnyNetworkSession());
             }

@@ -3019,7 +3019,7 @@ namespace SquareHeroes.Entities
           }
         }
       }
-      else
+      else if (!isEquipped)
       {
         this.OnFrontArmWeaponExpired();
         this.regenHealthAmount = 0f;

@@ -983,13 +983,14 @@ namespace SquareHeroes.Weapons
 
         /// <summary>
         /// Applies an authoritative bomb position and velocity, extrapolated by latency. The
-        /// prediction body moves only if the jump is over 0.1 units and does not cross terrain.
+        /// prediction body moves, and is enabled, only if the jump from where the bomb is
+        /// predicted (or is, without a prediction) is over 0.1 units and does not cross terrain.
         /// </summary>
         internal void NetworkBombState(Vector2 pos, Vector2 vel, float latency)
         {
             bombStateRecieved = true;
 
-            Vector2 posPred = predictionBody.Position;
+            Vector2 posPred = predictionBody.Enabled ? predictionBody.Position : Position;
 
             gravityProjectilCatchUpState.Init(pos, vel, latency);
 
@@ -999,6 +1000,7 @@ namespace SquareHeroes.Weapons
                 .01f && !parentScreen.Physics.RayTerrainCollide(ref posPred,
                 ref gravityProjectilCatchUpState.Position, Category.Cat1))
             {
+                predictionBody.Enabled = true;
                 predictionBody.Position = gravityProjectilCatchUpState.Position;
                 predictionBody.LinearVelocity = gravityProjectilCatchUpState.Velocity;
             }
@@ -1045,18 +1047,11 @@ namespace SquareHeroes.Weapons
             {
                 float step = dt * multiplier;
 
-                // When the remaining lag fits in this step, it finishes exactly at lag + dt. If
-                // the lag is below dt, the leftover real time is also added.
+                // When the remaining lag fits in this step, it finishes exactly at lag + dt.
                 if (secondsBehind < step)
                 {
-                    secondsEllapsed += secondsBehind;
+                    secondsEllapsed += secondsBehind + dt;
                     Update();
-
-                    if (secondsBehind < dt)
-                    {
-                        secondsEllapsed += dt - secondsBehind;
-                        Update();
-                    }
 
                     secondsBehind = 0f;
                     IsCaughtUp = true;

@@ -108,10 +108,14 @@ namespace SquareHeroes.Weapons
         }
 
         /// <summary>
-        /// Always describes the level requirement, even for weapons unlocked by an achievement.
+        /// Matches IsUnlockedBy: the achievement when one is set, otherwise the level requirement.
         /// </summary>
         public string GetUnlockText()
         {
+            if (UnlockAtAchievement != AchievementKey.None)
+            {
+                return string.Format(SquareHeroes.Resources.Strings.UnlockText_Achievement, AchievementManager.GetByKey(UnlockAtAchievement).Name);
+            }
             return string.Format(SquareHeroes.Resources.Strings.UnlockText_Level, this.UnlockAtLevel);
         }
     }

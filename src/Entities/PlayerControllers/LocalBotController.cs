@@ -666,10 +666,10 @@ namespace SquareHeroes.Entities.PlayerControllers
                         currentPath.Write(pw);
                     }
 
-                    // Respawn decisions go out with the Chat option instead of Reliable.
+                    // Respawn decisions go out reliably, as the others do.
                     if (isRespawning)
                     {
-                        Network.SendDataToAll(pw, SendDataOptions.Chat);
+                        Network.SendDataToAll(pw, SendDataOptions.Reliable);
                     }
                     else
                     {

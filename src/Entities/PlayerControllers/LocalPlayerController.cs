@@ -410,9 +410,9 @@ namespace SquareHeroes.Entities.PlayerControllers
             // send the packet if we have data to send
             if (packetWriter.Position > 0)
             {
-                // Sent reliably because each message is a one-off change that is not repeated
-                // later.
-                LocalNetworkGamer.SendData(packetWriter, SendDataOptions.Reliable);
+                // Sent reliably and in order because each message is a one-off change that is not
+                // repeated later, so an older one must not arrive after a newer one.
+                LocalNetworkGamer.SendData(packetWriter, SendDataOptions.ReliableInOrder);
             }
         }
 

@@ -41,13 +41,13 @@ public class NetworkBotController : PlayerControllerBase
         base.OnPostInitialise();
 
         // With no path manager in the level, currentPath stays null and Update only zeroes
-        // movement. The aim call still dereferences currentPath, though.
+        // movement and aims with no waypoint.
+        Settings = BotSettings.FromSkill(player.PlayerInstanceSettings.BotSkill);
         pathManager = player.ParentScreen.GetEntity<AIPathManager>();
         if (pathManager == null)
             return;
 
         currentPath = new BezierSegment(pathManager, false, 5);
-        Settings = BotSettings.FromSkill(player.PlayerInstanceSettings.BotSkill);
     }
 
     public override void OnActivate()
@@ -120,7 +120,7 @@ public class NetworkBotController : PlayerControllerBase
 
         // Aim is left alone on the frame a shot fires so the shot keeps its direction.
         if (!player.inputState.JustFired)
-            BotUtils.AimAtTarget(player, currentTarget, withLos, currentPath.Next == null ? 0 : currentPath.Next.Id, Settings.Accuracy);
+            BotUtils.AimAtTarget(player, currentTarget, withLos, currentPath == null || currentPath.Next == null ? 0 : currentPath.Next.Id, Settings.Accuracy);
     }
 
     /// <summary>
@@ -129,6 +129,10 @@ public class NetworkBotController : PlayerControllerBase
     /// </summary>
     internal void NetworkBotPath(float latency, PacketReader packet)
     {
+        // Packets are read before the screens update, so a path can come in before the level's
+        // first update has post-initialised this bot and made currentPath: that is done now.
+        if (currentPath == null)
+            player.OnPostInitialise();
         currentPath.Read(packet);
         // fake to next step
         currentPath.MoveForward(currentPath.LastPos, player.Settings.MaxSpeed, latency);
