@@ -192,7 +192,8 @@ namespace SquareHeroes.Tests
             Action killABot = () => g.Do(() =>
             {
                 Player bot = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
-                bot.DoHit(bot.CurrentHP + 100, DamageType.Melee, Human.Position, Human, Human, null);
+                // A shot: a bot still reeling from another bot's melee ignores a second melee hit.
+                bot.DoHit(bot.CurrentHP + 100, DamageType.Projectile, Human.Position, Human, Human, null);
                 Assert.False(bot.IsAlive);
             });
 
@@ -629,7 +630,7 @@ namespace SquareHeroes.Tests
                 g.Do(() =>
                 {
                     Player bot = Level.AllPlayers.First(p => p.IsBot && p.IsAlive);
-                    bot.DoHit(bot.CurrentHP + 100, DamageType.Melee, Human.Position, Human, Human, null);
+                    bot.DoHit(bot.CurrentHP + 100, DamageType.Projectile, Human.Position, Human, Human, null);
                 });
             }
             Assert.True(g.RunUntil(() => Level.LevelController.LevelState == LevelState.PostGame, 2));

@@ -1009,7 +1009,9 @@ namespace SquareHeroes.Entities
         }
         else
         {
-          a = Vector2.Normalize(source.GetVelocity());
+          // A still source (a melee hit) has no direction of its own, so the spurt goes up.
+          Vector2 sourceVelocity = source.GetVelocity();
+          a = sourceVelocity == Vector2.Zero ? Vector2.UnitY : Vector2.Normalize(sourceVelocity);
         }
         this.screen.LevelController.SpawnBloodSpurt(origin, a * 6f, this, 0.12f, 0.3f);
       }
