@@ -305,7 +305,7 @@ namespace SquareHeroes
 				chatCue.Stop();
 		}
 		
-		private void OnAnimOutComplete(UIEntityAnimator cmd)
+		private void OnAnimOutComplete(UIEntityAnimator anim)
 		{
 			// Advances to the next entry; when the list is used up the screen closes.
 			dialogId++;

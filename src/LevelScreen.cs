@@ -296,8 +296,8 @@ namespace SquareHeroes
                     if (LevelController.IsPostGame && followPlayers.Count > 0) {
                         zoom = POST_GAME_ZOOM;
                     } else {
-                        float xToScreenDepth = diff.Y / (float)Math.Tan(c.FieldOfView * 0.5f);
-                        float yToScreenDepth = diff.X / (float)Math.Tan(c.FieldOfView * 0.5f * c.AspectRatio);
+                        float yToScreenDepth = diff.Y / (float)Math.Tan(c.FieldOfView * 0.5f);
+                        float xToScreenDepth = diff.X / (float)Math.Tan(c.FieldOfView * 0.5f * c.AspectRatio);
                         zoom = Math.Min(
                             Math.Max(Math.Max(yToScreenDepth, xToScreenDepth), LevelController.Settings.ScreenDepthMin),
                             LevelController.Settings.ScreenDepthMax);
@@ -424,17 +424,17 @@ namespace SquareHeroes
 
             if (Input.KeyJustDown(Keys.F12))
             {
-                foreach (Player player2 in AllPlayers)
+                foreach (Player killer in AllPlayers)
                 {
-                    if (!player2.IsBot)
+                    if (!killer.IsBot)
                     {
-                        foreach (Player player3 in ActivePlayers)
+                        foreach (Player bot in ActivePlayers)
                         {
-                            if (player3.IsBot && player3.IsAlive)
+                            if (bot.IsBot && bot.IsAlive)
                             {
-                                player3.LastDamageSource = null;
-                                player3.LastAttacker = player2;
-                                player3.Kill();
+                                bot.LastDamageSource = null;
+                                bot.LastAttacker = killer;
+                                bot.Kill();
                                 break;
                             }
                         }
@@ -471,18 +471,18 @@ namespace SquareHeroes
         }
         public Player GetClosestTargetPlayer(Vector2 toPos, Faction notOfFaction, float maxDist = 9999f, Player skipPlayer = null)
         {
-            float num = maxDist * maxDist;
+            float closestDistSq = maxDist * maxDist;
             Player result = null;
             foreach (Player activePlayer in ActivePlayers)
             {
                 if (activePlayer != skipPlayer && activePlayer.IsAlive && (notOfFaction == Faction.None || activePlayer.Faction != notOfFaction))
                 {
                     Vector2 vec = activePlayer.Position - toPos;
-                    float num2 = vec.LengthSquared();
-                    if (num2 < num)
+                    float distSq = vec.LengthSquared();
+                    if (distSq < closestDistSq)
                     {
                         result = activePlayer;
-                        num = num2;
+                        closestDistSq = distSq;
                     }
                 }
             }
@@ -491,18 +491,18 @@ namespace SquareHeroes
 
         public Enemy GetClosestTargetEnemy(Vector2 toPos, Faction notOfFaction, float maxDist)
         {
-            float num = maxDist * maxDist;
+            float closestDistSq = maxDist * maxDist;
             Enemy result = null;
             foreach (Enemy enemy in Enemies)
             {
                 if (enemy.IsAlive && (notOfFaction == Faction.None || enemy.Faction != notOfFaction))
                 {
                     Vector2 vec = enemy.Position - toPos;
-                    float num2 = vec.LengthSquared();
-                    if (num2 < num)
+                    float distSq = vec.LengthSquared();
+                    if (distSq < closestDistSq)
                     {
                         result = enemy;
-                        num = num2;
+                        closestDistSq = distSq;
                     }
                 }
             }
@@ -672,9 +672,9 @@ namespace SquareHeroes
                 explosion.Rotation = MathHelper.TwoPi * (float)Rand.NextDouble();
                 explosion.Activate();
             }
-            float distFromCameraSq = Vector2.Distance(position, VectorUtils.AsVec2(camera.Position));
-            if (distFromCameraSq < 50f) {
-                float v = (50f - distFromCameraSq) / 50f;
+            float distFromCamera = Vector2.Distance(position, VectorUtils.AsVec2(camera.Position));
+            if (distFromCamera < 50f) {
+                float v = (50f - distFromCamera) / 50f;
                 camera.DoShake(visualScale * v * v, 0.6f);
             }
             parentGame.Audio.PlayPseudo3D(Rand.NextDouble() < 0.5 ? "Explosion1" : "Explosion2", source);

@@ -267,7 +267,7 @@ namespace SquareHeroes
                     gamerDataProfile.GamerTag = gamer.Gamertag;
                 }
 
-                PlayerProfile storedProfile = playerProfiles.Find((profile1) => profile1.GamerTag == gamer.Gamertag);
+                PlayerProfile storedProfile = playerProfiles.Find((p) => p.GamerTag == gamer.Gamertag);
                 if (gamerDataProfile == null && storedProfile == null)
                 {
                     Instance.ShowMessage(Strings.MessageBox_Error_Title, "Profile data not found");
@@ -1316,16 +1316,16 @@ namespace SquareHeroes
         {
             if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.F11))
             {
-                PlayerInstanceSettings localPlayer1 = GameStatus.Instance.FirstLocalHuman;
-                if (localPlayer1 != null && localPlayer1.Profile != null)
+                PlayerInstanceSettings localPlayer = GameStatus.Instance.FirstLocalHuman;
+                if (localPlayer != null && localPlayer.Profile != null)
                 {
                     if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift))
                     {
-                        localPlayer1.Profile.Reset();
+                        localPlayer.Profile.Reset();
                     }
                     else
                     {
-                        localPlayer1.Profile.Level = (ushort)PlayerProfile.HighestLevel;
+                        localPlayer.Profile.Level = (ushort)PlayerProfile.HighestLevel;
                     }
                 }
             }
@@ -1491,13 +1491,13 @@ namespace SquareHeroes
                 }
                 else
                 {
-                    foreach (PlayerInstanceSettings player2 in GameStatus.Instance.Players)
+                    foreach (PlayerInstanceSettings candidate in GameStatus.Instance.Players)
                     {
                         // Outside team modes only bots whose character is set are considered for
                         // kicking.
-                        if (player2.IsBot && player2.BotInstance.Character != TournamentCharacter.None)
+                        if (candidate.IsBot && candidate.BotInstance.Character != TournamentCharacter.None)
                         {
-                            NetworkLevelManager.TryGetPlayer(player2.NetworkGamerId, out player);
+                            NetworkLevelManager.TryGetPlayer(candidate.NetworkGamerId, out player);
                             break;
                         }
                     }
