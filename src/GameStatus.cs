@@ -38,7 +38,7 @@ namespace SquareHeroes
 		{
 			get
 			{
-				return Scenario != null && Scenario.LevelId == -1 && SquareHeroesGame.Instance.CurrentLevel != null;
+				return Scenario != null && Scenario.LevelId == SquareHeroesGame.TOURNAMENT_HUB_LEVEL_ID && SquareHeroesGame.Instance.CurrentLevel != null;
 			}
 		}
 		public int TournamentLevelId { get; set; }
@@ -477,7 +477,7 @@ namespace SquareHeroes
 			// gives characters 4, 5, 1, 2, 3.
 			int startOffset = Rand.Next(5);
 
-			ushort nextNetworkId = 32767;  // to prevent conflicts with human network player ids, which start at 0
+			ushort nextNetworkId = NetworkLevelManager.BOT_START_ID;  // to prevent conflicts with human network player ids, which start at 0
 			for (int i = 0; i < botCount; ++i)
 			{
 				Faction f = Faction.None;

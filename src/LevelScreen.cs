@@ -604,7 +604,7 @@ namespace SquareHeroes
                     }
                 }
             } else if (GameStatus.Instance.IsKingslayerMode) {
-                if (!playerInst.IsBot || playerInst.BotInstance.Character != default(TournamentCharacter)) {
+                if (!playerInst.IsBot || playerInst.BotInstance.Character != TournamentCharacter.AlienKing) {
                     playerInst.Faction = Faction.Red;
                 }
             } else {
@@ -772,7 +772,7 @@ namespace SquareHeroes
             content = new ContentTracker(game.Services, game.UseSourceAssets);
             Content.RootDirectory = Path.Combine(levelContentBase, levelContentPath);
             
-            Physics = new PhysicsSystem(this, -40f);
+            Physics = new PhysicsSystem(this, SquareHeroesGame.GRAVITY);
             PostProcess = new PostProcessManager();
             PostProcess.Initialise(this);
 

@@ -304,7 +304,7 @@ namespace SquareHeroes {
 							if (SquareHeroesGame.Instance.CurrentLevel != null) {
 								// -1 is the BotCount that goes with filling every empty slot with
 								// bots; RemoveBots sets 0 to match KickAllBots.
-								GameStatus.Instance.Scenario.BotCount = -1;
+								GameStatus.Instance.Scenario.BotCount = LevelScenario.BOT_AUTO_FILL;
 								SquareHeroesGame.Instance.CurrentLevel.FillEmptySlotsWithBots();
 							}
 							break;

@@ -394,7 +394,7 @@ public class PostProcessManager
         if (bloomSettings == null)
         {
             bloomSettings = new BloomSettings();
-            bloomSettings.SetFrom(BloomSettings.PresetSettings[0]);
+            bloomSettings.SetFrom(BloomSettings.PresetSettings[BloomSettings.Default]);
         }
 
         if (bloomLerping)

@@ -335,8 +335,7 @@ namespace SquareHeroes.Profile
         {
             get
             {
-                // HARDCODED
-                return 19;
+                return TournamentHubManager.LEVEL_COUNT;
             }
         }
  
@@ -345,8 +344,7 @@ namespace SquareHeroes.Profile
             get
             {
                 int count = 0;
-                // Counts tournament indices 0 to 18. The count is fixed here, not taken from the
-                // tournament data.
+                // Counts tournament indices 0 to 18.
                 for (int i = 0; i < TournamentLevelsCount; i++)
                 {
                     if (Tournament.GetIsComplete(i))
