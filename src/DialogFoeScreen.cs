@@ -22,7 +22,7 @@ namespace SquareHeroes
 		private const float ANIM_DURATION = 0.5f;
 		private const float CHAT_SECONDS_PER_CHAR = 0.1f;
 		
-		SquareHeroes.Entities.Player player;
+		Player player;
 		/// <summary>
 		/// Needs player to be set, so it is only valid after OnActivate has found the local human
 		/// player.
@@ -63,7 +63,7 @@ namespace SquareHeroes
 		double nextChatTime = 0.0d;
 		double maxChatTime = 0.0d;
 		
-		internal System.Action<DialogFoeScreen> DeActivatedCallback;
+		internal Action<DialogFoeScreen> DeActivatedCallback;
 		
 		public DialogFoeScreen()
 		{
@@ -106,7 +106,7 @@ namespace SquareHeroes
 			
 			// Only the first local human player is used; their input device decides the prompt
 			// text.
-			foreach (Entities.Player p in SquareHeroesGame.Instance.CurrentLevel.AllPlayers)
+			foreach (Player p in SquareHeroesGame.Instance.CurrentLevel.AllPlayers)
 			{
 				if (p.IsLocalHumanPlayer)
 				{
@@ -222,7 +222,7 @@ namespace SquareHeroes
 			lastChatId = id;
 		}
 
-		private void StartAnimations(bool animateOut, System.Action<UIEntityAnimator> onComplete)
+		private void StartAnimations(bool animateOut, Action<UIEntityAnimator> onComplete)
 		{
 			// Only the first animator reports completion; all of them share one duration, so one
 			// callback covers the whole panel.

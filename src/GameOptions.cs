@@ -105,7 +105,7 @@ namespace SquareHeroes
             {
                 // Example: "pt-BR" lowercases to "pt-br", an exact match; "en-AU" becomes "en-au",
                 // which misses, so its first two letters "en" are tried.
-                string cultureName = System.Threading.Thread.CurrentThread.CurrentCulture.Name.ToLower();
+                string cultureName = Thread.CurrentThread.CurrentCulture.Name.ToLower();
                 string cultureLanguage = cultureName.Length <= 2 ? cultureName : cultureName.Substring(0, 2); //incase of en-au etc
 
                 if (s_languageCodes.Contains(cultureName))
@@ -141,11 +141,11 @@ namespace SquareHeroes
         {
             // Prefix test: a current culture of "en-GB" already satisfies "en" and is left
             // unchanged.
-            if (!System.Threading.Thread.CurrentThread.CurrentCulture.Name.StartsWith(this.LanguageCode))
+            if (!Thread.CurrentThread.CurrentCulture.Name.StartsWith(this.LanguageCode))
             {
                 CultureInfo ci = CultureInfo.CreateSpecificCulture(LanguageCode);
-                System.Threading.Thread.CurrentThread.CurrentCulture = ci;
-                System.Threading.Thread.CurrentThread.CurrentUICulture = ci;
+                Thread.CurrentThread.CurrentCulture = ci;
+                Thread.CurrentThread.CurrentUICulture = ci;
             }
         }
         public void SetKeysToDefault()

@@ -27,7 +27,7 @@ namespace SquareHeroes
             }
             catch (Exception ex)
             {
-                SquareHeroesGame.Log(Gnomic.IO.LogCategory.Error, "Error saving options.xml", ex.Message);
+                SquareHeroesGame.Log(LogCategory.Error, "Error saving options.xml", ex.Message);
             }
         }
 
@@ -43,7 +43,7 @@ namespace SquareHeroes
                 }
                 catch (Exception ex)
                 {
-                    SquareHeroesGame.Log(Gnomic.IO.LogCategory.Error, "Error loading options.xml", ex.Message);
+                    SquareHeroesGame.Log(LogCategory.Error, "Error loading options.xml", ex.Message);
                 }
             }
             if (GameStatus.Instance.Options == null)

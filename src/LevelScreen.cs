@@ -362,7 +362,7 @@ namespace SquareHeroes
         public LevelController LevelController { get; private set; }
         internal LevelStatus levelStatus;
         
-        [System.Diagnostics.Conditional("TWEAK_KEYS")]
+        [Conditional("TWEAK_KEYS")]
         private void HandleTweakKeys() {
             if (Input.KeyJustDown(Keys.Scroll)) {
                 ConsoleScreen c = parentGame.GetScreen<ConsoleScreen>();

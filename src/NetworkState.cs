@@ -62,7 +62,7 @@ namespace SquareHeroes
         /// <summary>
         /// Player states keyed by player id, sent when a level starts.
         /// </summary>
-        internal KeyValuePair<ushort, Entities.PlayerState>[] PlayerStates;
+        internal KeyValuePair<ushort, PlayerState>[] PlayerStates;
     }
 
     #endregion

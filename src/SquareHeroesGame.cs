@@ -167,7 +167,7 @@ namespace SquareHeroes
                 }
             }
 
-            base.Resources = SquareHeroes.Resources.Strings.ResourceManager;
+            base.Resources = Strings.ResourceManager;
 
             SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(OnSignedInGamerSignedIn);
             SignedInGamer.SignedOut += new EventHandler<SignedOutEventArgs>(OnSignedInGamerSignedOut);
@@ -450,7 +450,7 @@ namespace SquareHeroes
             }
             CurrentLevel.Activate(fadeIndx);
 
-            isMouseKBInUse = GameStatus.Instance.IsInputDeviceInUse(Gnomic.Inputs.InputDevice.KeyMouse);
+            isMouseKBInUse = GameStatus.Instance.IsInputDeviceInUse(InputDevice.KeyMouse);
             if (!isMouseKBInUse)
             {
                 // Without keyboard-mouse players the cursor is parked at the bottom-right corner.
@@ -627,7 +627,7 @@ namespace SquareHeroes
 
             if (consoleScreen != null)
             {
-                if (Input.ButtonJustUpGeneric(Gnomic.Inputs.ButtonGeneric.Escape))
+                if (Input.ButtonJustUpGeneric(ButtonGeneric.Escape))
                 {
                     consoleScreen.IsFullConsoleVisible = !consoleScreen.IsFullConsoleVisible;
                 }
@@ -636,7 +636,7 @@ namespace SquareHeroes
                 {
                     // Enter opens chat only if the level had focus on the previous frame, so the
                     // Enter that closed another screen does not also open chat.
-                    if (PlayerInputState.KeyInputJustUp(PlayerInputs.Chat) || (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.Enter) && wasTopScreenLevelScreen))
+                    if (PlayerInputState.KeyInputJustUp(PlayerInputs.Chat) || (Input.KeyJustDown(Keys.Enter) && wasTopScreenLevelScreen))
                     {
                         consoleScreen.IsChatVisible = true;
                     }
@@ -1314,12 +1314,12 @@ namespace SquareHeroes
         [Conditional("TWEAK_KEYS")]
         private void HandleTweakKeys()
         {
-            if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.F11))
+            if (Input.KeyJustDown(Keys.F11))
             {
                 PlayerInstanceSettings localPlayer = GameStatus.Instance.FirstLocalHuman;
                 if (localPlayer != null && localPlayer.Profile != null)
                 {
-                    if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift))
+                    if (Input.KeyDown(Keys.LeftShift) || Input.KeyDown(Keys.RightShift))
                     {
                         localPlayer.Profile.Reset();
                     }
@@ -1329,9 +1329,9 @@ namespace SquareHeroes
                     }
                 }
             }
-            else if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftAlt) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightAlt))
+            else if (Input.KeyDown(Keys.LeftAlt) || Input.KeyDown(Keys.RightAlt))
             {
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                if (Input.KeyJustDown(Keys.PageUp))
                 {
                     // Below 0.1 speed steps by 0.01 and is capped at 0.1; above it, it steps by
                     // 0.1.
@@ -1349,7 +1349,7 @@ namespace SquareHeroes
                         consoleScreen.Notify(null, string.Format("Set game speed: {0}", gameSpeedModifier), Color.LightCyan);
                     }
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                else if (Input.KeyJustDown(Keys.PageDown))
                 {
                     if (gameSpeedModifier <= 0.1f)
                     {
@@ -1366,37 +1366,37 @@ namespace SquareHeroes
                     }
                 }
             }
-            else if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift))
+            else if (Input.KeyDown(Keys.LeftShift) || Input.KeyDown(Keys.RightShift))
             {
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                if (Input.KeyJustDown(Keys.PageUp))
                 {
                     Audio.AdjustVolumeSongs(0.1f);
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                else if (Input.KeyJustDown(Keys.PageDown))
                 {
                     Audio.AdjustVolumeSongs(-0.1f);
                 }
 
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.OemMinus))
+                if (Input.KeyJustDown(Keys.OemMinus))
                 {
                     GameStatus.Instance.Options.CurrentLanguage = GameStatus.Instance.Options.CurrentLanguage.NextEnumValue(false, true);
                     GameStatus.Instance.Options.ApplyLanguageChange();
                     Instance.ApplyLanguageChange();
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.OemPlus))
+                else if (Input.KeyJustDown(Keys.OemPlus))
                 {
                     GameStatus.Instance.Options.CurrentLanguage = GameStatus.Instance.Options.CurrentLanguage.NextEnumValue(true, true);
                     GameStatus.Instance.Options.ApplyLanguageChange();
                     Instance.ApplyLanguageChange();
                 }
             }
-            else if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftControl) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightControl))
+            else if (Input.KeyDown(Keys.LeftControl) || Input.KeyDown(Keys.RightControl))
             {
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                if (Input.KeyJustDown(Keys.PageUp))
                 {
                     Audio.AdjustVolumeFX(0.1f);
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                else if (Input.KeyJustDown(Keys.PageDown))
                 {
                     Audio.AdjustVolumeFX(-0.1f);
                 }
@@ -1405,7 +1405,7 @@ namespace SquareHeroes
             {
                 if (CurrentLevel != null)
                 {
-                    if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                    if (Input.KeyJustDown(Keys.PageUp))
                     {
                         float min = CurrentLevel.LevelController.Settings.ScreenDepthMin;
                         min += 5;
@@ -1415,7 +1415,7 @@ namespace SquareHeroes
                             CurrentLevel.LevelController.Settings.ScreenDepthMax = min;
                         }
                     }
-                    else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                    else if (Input.KeyJustDown(Keys.PageDown))
                     {
                         float min = CurrentLevel.LevelController.Settings.ScreenDepthMin;
                         // Minimum screen depth never falls below 2; raising it also raises the
