@@ -506,7 +506,7 @@ namespace SquareHeroes
 					Skill = scenario.BotSkill,
 					Faction = f,
 					Seed = Rand.Next(),
-					Character = (TournamentCharacter)((ushort)((startOffset + i) % 5 + 1)),
+					Character = (TournamentCharacter)((startOffset + i) % 5 + 1),
 					NetworkId = nextNetworkId++
 				});
 			}

@@ -574,7 +574,7 @@ namespace SquareHeroes
         TournamentCharacter GetUnusedBotCharacter() {
             int offset = Rand.Next(5);
             for (int i = 0; i < 5; ++i) {
-                TournamentCharacter character = (TournamentCharacter)((ushort)((offset + i) % 5 + 1));
+                TournamentCharacter character = (TournamentCharacter)((offset + i) % 5 + 1);
                 bool used = false;
                 foreach (Player p in AllPlayers) {
                     if (p.IsBot && p.PlayerInstanceSettings.BotInstance.Character == character) {

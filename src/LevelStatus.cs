@@ -75,7 +75,7 @@ namespace SquareHeroes
 			ls.Seconds = reader.ReadSingle();
 			ls.Faction = (Faction)reader.ReadInt32();
 			
-			int playerCount = (int)reader.ReadByte();
+			int playerCount = reader.ReadByte();
 			ls.PlayerStates = new KeyValuePair<ushort, PlayerState>[playerCount];
 			for (int i = 0; i < playerCount; i++)
 			{

@@ -88,7 +88,6 @@ namespace SquareHeroes
 
 		public static ushort AddBotPlayer( Player player )
 		{
-			bool isNetworkGame = GameStatus.Instance.IsNetworkGame;
 			++botCounter;
 			// Skips ids already taken, so a bot never replaces an existing player.
 			while( players.ContainsKey( botCounter ) )

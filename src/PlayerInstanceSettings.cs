@@ -241,7 +241,7 @@ namespace SquareHeroes
 
 				IsBot = packet.ReadBoolean(),
 				BotSkill = (BotSkill)packet.ReadByte(),
-				SkinId = (int)packet.ReadByte(),
+				SkinId = packet.ReadByte(),
 				JoinedAsSpectator = packet.ReadBoolean()
 			};
 

@@ -872,11 +872,10 @@ namespace SquareHeroes
         /// </summary>
         protected virtual void BeginLoadLevel(LevelScenario scenario)
         {
-            FadeScreen fs;
-            fs = GetScreen<FadeScreen>();
+            FadeScreen fs = GetScreen<FadeScreen>();
             if (fs.IsActivated)
             {
-                ((GameScreen)fs).BringToFront();
+                fs.BringToFront();
                 ProcessAddRemoveInserts();
                 EndLoadLevel(scenario);
             }
@@ -1516,7 +1515,7 @@ namespace SquareHeroes
         /// </summary>
         public string GetMapName(int levelId)
         {
-            if ((levelId >= 0 && levelId < Settings.Levels.Count))
+            if (levelId >= 0 && levelId < Settings.Levels.Count)
             {
                 return Resources.GetString("MapName_" + Settings.Levels[levelId].LevelName);
             }

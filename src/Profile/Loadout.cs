@@ -124,12 +124,12 @@ namespace SquareHeroes.Profile
 		{
 			return new Loadout()
 			{
-				Slot1 = (byte)reader.ReadByte(),
-				Slot2 = (byte)reader.ReadByte(),
-				Slot3 = (byte)reader.ReadByte(),
-				Slot4 = (byte)reader.ReadByte(),
-				Slot5 = (byte)reader.ReadByte(),
-				Slot6 = (byte)reader.ReadByte()
+				Slot1 = reader.ReadByte(),
+				Slot2 = reader.ReadByte(),
+				Slot3 = reader.ReadByte(),
+				Slot4 = reader.ReadByte(),
+				Slot5 = reader.ReadByte(),
+				Slot6 = reader.ReadByte()
 			};
 		}
 

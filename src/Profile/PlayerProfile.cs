@@ -219,8 +219,7 @@ namespace SquareHeroes.Profile
         {
             // First match in list order wins if two weapons share slot and SlotId. Null when none
             // match.
-            var weapon = Weapons.FirstOrDefault((w) => { return w.WeaponSlot == weaponSlot && w.SlotId == slotId; });
-            return weapon;
+            return Weapons.FirstOrDefault((w) => { return w.WeaponSlot == weaponSlot && w.SlotId == slotId; });
         }
 
         public static int GetWeaponSlotCount(WeaponSlot weaponSlot)
@@ -389,7 +388,7 @@ namespace SquareHeroes.Profile
                         }
                         else if (serializeVersion >= 9)
                         {
-                            profile.SteamId = (ulong?)profileRead.ReadUInt32();
+                            profile.SteamId = profileRead.ReadUInt32();
                         }
 
                         profile.GamerTag = profileRead.ReadString();
@@ -450,7 +449,7 @@ namespace SquareHeroes.Profile
                     // Always writes the newest layout. Field order must match the
                     // SERIALIZE_VERSION path of TryReadFromBytes, since the reader relies on order
                     // alone.
-                    profileWrite.Write((UInt16)SERIALIZE_VERSION);
+                    profileWrite.Write(SERIALIZE_VERSION);
                     if (SteamId.HasValue)
                     {
                         // A missing SteamId is written as false with no id bytes following.
