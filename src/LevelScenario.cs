@@ -168,8 +168,7 @@ namespace SquareHeroes
             ret.LevelId          = this.LevelId;
             ret.SessionType      = this.SessionType;
             ret.Mode             = this.Mode;
-            // Assigns the same WinConditionOption object, so if it is a class, the clone and the
-            // source share it.
+            // WinConditionOption is a struct, so the clone gets its own copy.
             ret.WinConditionOption         = this.WinConditionOption;
             ret.MaxPlayers       = this.MaxPlayers;
             ret.PseudoRandSeed   = this.PseudoRandSeed;

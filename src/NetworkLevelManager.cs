@@ -79,7 +79,7 @@ namespace SquareHeroes
 
 		public static ushort AddHumanPlayer( Player player )
 		{
-			// The gamer id is narrowed to ushort and overwrites any player already stored under
+			// The gamer id is widened to ushort and overwrites any player already stored under
 			// it.
 			var id = (ushort) player.NetworkGamer.Id;
 			players[id] = player;

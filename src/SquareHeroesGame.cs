@@ -1417,8 +1417,7 @@ namespace SquareHeroes
                     else if (Input.KeyJustDown(Keys.PageDown))
                     {
                         float min = CurrentLevel.LevelController.Settings.ScreenDepthMin;
-                        // Minimum screen depth never falls below 2; raising it also raises the
-                        // maximum so max never drops below min.
+                        // Minimum screen depth never falls below 2.
                         min = Math.Max(2, min - 5);
                         CurrentLevel.LevelController.Settings.ScreenDepthMin = min;
                     }

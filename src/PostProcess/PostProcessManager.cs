@@ -203,8 +203,8 @@ public class PostProcessManager
         ringTex = content.Load<Texture2D>("UI/ring_nm");
         spiralTex = content.Load<Texture2D>("UI/spiralFaded_nm");
 
-        // Repeated Initialise calls (from PreDraw after a failed start) would add another six
-        // distorters each time the device check passes.
+        // Reached once: a failed device check returns above before isInitialised is set, so
+        // PreDraw retries Initialise until the pool is built here.
         for (int i = 0; i < MAX_WARP_SPRITE_DISTORTERS; i++ )
         {
             spriteDistorters.Add(new WarpSpriteDistorter(screen));
