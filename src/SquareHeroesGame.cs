@@ -167,7 +167,7 @@ namespace SquareHeroes
                 }
             }
 
-            base.Resources = SquareHeroes.Resources.Strings.ResourceManager;
+            base.Resources = Strings.ResourceManager;
 
             SignedInGamer.SignedIn += new EventHandler<SignedInEventArgs>(OnSignedInGamerSignedIn);
             SignedInGamer.SignedOut += new EventHandler<SignedOutEventArgs>(OnSignedInGamerSignedOut);
@@ -267,7 +267,7 @@ namespace SquareHeroes
                     gamerDataProfile.GamerTag = gamer.Gamertag;
                 }
 
-                PlayerProfile storedProfile = playerProfiles.Find((profile1) => profile1.GamerTag == gamer.Gamertag);
+                PlayerProfile storedProfile = playerProfiles.Find((p) => p.GamerTag == gamer.Gamertag);
                 if (gamerDataProfile == null && storedProfile == null)
                 {
                     Instance.ShowMessage(Strings.MessageBox_Error_Title, "Profile data not found");
@@ -450,7 +450,7 @@ namespace SquareHeroes
             }
             CurrentLevel.Activate(fadeIndx);
 
-            isMouseKBInUse = GameStatus.Instance.IsInputDeviceInUse(Gnomic.Inputs.InputDevice.KeyMouse);
+            isMouseKBInUse = GameStatus.Instance.IsInputDeviceInUse(InputDevice.KeyMouse);
             if (!isMouseKBInUse)
             {
                 // Without keyboard-mouse players the cursor is parked at the bottom-right corner.
@@ -627,7 +627,7 @@ namespace SquareHeroes
 
             if (consoleScreen != null)
             {
-                if (Input.ButtonJustUpGeneric(Gnomic.Inputs.ButtonGeneric.Escape))
+                if (Input.ButtonJustUpGeneric(ButtonGeneric.Escape))
                 {
                     consoleScreen.IsFullConsoleVisible = !consoleScreen.IsFullConsoleVisible;
                 }
@@ -636,7 +636,7 @@ namespace SquareHeroes
                 {
                     // Enter opens chat only if the level had focus on the previous frame, so the
                     // Enter that closed another screen does not also open chat.
-                    if (PlayerInputState.KeyInputJustUp(PlayerInputs.Chat) || (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.Enter) && wasTopScreenLevelScreen))
+                    if (PlayerInputState.KeyInputJustUp(PlayerInputs.Chat) || (Input.KeyJustDown(Keys.Enter) && wasTopScreenLevelScreen))
                     {
                         consoleScreen.IsChatVisible = true;
                     }
@@ -872,11 +872,10 @@ namespace SquareHeroes
         /// </summary>
         protected virtual void BeginLoadLevel(LevelScenario scenario)
         {
-            FadeScreen fs;
-            fs = GetScreen<FadeScreen>();
+            FadeScreen fs = GetScreen<FadeScreen>();
             if (fs.IsActivated)
             {
-                ((GameScreen)fs).BringToFront();
+                fs.BringToFront();
                 ProcessAddRemoveInserts();
                 EndLoadLevel(scenario);
             }
@@ -1314,24 +1313,24 @@ namespace SquareHeroes
         [Conditional("TWEAK_KEYS")]
         private void HandleTweakKeys()
         {
-            if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.F11))
+            if (Input.KeyJustDown(Keys.F11))
             {
-                PlayerInstanceSettings localPlayer1 = GameStatus.Instance.FirstLocalHuman;
-                if (localPlayer1 != null && localPlayer1.Profile != null)
+                PlayerInstanceSettings localPlayer = GameStatus.Instance.FirstLocalHuman;
+                if (localPlayer != null && localPlayer.Profile != null)
                 {
-                    if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift))
+                    if (Input.KeyDown(Keys.LeftShift) || Input.KeyDown(Keys.RightShift))
                     {
-                        localPlayer1.Profile.Reset();
+                        localPlayer.Profile.Reset();
                     }
                     else
                     {
-                        localPlayer1.Profile.Level = (ushort)PlayerProfile.HighestLevel;
+                        localPlayer.Profile.Level = (ushort)PlayerProfile.HighestLevel;
                     }
                 }
             }
-            else if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftAlt) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightAlt))
+            else if (Input.KeyDown(Keys.LeftAlt) || Input.KeyDown(Keys.RightAlt))
             {
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                if (Input.KeyJustDown(Keys.PageUp))
                 {
                     // Below 0.1 speed steps by 0.01 and is capped at 0.1; above it, it steps by
                     // 0.1.
@@ -1349,7 +1348,7 @@ namespace SquareHeroes
                         consoleScreen.Notify(null, string.Format("Set game speed: {0}", gameSpeedModifier), Color.LightCyan);
                     }
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                else if (Input.KeyJustDown(Keys.PageDown))
                 {
                     if (gameSpeedModifier <= 0.1f)
                     {
@@ -1366,37 +1365,37 @@ namespace SquareHeroes
                     }
                 }
             }
-            else if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftShift) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightShift))
+            else if (Input.KeyDown(Keys.LeftShift) || Input.KeyDown(Keys.RightShift))
             {
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                if (Input.KeyJustDown(Keys.PageUp))
                 {
                     Audio.AdjustVolumeSongs(0.1f);
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                else if (Input.KeyJustDown(Keys.PageDown))
                 {
                     Audio.AdjustVolumeSongs(-0.1f);
                 }
 
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.OemMinus))
+                if (Input.KeyJustDown(Keys.OemMinus))
                 {
                     GameStatus.Instance.Options.CurrentLanguage = GameStatus.Instance.Options.CurrentLanguage.NextEnumValue(false, true);
                     GameStatus.Instance.Options.ApplyLanguageChange();
                     Instance.ApplyLanguageChange();
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.OemPlus))
+                else if (Input.KeyJustDown(Keys.OemPlus))
                 {
                     GameStatus.Instance.Options.CurrentLanguage = GameStatus.Instance.Options.CurrentLanguage.NextEnumValue(true, true);
                     GameStatus.Instance.Options.ApplyLanguageChange();
                     Instance.ApplyLanguageChange();
                 }
             }
-            else if (Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.LeftControl) || Input.KeyDown(Microsoft.Xna.Framework.Input.Keys.RightControl))
+            else if (Input.KeyDown(Keys.LeftControl) || Input.KeyDown(Keys.RightControl))
             {
-                if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                if (Input.KeyJustDown(Keys.PageUp))
                 {
                     Audio.AdjustVolumeFX(0.1f);
                 }
-                else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                else if (Input.KeyJustDown(Keys.PageDown))
                 {
                     Audio.AdjustVolumeFX(-0.1f);
                 }
@@ -1405,7 +1404,7 @@ namespace SquareHeroes
             {
                 if (CurrentLevel != null)
                 {
-                    if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageUp))
+                    if (Input.KeyJustDown(Keys.PageUp))
                     {
                         float min = CurrentLevel.LevelController.Settings.ScreenDepthMin;
                         min += 5;
@@ -1415,11 +1414,10 @@ namespace SquareHeroes
                             CurrentLevel.LevelController.Settings.ScreenDepthMax = min;
                         }
                     }
-                    else if (Input.KeyJustDown(Microsoft.Xna.Framework.Input.Keys.PageDown))
+                    else if (Input.KeyJustDown(Keys.PageDown))
                     {
                         float min = CurrentLevel.LevelController.Settings.ScreenDepthMin;
-                        // Minimum screen depth never falls below 2; raising it also raises the
-                        // maximum so max never drops below min.
+                        // Minimum screen depth never falls below 2.
                         min = Math.Max(2, min - 5);
                         CurrentLevel.LevelController.Settings.ScreenDepthMin = min;
                     }
@@ -1491,13 +1489,13 @@ namespace SquareHeroes
                 }
                 else
                 {
-                    foreach (PlayerInstanceSettings player2 in GameStatus.Instance.Players)
+                    foreach (PlayerInstanceSettings candidate in GameStatus.Instance.Players)
                     {
                         // Outside team modes only bots whose character is set are considered for
                         // kicking.
-                        if (player2.IsBot && player2.BotInstance.Character != TournamentCharacter.None)
+                        if (candidate.IsBot && candidate.BotInstance.Character != TournamentCharacter.None)
                         {
-                            NetworkLevelManager.TryGetPlayer(player2.NetworkGamerId, out player);
+                            NetworkLevelManager.TryGetPlayer(candidate.NetworkGamerId, out player);
                             break;
                         }
                     }
@@ -1516,7 +1514,7 @@ namespace SquareHeroes
         /// </summary>
         public string GetMapName(int levelId)
         {
-            if ((levelId >= 0 && levelId < Settings.Levels.Count))
+            if (levelId >= 0 && levelId < Settings.Levels.Count)
             {
                 return Resources.GetString("MapName_" + Settings.Levels[levelId].LevelName);
             }
