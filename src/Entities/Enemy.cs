@@ -94,7 +94,7 @@ namespace SquareHeroes.Entities
 
       // True when the path was regenerated this frame. The host then sends the new path to
       // clients.
-      bool requiresNewBets = false;
+      bool regeneratedPath = false;
 
       // Network clients never generate paths; they use what NetworkEnemyStateUpdate reads.
       if (!IsNetworkSlave)
@@ -102,11 +102,11 @@ namespace SquareHeroes.Entities
         if (!currentPath.IsValid)
         {
           currentPath.GeneratePathStartingAt(this.Position, 3);
-          requiresNewBets = true;
+          regeneratedPath = true;
         }
         else if (currentPath.RequiresNewWaypoints)
         {
-          requiresNewBets = true;
+          regeneratedPath = true;
           targetPlayer = null;
 
           if (Settings.AttackClosestPlayer)
@@ -131,7 +131,7 @@ namespace SquareHeroes.Entities
                                                           this.currentMaxSpeed,
                                                           dt);
       }
-      return requiresNewBets;
+      return regeneratedPath;
     }
 
     #region Life Cycle

@@ -226,8 +226,8 @@ namespace SquareHeroes.Entities
                 double progress = this.Settings.EnemiesPerSecondMaxTime > 0 ? Math.Min(this.Settings.EnemiesPerSecondMaxTime, parentScreen.TotalTime) / this.Settings.EnemiesPerSecondMaxTime : 1.0; //ranges 0 to 1
                 // The lerp is over enemies per second, so the value is a rate and its reciprocal
                 // is returned as the period.
-                var spawnPeriod = MathHelper.Lerp(this.Settings.EnemiesPerSecond, this.Settings.EnemiesPerSecond + this.Settings.EnemiesPerSecondMaxExtra, (float) progress);
-                return 1.0f/spawnPeriod;
+                var spawnRate = MathHelper.Lerp(this.Settings.EnemiesPerSecond, this.Settings.EnemiesPerSecond + this.Settings.EnemiesPerSecondMaxExtra, (float) progress);
+                return 1.0f/spawnRate;
             }
             
             //otherwise a constant value is used

@@ -186,7 +186,7 @@ namespace SquareHeroes.Entities
             Reset();
             // Put me back to sleep
             Deactivate();
-            manager.OnGnomeHuntd();
+            manager.OnGnomeHunted();
 
             // The end-of-level check comes last so it sees the score that was just added.
             levelScreen.LevelController.DetectEndLevelOnScoreOrKill();
@@ -231,7 +231,7 @@ namespace SquareHeroes.Entities
             {
                 var highestFaction = Faction.None;
                 var highestFactionCount = 0;
-                var opponentCount = 0;
+                var leadMargin = 0;
 
                 // A count equal to the current highest clears the leader, so two factions with the
                 // same number of players cancel each other out.
@@ -240,14 +240,14 @@ namespace SquareHeroes.Entities
                     if (pair.Value == highestFactionCount)
                     {
                         highestFaction = Faction.None;
-                        opponentCount = 0;
+                        leadMargin = 0;
                     }
                     else if (pair.Value > highestFactionCount)
                     {
                         highestFaction = (Faction)pair.Key;
                         highestFactionCount = pair.Value;
                         // The leader's margin over everyone else in range.
-                        opponentCount = highestFactionCount - (playersInZone.Count - highestFactionCount);
+                        leadMargin = highestFactionCount - (playersInZone.Count - highestFactionCount);
                     }
                 }
 
@@ -255,7 +255,7 @@ namespace SquareHeroes.Entities
                 // and falls back otherwise.
                 if (amountCaptured > 0)
                 {
-                    if (opponentCount == 0)
+                    if (leadMargin == 0)
                     {
                         return;
                     }
@@ -266,11 +266,11 @@ namespace SquareHeroes.Entities
                         amountCaptured += dt;
 
                         // Speed up for extra players
-                        if (opponentCount > 1)
+                        if (leadMargin > 1)
                         {
                             // Each extra player adds half the base rate, e.g. three players gain 1
                             // + 2 × 0.5 = 2 seconds of progress per second.
-                            amountCaptured += (opponentCount - 1) * 0.5f * dt;
+                            amountCaptured += (leadMargin - 1) * 0.5f * dt;
                         }
 
                         if (amountCaptured >= GnomeSettings.TimeToCapture)
@@ -290,9 +290,9 @@ namespace SquareHeroes.Entities
                         // Rollback
                         amountCaptured -= dt;
 
-                        if (opponentCount > 1)
+                        if (leadMargin > 1)
                         {
-                            amountCaptured -= (opponentCount - 1) * 0.5f * dt;
+                            amountCaptured -= (leadMargin - 1) * 0.5f * dt;
                         }
 
                         if (amountCaptured <= 0)
@@ -304,7 +304,7 @@ namespace SquareHeroes.Entities
                 else
                 {
                     // Nobody leads, so no new capture starts on a tie.
-                    if (opponentCount == 0)
+                    if (leadMargin == 0)
                     {
                         return;
                     }
@@ -312,9 +312,9 @@ namespace SquareHeroes.Entities
                     currentFactionCapturing = highestFaction;
                     amountCaptured += dt;
 
-                    if (opponentCount > 1)
+                    if (leadMargin > 1)
                     {
-                        amountCaptured += (opponentCount - 1) * 0.5f * dt;
+                        amountCaptured += (leadMargin - 1) * 0.5f * dt;
                     }
 
                     StartCapturing();
@@ -707,19 +707,19 @@ namespace SquareHeroes.Entities
                 {
                     if (player.IsLocalHumanPlayer)
                     {
-                        var captureAnimation = false;
+                        var isCapturing = false;
 
                         if (GameStatus.Instance.IsAnyTeamMode)
                         {
                             // Only local players on the side making progress feel the rumble.
-                            captureAnimation = currentFactionCapturing == player.Faction;
+                            isCapturing = currentFactionCapturing == player.Faction;
                         }
                         else
                         {
-                            captureAnimation = currentPlayerCapturing == player;
+                            isCapturing = currentPlayerCapturing == player;
                         }
 
-                        if (captureAnimation)
+                        if (isCapturing)
                         {
                             // Rumble grows with progress up to half strength, e.g. halfway through
                             // a capture gives 0.25.

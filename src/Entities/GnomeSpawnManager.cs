@@ -101,7 +101,7 @@ namespace SquareHeroes.Entities
         }
 
 
-        public void OnGnomeHuntd()
+        public void OnGnomeHunted()
         {
             StartSpawningGnome();
         }
@@ -142,9 +142,9 @@ namespace SquareHeroes.Entities
             var aiPathManager = parentScreen.GetEntity<AIPathManager>();
 
             gnomeClosestWaypoints = new List<PathWaypoint>();
-            foreach (var gnomePosition in gnomeLevelMarkers)
+            foreach (var gnomeMarker in gnomeLevelMarkers)
             {
-                var gnomeClosestWaypoint = aiPathManager.GetClosestWaypoint(gnomePosition.Position, true);
+                var gnomeClosestWaypoint = aiPathManager.GetClosestWaypoint(gnomeMarker.Position, true);
                 gnomeClosestWaypoints.Add(gnomeClosestWaypoint);
             }
         }
@@ -294,18 +294,18 @@ namespace SquareHeroes.Entities
             }
             else
             {
-                var gnomeVelocityFlat = worldPosition - parentScreen.Camera3D.Position.AsVec2();
+                var gnomeDirectionFlat = worldPosition - parentScreen.Camera3D.Position.AsVec2();
 
-                if (gnomeVelocityFlat.LengthSquared() > 0.01f)
+                if (gnomeDirectionFlat.LengthSquared() > 0.01f)
                 {
 
-                    gnomeVelocityFlat.Normalize();
-                    arrow.RotRadians = VectorUtils.GetRotationAngle(gnomeVelocityFlat) - MathHelper.PiOver2;
+                    gnomeDirectionFlat.Normalize();
+                    arrow.RotRadians = VectorUtils.GetRotationAngle(gnomeDirectionFlat) - MathHelper.PiOver2;
 
                     // Direction is the center of the screen
                     var center = new Vector2(parentScreen.ParentGame.ScreenWidth * 0.5f, parentScreen.ParentGame.ScreenHeight * 0.5f);
                     arrow.Position = center;
-                    Vector2 displacement = new Vector2(gnomeVelocityFlat.X, -gnomeVelocityFlat.Y);
+                    Vector2 displacement = new Vector2(gnomeDirectionFlat.X, -gnomeDirectionFlat.Y);
 
                     // Arrow should stay inside the bounds of the left/right or top/bottom of the screen
                     float maxOffCenterCos = (float)Math.Cos(Math.Atan(1f/parentScreen.ParentGame.ScreenAspectRatio));

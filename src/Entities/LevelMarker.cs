@@ -83,25 +83,25 @@ namespace SquareHeroes.Entities
 			if(SquareHeroesGame.Instance.IsInEditor)
 			{
 				// create editor view via clip
-				var hs = new ClipEntity3DSettings() {
+				var clipSettings = new ClipEntity3DSettings() {
 					Position = Settings.Position
 				};
 				// Marker types not listed get a clip with no clip file set.
 				switch(Settings.MarkerType)
 				{
 					case LevelMarkerType.CrateSpawn:
-						hs.ClipFile = "Clips\\propAmmo";
-						hs.DefaultAnim = "crate";
+						clipSettings.ClipFile = "Clips\\propAmmo";
+						clipSettings.DefaultAnim = "crate";
 						break;
 					case LevelMarkerType.GnomeSpawn:
-						hs.ClipFile = "Clips\\propArtifacts";
-						hs.DefaultAnim = "gnome";
+						clipSettings.ClipFile = "Clips\\propArtifacts";
+						clipSettings.DefaultAnim = "gnome";
 						break;
 					case LevelMarkerType.PlayerSpawn:
-						hs.ClipFile = "Clips\\player";
+						clipSettings.ClipFile = "Clips\\player";
 						break;
 				}
-				childClip = (ClipEntity3D) hs.CreateEntity();
+				childClip = (ClipEntity3D) clipSettings.CreateEntity();
 				childClip.Initialize(parentScreen);
 				childClip.Activate();
 			}

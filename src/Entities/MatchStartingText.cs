@@ -61,8 +61,8 @@ namespace SquareHeroes.Entities
                             {
                                 // Records which players were already active when the round began,
                                 // before the round-start callback runs.
-                                foreach (Player pla in levelscreen.AllPlayers)
-                                    pla.StartedWhenRoundStarted = pla.IsActivated;
+                                foreach (Player player in levelscreen.AllPlayers)
+                                    player.StartedWhenRoundStarted = player.IsActivated;
                             }
                             this.onTimeUpCallback();
                             // Cleared so the callback fires once only, even if Show is not called

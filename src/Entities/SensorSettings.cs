@@ -39,8 +39,8 @@ namespace SquareHeroes.Entities
                 if (this.CreatedEntity == null)
                     return;
 
-                Sensor x = this.CreatedEntity as Sensor;
-                x.CreatePhysics();
+                Sensor sensor = this.CreatedEntity as Sensor;
+                sensor.CreatePhysics();
             }
         }
         [ContentSerializerIgnore]

@@ -17,7 +17,7 @@ namespace SquareHeroes.Entities
   {
     private Vector2 displayOffset;
     private Vector2 displayOffsetVelocity;
-    private Vector2 displayOffsetVecocityStart;
+    private Vector2 displayOffsetVelocityStart;
     private bool displayOffsetActive = false;
     public SquareHeroesEntitySettings Settings;
 
@@ -457,7 +457,7 @@ namespace SquareHeroes.Entities
 
         // The offset is damped like a spring. Once it crosses back past the origin, against the
         // starting nudge direction, it snaps to zero and stops.
-        if (Vector2.Dot(displayOffset, displayOffsetVecocityStart) < 0)
+        if (Vector2.Dot(displayOffset, displayOffsetVelocityStart) < 0)
         {
           displayOffset = Vector2.Zero;
           displayOffsetActive = false;
@@ -473,7 +473,7 @@ namespace SquareHeroes.Entities
     public void NudgeDisplay(Vector2 nudgeVel)
     {
       displayOffsetActive = true;
-      displayOffsetVecocityStart = nudgeVel;
+      displayOffsetVelocityStart = nudgeVel;
       displayOffsetVelocity = nudgeVel;
     }
 

@@ -270,7 +270,7 @@ namespace SquareHeroes.Entities
 			wasFlipped = parentEntity.FlipX;
 		}
 
-		private void EnableEmitter(ParticleEmitterEntity emitter, bool enable, float rateModifier)
+		private void EnableEmitter(ParticleEmitterEntity emitter, bool enable, float emitRate)
 		{
 			if (emitter != null)
 			{
@@ -282,7 +282,7 @@ namespace SquareHeroes.Entities
 				{
 					// The rate is only written while enabled. A disabled emitter keeps its last
 					// rate until it is re-enabled.
-					emitter.emitter.EmitRate = rateModifier;
+					emitter.emitter.EmitRate = emitRate;
 				}
 			}
 		}
