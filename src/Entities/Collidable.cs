@@ -304,8 +304,7 @@ namespace SquareHeroes.Entities
             // Puts the middle on the spawn average, e.g. spawn (4,10) minus (0,2.5) gives Position
             // (4,7.5).
             teleporterSettings.Position = avgSpawnPos - teleporterSettings.OffsetOfMiddle;
-            Teleporter teleporter = levelScreen.CreateAndInitialiseEntity(teleporterSettings) as Teleporter;
-            return teleporter;
+            return levelScreen.CreateAndInitialiseEntity(teleporterSettings) as Teleporter;
         }
 
         public override void Initialize(Gnomic.GameScreen parentScreen)

@@ -47,7 +47,7 @@ namespace SquareHeroes.Entities
             // With no crates spawned, the arrays are left null after reading.
             if (s.HasAnyCratesSpawned)
                 {
-                int count = (int)reader.ReadByte ();
+                int count = reader.ReadByte ();
                 s.CratesSpawnIds = new byte [count];
                 s.CratesPositions = new byte [count];
                 s.CratesPickUpIds = new byte [count];

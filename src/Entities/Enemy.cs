@@ -330,7 +330,7 @@ namespace SquareHeroes.Entities
       }
     }
 
-    public override float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Gnomic.Entities.Entity implement)
+    public override float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Entity implement)
     {
       if (!isAlive)
         return 0;
@@ -532,7 +532,7 @@ namespace SquareHeroes.Entities
       facing = newFacing;
       bool left = facing.X < 0;
       FlipX = left;
-      float rad = Gnomic.Util.VectorUtils.GetRotationAngle(facing);
+      float rad = VectorUtils.GetRotationAngle(facing);
       if (left)
       {
         // When facing left the sprite is flipped, so the angle is mirrored. The tilt is then

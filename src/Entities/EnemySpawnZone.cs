@@ -301,7 +301,7 @@ namespace SquareHeroes.Entities
                     var spawnPos = this.GetRandomSpawnPos();
                     // The delay is at most half the period, so each pending enemy appears before
                     // the next spawn is due. A 0.3s period gives 0.15s instead of 0.2s.
-                    var spawnDelay = (float) Math.Min(SPAWN_DELAY, spawnPeriod * 0.5f);
+                    var spawnDelay = Math.Min(SPAWN_DELAY, spawnPeriod * 0.5f);
                     if (controller.IsActivated) {
                         enemyToSpawn = controller.FetchEnemyFromCache (this.Settings.EnemyPoolName);
                         if (enemyToSpawn != null) {

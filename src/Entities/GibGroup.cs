@@ -22,7 +22,7 @@ namespace SquareHeroes.Entities
         }
     }
 
-    public class GibGroup : Gnomic.Entities.Entity
+    public class GibGroup : Entity
     {
         public GibGroupSettings Settings;
 

@@ -69,7 +69,7 @@ namespace SquareHeroes.Entities
 				return ret;
 			}
 
-			int readLength = (int)reader.ReadByte ();
+			int readLength = reader.ReadByte ();
 			ret.PlayersInZone = new ushort[readLength];
 			for ( int i = 0; i < readLength; i ++ )
 			{
@@ -78,8 +78,8 @@ namespace SquareHeroes.Entities
 
 			if ( GameStatus.Instance.IsAnyTeamMode )
 			{
-				ret.RedInZone = (int)reader.ReadByte ();
-				ret.BlueInZone = (int)reader.ReadByte ();
+				ret.RedInZone = reader.ReadByte ();
+				ret.BlueInZone = reader.ReadByte ();
 				ret.FactionCapturing = (Faction)reader.ReadInt32 ();
 			}
 			else

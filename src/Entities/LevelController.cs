@@ -2254,8 +2254,7 @@ namespace SquareHeroes.Entities
 			CacheList<Enemy> enemyList = Enemies[poolName];
 			if (enemy == null)
 			{
-				Enemy newEnemy = enemyList.Fetch();
-				return newEnemy;
+				return enemyList.Fetch();
 			}
 			else
 			{
@@ -2759,7 +2758,7 @@ namespace SquareHeroes.Entities
                         GnomeSpawnManagerSettings settings = new GnomeSpawnManagerSettings();
 						settings.ActivateByDefault = false;
                         this.gnomeSpawnManager = (GnomeSpawnManager)settings.CreateEntity();
-                        this.gnomeSpawnManager.Initialize((GameScreen)this.levelScreen);
+                        this.gnomeSpawnManager.Initialize(this.levelScreen);
                         break;
                     }
             }

@@ -85,7 +85,7 @@ namespace SquareHeroes.Entities
         internal static MatchStartingText CreateInstance(GameScreen parentScreen, string fontName)
         {
             return (MatchStartingText)parentScreen.AddText(fontName, STARTING_IN_5, Color.White, new Vector2(0.05f),
-                new Vector2(-0.45f, -0.48f), new Vector2(0.9f, 0.2f), Gnomic.Util.HorizontalAlignment.Center,
+                new Vector2(-0.45f, -0.48f), new Vector2(0.9f, 0.2f), HorizontalAlignment.Center,
                 true, false, "SquareHeroes.Entities.MatchStartingText, SquareHeroesTypes");
         }
 

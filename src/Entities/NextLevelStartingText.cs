@@ -25,7 +25,7 @@ namespace SquareHeroes.Entities
 
         internal static NextLevelStartingText CreateInstance(Gnomic.GameScreen parentScreen, string fontName)
         {
-            Microsoft.Xna.Framework.Vector2 scale = new Vector2(0.03f);
+            Vector2 scale = new Vector2(0.03f);
 
             // The text starts as " 5..." so the pixel size measured below has a realistic width
             // before the first Update rewrites it.
@@ -34,21 +34,21 @@ namespace SquareHeroes.Entities
                 NEXT_MATCH_STARTING_PRE_TEXT + " 5...",                         // Text
                 Color.White,                                                    // Color
                 scale,                                                          // scale
-                Microsoft.Xna.Framework.Vector2.Zero,                           // Position
-                Microsoft.Xna.Framework.Vector2.Zero,                           // Pivot
+                Vector2.Zero,                                                   // Position
+                Vector2.Zero,                                                   // Pivot
                 Gnomic.Util.HorizontalAlignment.Centre,
                 true,                                                           // IsCentredOnPosition
                 false,                                                          // UsingWorldCoords
                 "SquareHeroes.Entities.NextLevelStartingText, SquareHeroesTypes");   // Entity type
 
-            Microsoft.Xna.Framework.Vector2 pixelSize = ins.CalculatePixelSize();
+            Vector2 pixelSize = ins.CalculatePixelSize();
 
             // Centred horizontally from the measured width and placed at 90% of screen height,
             // e.g. 1280x720 with a 400px wide text gives x = 440, y = 648.
             float xPos = SquareHeroesGame.Instance.ScreenWidth / 2.0f - pixelSize.X / 2.0f;
             float yPos = 0.9f * SquareHeroesGame.Instance.ScreenHeight;
 
-            ins.Position = new Microsoft.Xna.Framework.Vector2(xPos, yPos);
+            ins.Position = new Vector2(xPos, yPos);
             ins.Settings.SetPositionFromPixelPos(ins.Position, SquareHeroesGame.Instance.ScreenWidth, SquareHeroesGame.Instance.ScreenHeight);
 
             return ins;

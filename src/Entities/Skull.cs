@@ -25,10 +25,10 @@ namespace SquareHeroes.Entities
 		public void SetPlayer( Player player )
 		{
 			this.player = player;
-			deathAnimDuration = (float)player.DeathAnimDuration;
+			deathAnimDuration = player.DeathAnimDuration;
 		}
 
-		public override void Initialize( Gnomic.GameScreen parentScreen )
+		public override void Initialize( GameScreen parentScreen )
 		{
 			base.Initialize( parentScreen );
 		}

@@ -297,8 +297,8 @@ namespace SquareHeroes.Entities
                 // Converts pixels to meters around the centroid and negates Y, the centroid's too,
                 // because screen Y points down. With a scale of 64, a vertex 64 px right of the
                 // centroid ends up 1 m right of it.
-                verts.Scale(new Vector2(1f / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER, -1f / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER));
-                verts.Translate(new Vector2(centroid.X, -centroid.Y) / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER);
+                verts.Scale(new Vector2(1f / ClipEntity3D.PIXELS_PER_METER, -1f / ClipEntity3D.PIXELS_PER_METER));
+                verts.Translate(new Vector2(centroid.X, -centroid.Y) / ClipEntity3D.PIXELS_PER_METER);
 
                 settings.Fixtures[i].Verts = verts.ToArray();
               }
@@ -510,10 +510,9 @@ namespace SquareHeroes.Entities
       set { hitPointsCurrent = value * hitPointsMaximum; }
     }
 
-    public virtual float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Gnomic.Entities.Entity implement)
+    public virtual float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Entity implement)
     {
-      var damageTaken = this.TakeDamage(damage, type, false, source, aggressor);
-      return damageTaken;
+      return this.TakeDamage(damage, type, false, source, aggressor);
     }
 
     protected virtual float TakeDamage(float damageHitpoints, DamageType type, bool forced, SquareHeroesEntity source, SquareHeroesEntity aggressor)
