@@ -304,8 +304,8 @@ namespace SquareHeroes.Entities
         }
 
         /// <summary>
-        /// For "Random" markers, pickup 3, 0 or 1 is chosen with equal odds. Unknown marker data
-        /// falls back to 0.
+        /// For "Random" markers, a coin, ammo or health pickup is chosen with equal odds. Unknown
+        /// marker data falls back to ammo.
         /// </summary>
         int GetPickupForSpawnMarker(LevelMarker levelMarker)
         {
@@ -313,20 +313,20 @@ namespace SquareHeroes.Entities
             if (data == "Random")
             {
                 int rng = Rand.Next(3);
-                if (rng == 0) return 3;
-                if (rng == 1) return 0;
-                       return 1;
+                if (rng == 0) return (int)PickupType.Coin;
+                if (rng == 1) return (int)PickupType.Ammo;
+                return (int)PickupType.Health;
             }
             else if (data == "Ammo")
             {
-                return 0;
+                return (int)PickupType.Ammo;
             }
             else if (data == "Health")
             {
-                return 1;
+                return (int)PickupType.Health;
             }
             else
-                return 0;
+                return (int)PickupType.Ammo;
         }
 
         string GetCrateAnimForSpawnMarker(LevelMarker levelMarker)

@@ -130,8 +130,8 @@ namespace SquareHeroes.Entities
 			// Stays disabled until OnActivate when created before activation.
 			if(!isActivated) m_field.Enabled = false;
 			m_field.CollisionCategories = Category.None;
-			// Only bodies in Cat9 are detected, and the field itself belongs to no category.
-			m_field.CollidesWith = Category.Cat9;
+			// Only pickups are detected, and the field itself belongs to no category.
+			m_field.CollidesWith = (Category)CollisionCategory.GravityFieldCollidesWith;
 		}
 		
 		Body m_field;

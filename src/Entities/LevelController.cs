@@ -1197,14 +1197,13 @@ namespace SquareHeroes.Entities
 					// Clients start partway into the countdown by the host latency plus the time
 					// already elapsed, capped at 5 s. Latency 0.1 with elapsed 2 gives 2.1.
 					// Elapsed 6 gives 5.
-					float match = 5f;
 					float secondsTillMatchStart = Network.HostLatency;
 					if(!float.IsNaN(secondsEllapsed))
 					{
 						secondsTillMatchStart += secondsEllapsed;
-						if(secondsTillMatchStart > match)
+						if(secondsTillMatchStart > START_LEVEL_COUNTDOWN)
 						{
-							secondsTillMatchStart = match;
+							secondsTillMatchStart = START_LEVEL_COUNTDOWN;
 						}
 					}
 
@@ -1665,7 +1664,7 @@ namespace SquareHeroes.Entities
                         if (!hasUnlocks &&
                             levelScreen.GetHumanPlayerCount() == levelScreen.GetLocalHumanPlayerCount())
                         {
-                            StartNextLevelCountDown(5f);
+                            StartNextLevelCountDown(COUNTDOWN_TO_NEXT_LEVEL_DURATION_SHORT);
                         }
                         else
                         {
@@ -1715,7 +1714,7 @@ namespace SquareHeroes.Entities
 				{
 					if (levelScreen.GetHumanPlayerCount() == 1 && !hasUnlocks)
 					{
-						StartNextLevelCountDown(5f);
+						StartNextLevelCountDown(COUNTDOWN_TO_NEXT_LEVEL_DURATION_SHORT);
 					}
 					else
 					{

@@ -110,7 +110,7 @@ namespace SquareHeroes.Entities
 
             Vector2 pos = controller.GetSpawnPos(ToRespawn);
             // Spawn proceeds over 2 seconds instead of instantly.
-            controller.StartSpawningPlayer(ToRespawn, pos, 2f);
+            controller.StartSpawningPlayer(ToRespawn, pos, LevelController.PLAYER_SPAWN_DURATION);
         }
 
     }
