@@ -15,9 +15,9 @@ namespace SquareHeroes.Entities
         public Byte[] CratesSpawnIds;
         public Byte[] CratesPositions;
         /// <summary>
-        /// Pickup slot is 0 when the crate is still available.
+        /// The pickup each crate holds, as a PickupType value.
         /// </summary>
-        public Byte[] CratesPickUpIds;//Ids of players who picked up (0 if not available)
+        public Byte[] CratesPickUpIds;
 
         public void WriteToPacket(PacketWriter writer)
             {

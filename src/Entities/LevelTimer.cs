@@ -41,7 +41,8 @@ namespace SquareHeroes.Entities
         {
             base.OnActivate();
             elapsedAtLastUpdate = TimeSpan.Zero;
-            // Restarted from zero like the mark, so time from an earlier activation is not taken off.
+            // Restarted from zero like elapsedAtLastUpdate, so time from an earlier activation is
+            // not taken off.
             stopwatch.Restart();
         }
 

@@ -84,8 +84,6 @@ namespace SquareHeroes.Entities
             // give each pickup its own collision group so two players don't pick up same loot simultaenously
             if (IsLoot)
             {
-                // A separate collision group for each loot item keeps two players from picking up
-                // the same loot at the same moment.
                 body.CollisionGroup = (short) (500 + Id);
             }
 

@@ -42,7 +42,7 @@ namespace SquareHeroes.Entities
         public int MaximumAmmo = 200;
 
         /// <summary>
-        /// Short and long kill-timer windows in seconds, presumably for counting kills toward the
+        /// Short and long kill-timer windows in seconds, within which kills count toward the
         /// streak thresholds below.
         /// </summary>
         [ContentSerializer(Optional = true)]

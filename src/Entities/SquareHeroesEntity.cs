@@ -334,7 +334,7 @@ namespace SquareHeroes.Entities
         // Settings hold rotation in degrees, while SetRotation and the editor setter take radians.
         this.body.Rotation = MathHelper.ToRadians(Settings.Rotation);
 
-        // None means "keep the body's own filter", so only explicit settings override it.
+        // Default means "keep the body's own filter", so only explicit settings override it.
         if (Settings.CollisionCategories != CollisionCategory.Default)
           CollisionCategories = Settings.CollisionCategories;
         if (Settings.CollidesWith != CollisionCategory.Default)
