@@ -15,9 +15,9 @@ namespace SquareHeroes.Entities
         public Byte[] CratesSpawnIds;
         public Byte[] CratesPositions;
         /// <summary>
-        /// Pickup slot is 0 when the crate is still available.
+        /// The pickup each crate holds, as a PickupType value.
         /// </summary>
-        public Byte[] CratesPickUpIds;//Ids of players who picked up (0 if not available)
+        public Byte[] CratesPickUpIds;
 
         public void WriteToPacket(PacketWriter writer)
             {
@@ -47,7 +47,7 @@ namespace SquareHeroes.Entities
             // With no crates spawned, the arrays are left null after reading.
             if (s.HasAnyCratesSpawned)
                 {
-                int count = (int)reader.ReadByte ();
+                int count = reader.ReadByte ();
                 s.CratesSpawnIds = new byte [count];
                 s.CratesPositions = new byte [count];
                 s.CratesPickUpIds = new byte [count];

@@ -94,7 +94,7 @@ namespace SquareHeroes.Entities
 
       // True when the path was regenerated this frame. The host then sends the new path to
       // clients.
-      bool requiresNewBets = false;
+      bool regeneratedPath = false;
 
       // Network clients never generate paths; they use what NetworkEnemyStateUpdate reads.
       if (!IsNetworkSlave)
@@ -102,11 +102,11 @@ namespace SquareHeroes.Entities
         if (!currentPath.IsValid)
         {
           currentPath.GeneratePathStartingAt(this.Position, 3);
-          requiresNewBets = true;
+          regeneratedPath = true;
         }
         else if (currentPath.RequiresNewWaypoints)
         {
-          requiresNewBets = true;
+          regeneratedPath = true;
           targetPlayer = null;
 
           if (Settings.AttackClosestPlayer)
@@ -131,7 +131,7 @@ namespace SquareHeroes.Entities
                                                           this.currentMaxSpeed,
                                                           dt);
       }
-      return requiresNewBets;
+      return regeneratedPath;
     }
 
     #region Life Cycle
@@ -330,7 +330,7 @@ namespace SquareHeroes.Entities
       }
     }
 
-    public override float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Gnomic.Entities.Entity implement)
+    public override float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Entity implement)
     {
       if (!isAlive)
         return 0;
@@ -532,7 +532,7 @@ namespace SquareHeroes.Entities
       facing = newFacing;
       bool left = facing.X < 0;
       FlipX = left;
-      float rad = Gnomic.Util.VectorUtils.GetRotationAngle(facing);
+      float rad = VectorUtils.GetRotationAngle(facing);
       if (left)
       {
         // When facing left the sprite is flipped, so the angle is mirrored. The tilt is then

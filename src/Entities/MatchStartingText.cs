@@ -61,8 +61,8 @@ namespace SquareHeroes.Entities
                             {
                                 // Records which players were already active when the round began,
                                 // before the round-start callback runs.
-                                foreach (Player pla in levelscreen.AllPlayers)
-                                    pla.StartedWhenRoundStarted = pla.IsActivated;
+                                foreach (Player player in levelscreen.AllPlayers)
+                                    player.StartedWhenRoundStarted = player.IsActivated;
                             }
                             this.onTimeUpCallback();
                             // Cleared so the callback fires once only, even if Show is not called
@@ -85,7 +85,7 @@ namespace SquareHeroes.Entities
         internal static MatchStartingText CreateInstance(GameScreen parentScreen, string fontName)
         {
             return (MatchStartingText)parentScreen.AddText(fontName, STARTING_IN_5, Color.White, new Vector2(0.05f),
-                new Vector2(-0.45f, -0.48f), new Vector2(0.9f, 0.2f), Gnomic.Util.HorizontalAlignment.Center,
+                new Vector2(-0.45f, -0.48f), new Vector2(0.9f, 0.2f), HorizontalAlignment.Center,
                 true, false, "SquareHeroes.Entities.MatchStartingText, SquareHeroesTypes");
         }
 

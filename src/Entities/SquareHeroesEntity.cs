@@ -17,7 +17,7 @@ namespace SquareHeroes.Entities
   {
     private Vector2 displayOffset;
     private Vector2 displayOffsetVelocity;
-    private Vector2 displayOffsetVecocityStart;
+    private Vector2 displayOffsetVelocityStart;
     private bool displayOffsetActive = false;
     public SquareHeroesEntitySettings Settings;
 
@@ -297,8 +297,8 @@ namespace SquareHeroes.Entities
                 // Converts pixels to meters around the centroid and negates Y, the centroid's too,
                 // because screen Y points down. With a scale of 64, a vertex 64 px right of the
                 // centroid ends up 1 m right of it.
-                verts.Scale(new Vector2(1f / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER, -1f / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER));
-                verts.Translate(new Vector2(centroid.X, -centroid.Y) / Gnomic.Entities.ClipEntity3D.PIXELS_PER_METER);
+                verts.Scale(new Vector2(1f / ClipEntity3D.PIXELS_PER_METER, -1f / ClipEntity3D.PIXELS_PER_METER));
+                verts.Translate(new Vector2(centroid.X, -centroid.Y) / ClipEntity3D.PIXELS_PER_METER);
 
                 settings.Fixtures[i].Verts = verts.ToArray();
               }
@@ -334,7 +334,7 @@ namespace SquareHeroes.Entities
         // Settings hold rotation in degrees, while SetRotation and the editor setter take radians.
         this.body.Rotation = MathHelper.ToRadians(Settings.Rotation);
 
-        // None means "keep the body's own filter", so only explicit settings override it.
+        // Default means "keep the body's own filter", so only explicit settings override it.
         if (Settings.CollisionCategories != CollisionCategory.Default)
           CollisionCategories = Settings.CollisionCategories;
         if (Settings.CollidesWith != CollisionCategory.Default)
@@ -457,7 +457,7 @@ namespace SquareHeroes.Entities
 
         // The offset is damped like a spring. Once it crosses back past the origin, against the
         // starting nudge direction, it snaps to zero and stops.
-        if (Vector2.Dot(displayOffset, displayOffsetVecocityStart) < 0)
+        if (Vector2.Dot(displayOffset, displayOffsetVelocityStart) < 0)
         {
           displayOffset = Vector2.Zero;
           displayOffsetActive = false;
@@ -473,7 +473,7 @@ namespace SquareHeroes.Entities
     public void NudgeDisplay(Vector2 nudgeVel)
     {
       displayOffsetActive = true;
-      displayOffsetVecocityStart = nudgeVel;
+      displayOffsetVelocityStart = nudgeVel;
       displayOffsetVelocity = nudgeVel;
     }
 
@@ -510,10 +510,9 @@ namespace SquareHeroes.Entities
       set { hitPointsCurrent = value * hitPointsMaximum; }
     }
 
-    public virtual float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Gnomic.Entities.Entity implement)
+    public virtual float DoHit(float damage, DamageType type, Vector2 origin, SquareHeroesEntity source, SquareHeroesEntity aggressor, Entity implement)
     {
-      var damageTaken = this.TakeDamage(damage, type, false, source, aggressor);
-      return damageTaken;
+      return this.TakeDamage(damage, type, false, source, aggressor);
     }
 
     protected virtual float TakeDamage(float damageHitpoints, DamageType type, bool forced, SquareHeroesEntity source, SquareHeroesEntity aggressor)
