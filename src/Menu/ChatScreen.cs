@@ -137,7 +137,7 @@ namespace SquareHeroes.Menu
 
         internal void OnChatMessageReceived(byte hue, string gamerTag, string msg, DateTime time)
         {
-            StringBuilder sb = Gnomic.Util.SingleStringBuilder.AcquireBuilder();
+            StringBuilder sb = SingleStringBuilder.AcquireBuilder();
             sb.Append(msg);
             TimeSpan timeDiff = DateTime.Now - time;
             // Messages under 120 s old show the bare gamertag. Older ones get the send time as a

@@ -223,7 +223,7 @@ namespace SquareHeroes.Menu
                     Network.JoinGameAsync(networkSession, this.OnJoinedGame);                
                 }
                 
-                SetMessage (SquareHeroes.Resources.Strings.FindGamesMenu_JoinMessage_InProgress);
+                SetMessage (Strings.FindGamesMenu_JoinMessage_InProgress);
             }
 
             UpdateButtonsIsEnabled();
@@ -236,16 +236,16 @@ namespace SquareHeroes.Menu
             string messageToSend = null;
             switch (result) {
                 case NetworkSessionJoinResult.SessionFull :
-                    messageToSend = SquareHeroes.Resources.Strings.FindGamesMenu_JoinError_SessionFull;
+                    messageToSend = Strings.FindGamesMenu_JoinError_SessionFull;
                     break;
                 case NetworkSessionJoinResult.SessionNotFound :
-                    messageToSend = SquareHeroes.Resources.Strings.FindGamesMenu_JoinError_SessionNotFound;
+                    messageToSend = Strings.FindGamesMenu_JoinError_SessionNotFound;
                     break;
                 case NetworkSessionJoinResult.SessionNotJoinable :
-                    messageToSend = SquareHeroes.Resources.Strings.FindGamesMenu_JoinError_SessionNotJoinable;
+                    messageToSend = Strings.FindGamesMenu_JoinError_SessionNotJoinable;
                     break;
                 case NetworkSessionJoinResult.Success:
-                    messageToSend = SquareHeroes.Resources.Strings.FindGamesMenu_JoinMessage_Success;
+                    messageToSend = Strings.FindGamesMenu_JoinMessage_Success;
                     break;
                 default: //OtherError:
                     messageToSend = failReason;

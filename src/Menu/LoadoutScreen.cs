@@ -50,7 +50,7 @@ namespace SquareHeroes.Menu
         private Image imgCoin;
         private Image imgAmmo;
 
-        public SquareHeroes.Profile.PlayerProfile CurrentProfile;
+        public PlayerProfile CurrentProfile;
         public Vector2 Offset; // Where this player's loadout is positioned
 
         public TeamSelectScreen TeamSelectScreen;
@@ -114,7 +114,7 @@ namespace SquareHeroes.Menu
 
         private void InitSlotItems(WeaponSlot slot)
         {
-            weaponsBySlot[slot] = SquareHeroes.Profile.PlayerProfile.Weapons.Where(w => w.WeaponSlot == slot).ToList();
+            weaponsBySlot[slot] = PlayerProfile.Weapons.Where(w => w.WeaponSlot == slot).ToList();
             // The image entity is named from the slot's byte value, such as "weapon1" when that
             // value is 1.
             weaponImages[slot] = GetEntity<Image>(string.Format("weapon{0}", (byte)slot));

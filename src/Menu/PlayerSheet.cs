@@ -38,7 +38,7 @@ namespace SquareHeroes.Menu
 
             //Find the sizes of all the various graphics, this is so they can be scaled and pixel matched consistently
 
-            foreach (var hat in SquareHeroes.Profile.PlayerProfile.Hats)
+            foreach (var hat in PlayerProfile.Hats)
                 {
                 // Hats whose graphic is missing from the sheet are skipped and never count toward
                 // the max size.
@@ -49,7 +49,7 @@ namespace SquareHeroes.Menu
                     }
                 }
 
-            foreach (var weaponsetting in SquareHeroes.Profile.PlayerProfile.Weapons)
+            foreach (var weaponsetting in PlayerProfile.Weapons)
                 {
                 string graphic = weaponsetting.WeaponGraphicName;
                 if (s_playerSheet.ContainsKey (graphic))

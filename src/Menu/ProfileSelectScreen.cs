@@ -87,7 +87,7 @@ namespace SquareHeroes.Menu
             mnuNewProfile.OnItemExecuted = OnNewProfilePressed;
 
             var mnuRetrieveProfile = GetEntity<MenuItem>("mnuRetrieveProfile");
-            mnuRetrieveProfile.OnItemExecuted = ((MenuItem mi) => { if (ValidateProfileCount()) { parentGame.GetScreen<SquareHeroes.Menu.ProfileRetrieveScreen>().Activate(); } });
+            mnuRetrieveProfile.OnItemExecuted = ((MenuItem mi) => { if (ValidateProfileCount()) { parentGame.GetScreen<ProfileRetrieveScreen>().Activate(); } });
 
             // Read once at initialisation; used only to rebuild data for stored gamers that have
             // none and are not guests.
