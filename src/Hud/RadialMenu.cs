@@ -96,7 +96,7 @@ namespace SquareHeroes.Hud
 			// Slot 0 is skipped. It has no weapon anim and is never played by the spoke loop.
 			for (int i = 1; i < SPOKE_COUNT; i++)
 			{
-				var weaponSettings = player.Profile.GetCurrentWeaponInSlot((WeaponSlot)(byte)i);
+				var weaponSettings = player.Profile.GetCurrentWeaponInSlot((WeaponSlot)i);
 
 				weaponAnims[i] = ClipInstance.Clip.AnimSet[weaponSettings.RadialMenuAnim];
 				weaponAnimsBlack[i] = ClipInstance.Clip.AnimSet[weaponSettings.RadialMenuAnim + "Black"];
@@ -272,7 +272,7 @@ namespace SquareHeroes.Hud
 
 				// Aim pointing past the highest unlocked spoke clamps to the last unlocked slot,
 				// so a locked weapon is never selected.
-				SelectedWeaponSlot = (WeaponSlot)(byte)Math.Min(index, UnlockLevel);
+				SelectedWeaponSlot = (WeaponSlot)Math.Min(index, UnlockLevel);
 
 				ClipInstance.CurrentAnim.SetCurrentFrame(animSelectSlot, (int)SelectedWeaponSlot);
 			}

@@ -58,7 +58,7 @@ namespace SquareHeroes.Menu
 				// Alpha is the elapsed time over the interval, clamped to 0..1. For example, 0.25
 				// s of a 0.5 s fade gives 0.5. Fading in raises the black overlay's opacity from 0
 				// to 1, and fading out lowers it.
-				float amount = MathHelper.Clamp((float)fadeTimer.Elapsed / (float)fadeTimer.Interval, 0.0f, 1.0f);
+				float amount = MathHelper.Clamp(fadeTimer.Elapsed / fadeTimer.Interval, 0.0f, 1.0f);
 				// Despite the name, "fading in" here means the black overlay fading in to cover
 				// the screen.
 				return isFadingIn ? amount : 1f - amount;

@@ -234,7 +234,7 @@ namespace SquareHeroes.Menu
                 // Items whose name does not end in a digit leave the stats unchanged.
                 if (int.TryParse(CurrentItem.Name.Substring(CurrentItem.Name.Length - 1), out weaponSlotId))
                 {
-                    var weaponSettings = CurrentProfile.GetCurrentWeaponInSlot((WeaponSlot)(byte)weaponSlotId);
+                    var weaponSettings = CurrentProfile.GetCurrentWeaponInSlot((WeaponSlot)weaponSlotId);
 
                     txtWeaponName.TextValue = parentGame.Resources.GetString(weaponSettings.WeaponName);
 
@@ -354,7 +354,7 @@ namespace SquareHeroes.Menu
 		private bool OnWeaponChanged(MenuOptionItem item, bool increment)
 		{
             var weaponSlotId = int.Parse(item.Name.Substring(item.Name.Length - 1));
-            var slot = (WeaponSlot)(byte)weaponSlotId;
+            var slot = (WeaponSlot)weaponSlotId;
 
             // modular increment based on increment option on our list
             var availableWeapons = weaponsBySlot[slot];

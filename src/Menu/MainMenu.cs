@@ -523,7 +523,7 @@ namespace SquareHeroes.Menu
 				this.txtBonusHourLabel.IsVisible = true;
 				this.txtBonusHourVal.IsVisible = true;
 				
-				this.bonusHourSecondsRemaining = (double)secondsUntilNextBonusHour;
+				this.bonusHourSecondsRemaining = secondsUntilNextBonusHour;
 				
 				UpdateBonusHourCounter(0);
 			}

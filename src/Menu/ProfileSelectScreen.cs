@@ -235,7 +235,7 @@ namespace SquareHeroes.Menu
 
             if (selectedRow >=0)
             {
-                var profile = profileList[(int)selectedRow];
+                var profile = profileList[selectedRow];
 
                 if (Guide.GetIsGuestGamertag(profile.Name))
                 {
@@ -285,7 +285,7 @@ namespace SquareHeroes.Menu
             // with no parsed profile and no guest gamertag are ignored.
             if (rowId > -1 && mnuProfilesGrid.MenuItemEnabled && !signInDisabled)
             {
-                var gamer = profileList[(int)rowId].StoredGamer;
+                var gamer = profileList[rowId].StoredGamer;
                 var hasAvi = gamer.Tag != null;
 
                 if (hasAvi || Guide.GetIsGuestGamertag(gamer.Gamertag))
