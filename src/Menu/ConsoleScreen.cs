@@ -96,7 +96,7 @@ namespace SquareHeroes.Menu
             // Places the left edge a tenth of the screen width in from the left side, e.g. an
             // aspect of 1.6 gives -0.8 + 0.16 = -0.64; with width 0.8 of the aspect the panel is
             // centred.
-            float posX = aspectRatio / 2 * -1 + 0.099999994f * aspectRatio;
+            float posX = aspectRatio / 2 * -1 + (1f - SIZE) / 2 * aspectRatio;
             float width = aspectRatio * SIZE;
 
             chatBackground = AddSprite("UI\\blackSquare", new Vector2(width, 0.04f),

@@ -259,9 +259,9 @@ namespace SquareHeroes.Menu
 			}
 			else if ( SquareHeroesGame.Instance.GetTopFocusNonConsoleScreen () == this )
 			{
-				// Button mapping 2 works as OK, but only while no row is awaiting a key and this
-				// screen has focus.
-				if ( Input.ButtonJustDownMapped ( 2 ) )
+				// Start works as OK, but only while no row is awaiting a key and this screen has
+				// focus.
+				if ( Input.ButtonJustDownMapped ( MappedButtons.Start ) )
 				{
 					OnOkClicked ( null );
 				}

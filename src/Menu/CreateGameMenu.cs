@@ -366,8 +366,8 @@ namespace SquareHeroes.Menu
                 GameStatus.Instance.Scenario = scenario;
 
                 NetworkSessionProperties props = new NetworkSessionProperties();
-                props[0] = (int)scenario.Mode;
-                props[1] = scenario.LevelId;
+                props[(int)NetworkGameProperty.GameMode] = (int)scenario.Mode;
+                props[(int)NetworkGameProperty.Level] = scenario.LevelId;
 
                 string password = this.txtPassword.TextLength > 0 ? this.txtPassword.TextValue : null;
                 NetworkSessionType type = scenario.SessionType == GameSessionType.LAN ? NetworkSessionType.SystemLink : NetworkSessionType.PlayerMatch;
