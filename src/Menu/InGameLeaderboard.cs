@@ -466,7 +466,7 @@ namespace SquareHeroes.Menu
 			LevelScreen currentLevel = SquareHeroesGame.Instance.CurrentLevel;
 
 			// Network games keep updating underneath the menu, because the menu cannot stop the
-			// session. Offline, a plain pause (None) blocks the update.
+			// session. Offline, a plain pause (Paused) blocks the update.
 			PassUpdate = PauseMode != PauseMode.Paused || GameStatus.Instance.IsNetworkGame;
 
 			redTeamScoreText.IsVisible = isTeamMode && PauseMode == PauseMode.EndLevel;
@@ -782,7 +782,7 @@ namespace SquareHeroes.Menu
 				mnuKick.MenuItemEnabled = mnuKick.MenuItemVisible && !Voting.IsVoteInProgress && selectedPlayer != null && !selectedPlayer.IsLocalHumanPlayer && !selectedPlayer.IsAlienKing;
 				mnuSwitchTeams.MenuItemEnabled = mnuSwitchTeams.MenuItemVisible && selectedPlayer != null && (selectedPlayer.IsLocalHumanPlayer || selectedPlayer.IsBot)
 					&& SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState == LevelState.InGame;
-				// Adding or removing bots is allowed only before the high-score entry state and
+				// Adding or removing bots is allowed only before the PostGame state and
 				// while no vote is running.
 				mnuAddBot.MenuItemEnabled = mnuAddBot.MenuItemVisible && !Voting.IsVoteInProgress && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState < LevelState.PostGame;
 			}

@@ -30,7 +30,8 @@ namespace SquareHeroes.Menu
             get
             {
                 // In game means a level exists and its controller has reached at least the
-                // Introducing state; this picks which music slider drives the live song volume.
+                // CountingDownToStartGame state; this picks which music slider drives the live
+                // song volume.
                 return SquareHeroesGame.Instance.CurrentLevel != null
                     && SquareHeroesGame.Instance.CurrentLevel.LevelController.LevelState >= LevelState.CountingDownToStartGame;
             }

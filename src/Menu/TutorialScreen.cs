@@ -293,7 +293,7 @@ namespace SquareHeroes.Menu
 
                     case TutorialState.WeaponToggle:
                         {
-                            // Any slot above Primary counts as having toggled the weapon.
+                            // Any slot above Melee counts as having toggled the weapon.
                             if (player.ActiveWeaponSlot > WeaponSlot.Melee)
                             {
                                 TransitionTo((TutorialState)((int)currentState + 1));
