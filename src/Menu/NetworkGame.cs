@@ -93,7 +93,7 @@ namespace SquareHeroes.Menu
         {
             // While quality of service is not yet available, both latency values keep their
             // previous contents, initially 999 and blank.
-            if (Session.QualityOfService.IsAvaliable)
+            if (Session.QualityOfService.IsAvailable)
             {
                 // Truncated to whole milliseconds.
                 Latency = (int)Session.QualityOfService.AverageRoundTripTime.TotalMilliseconds;

@@ -44,7 +44,7 @@ namespace Microsoft.Xna.Framework.Net
 
     public class QualityOfService
     {
-        public bool IsAvaliable { get; internal set; }
+        public bool IsAvailable { get; internal set; }
         public TimeSpan AverageRoundTripTime { get; internal set; }
     }
 
@@ -495,7 +495,7 @@ namespace Microsoft.Xna.Framework.Net
                         a.SessionProperties[i] = r.ReadBoolean() ? r.ReadInt32() : (int?)null;
                     }
                     a.QualityOfService.AverageRoundTripTime = Stopwatch.GetElapsedTime(started);
-                    a.QualityOfService.IsAvaliable = true;
+                    a.QualityOfService.IsAvailable = true;
                     return a;
                 }
             }
