@@ -168,14 +168,14 @@ namespace SquareHeroes.Hud
 				m_valueBars[valueBar.Name] = valueBar;
 			}
 
-			// assign the ValueBars to the elements here, where we derive the names of these elements from the property names
-			foreach( var property in GetType().GetFields() )
+			// assign the ValueBars to the elements here, where we derive the names of these elements from the field names
+			foreach( var field in GetType().GetFields() )
 			{
 				// A public ValueBarImage field is only filled when a child bar has exactly that
 				// field's name, for example HealthBar. Renaming a field breaks that link.
-				if( property.FieldType == typeof( ValueBarImage ) && m_valueBars.ContainsKey( property.Name ) )
+				if( field.FieldType == typeof( ValueBarImage ) && m_valueBars.ContainsKey( field.Name ) )
 				{
-					property.SetValue( this, m_valueBars[property.Name] );
+					field.SetValue( this, m_valueBars[field.Name] );
 				}
 			}
 
