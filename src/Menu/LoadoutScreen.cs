@@ -50,7 +50,7 @@ namespace SquareHeroes.Menu
         private Image imgCoin;
         private Image imgAmmo;
 
-        public SquareHeroes.Profile.PlayerProfile CurrentProfile;
+        public PlayerProfile CurrentProfile;
         public Vector2 Offset; // Where this player's loadout is positioned
 
         public TeamSelectScreen TeamSelectScreen;
@@ -114,7 +114,7 @@ namespace SquareHeroes.Menu
 
         private void InitSlotItems(WeaponSlot slot)
         {
-            weaponsBySlot[slot] = SquareHeroes.Profile.PlayerProfile.Weapons.Where(w => w.WeaponSlot == slot).ToList();
+            weaponsBySlot[slot] = PlayerProfile.Weapons.Where(w => w.WeaponSlot == slot).ToList();
             // The image entity is named from the slot's byte value, such as "weapon1" when that
             // value is 1.
             weaponImages[slot] = GetEntity<Image>(string.Format("weapon{0}", (byte)slot));
@@ -234,7 +234,7 @@ namespace SquareHeroes.Menu
                 // Items whose name does not end in a digit leave the stats unchanged.
                 if (int.TryParse(CurrentItem.Name.Substring(CurrentItem.Name.Length - 1), out weaponSlotId))
                 {
-                    var weaponSettings = CurrentProfile.GetCurrentWeaponInSlot((WeaponSlot)(byte)weaponSlotId);
+                    var weaponSettings = CurrentProfile.GetCurrentWeaponInSlot((WeaponSlot)weaponSlotId);
 
                     txtWeaponName.TextValue = parentGame.Resources.GetString(weaponSettings.WeaponName);
 
@@ -354,7 +354,7 @@ namespace SquareHeroes.Menu
 		private bool OnWeaponChanged(MenuOptionItem item, bool increment)
 		{
             var weaponSlotId = int.Parse(item.Name.Substring(item.Name.Length - 1));
-            var slot = (WeaponSlot)(byte)weaponSlotId;
+            var slot = (WeaponSlot)weaponSlotId;
 
             // modular increment based on increment option on our list
             var availableWeapons = weaponsBySlot[slot];

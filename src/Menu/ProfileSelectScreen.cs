@@ -87,7 +87,7 @@ namespace SquareHeroes.Menu
             mnuNewProfile.OnItemExecuted = OnNewProfilePressed;
 
             var mnuRetrieveProfile = GetEntity<MenuItem>("mnuRetrieveProfile");
-            mnuRetrieveProfile.OnItemExecuted = ((MenuItem mi) => { if (ValidateProfileCount()) { parentGame.GetScreen<SquareHeroes.Menu.ProfileRetrieveScreen>().Activate(); } });
+            mnuRetrieveProfile.OnItemExecuted = ((MenuItem mi) => { if (ValidateProfileCount()) { parentGame.GetScreen<ProfileRetrieveScreen>().Activate(); } });
 
             // Read once at initialisation; used only to rebuild data for stored gamers that have
             // none and are not guests.
@@ -235,7 +235,7 @@ namespace SquareHeroes.Menu
 
             if (selectedRow >=0)
             {
-                var profile = profileList[(int)selectedRow];
+                var profile = profileList[selectedRow];
 
                 if (Guide.GetIsGuestGamertag(profile.Name))
                 {
@@ -285,7 +285,7 @@ namespace SquareHeroes.Menu
             // with no parsed profile and no guest gamertag are ignored.
             if (rowId > -1 && mnuProfilesGrid.MenuItemEnabled && !signInDisabled)
             {
-                var gamer = profileList[(int)rowId].StoredGamer;
+                var gamer = profileList[rowId].StoredGamer;
                 var hasAvi = gamer.Tag != null;
 
                 if (hasAvi || Guide.GetIsGuestGamertag(gamer.Gamertag))
