@@ -691,13 +691,13 @@ namespace SquareHeroes.Entities
         this.Skull = (Skull)skullSettings.CreateEntity();
         this.Skull.SetPlayer(this);
         this.Skull.Initialize(parentScreen);
-        GhostSettings entitySettings = new GhostSettings
+        GhostSettings ghostSettings = new GhostSettings
         {
           ActivateByDefault = false,
           ClipFile = "Clips/playerSkull",
           DefaultAnim = "ghost"
         };
-        this.Ghost = (Ghost)entitySettings.CreateEntity();
+        this.Ghost = (Ghost)ghostSettings.CreateEntity();
         this.Ghost.SetPlayer(this);
         this.Ghost.Initialize(parentScreen);
       }
@@ -796,9 +796,9 @@ namespace SquareHeroes.Entities
     {
       this.hud.NameText.Tint = c;
       this.hud.NameText.Settings.Tint = c;
-      Vector4 vector = c.ToVector4();
-      vector.W = 0.2f;
-      this.teamHalo.Color = new Color(vector);
+      Vector4 haloColour = c.ToVector4();
+      haloColour.W = 0.2f;
+      this.teamHalo.Color = new Color(haloColour);
       if (this.laserSight != null)
       {
         Color color = ColourUtils.AdjustHSV(c, 1f, 0.9f, 1f);
@@ -845,9 +845,9 @@ namespace SquareHeroes.Entities
         Maximum = this.Settings.MaximumAmmo,
         Amount = this.Settings.MaximumAmmo
       };
-      int num = 5;
-      this.Weapons = new List<Weapon>(num);
-      for (int i = 0; i < num; i++)
+      int slotCount = 5;
+      this.Weapons = new List<Weapon>(slotCount);
+      for (int i = 0; i < slotCount; i++)
       {
         this.Weapons.Add(null);
       }
@@ -867,8 +867,8 @@ namespace SquareHeroes.Entities
         for (int i = 0; i < this.Weapons.Count; i++)
         {
           int weaponSlotValue = (int)FastHash.Next(PlayerProfile.GetWeaponSlotCount((WeaponSlot)i));
-          WeaponSettings weaponForSlotAndSlotValue = PlayerProfile.GetWeaponForSlotAndSlotValue((WeaponSlot)i, weaponSlotValue);
-          this.CreateWeaponInSlotIfRequired(i, weaponForSlotAndSlotValue);
+          WeaponSettings weaponSettings = PlayerProfile.GetWeaponForSlotAndSlotValue((WeaponSlot)i, weaponSlotValue);
+          this.CreateWeaponInSlotIfRequired(i, weaponSettings);
         }
       }
       else
@@ -876,8 +876,8 @@ namespace SquareHeroes.Entities
         Loadout loadout = this.PlayerInstanceSettings.BotInstance.BotDef.Loadout;
         for (int i = 0; i < this.Weapons.Count; i++)
         {
-          WeaponSettings weaponForSlotAndSlotValue = PlayerProfile.GetWeaponForSlotAndSlotValue((WeaponSlot)i, loadout.GetSlotValue((WeaponSlot)i));
-          this.CreateWeaponInSlotIfRequired(i, weaponForSlotAndSlotValue);
+          WeaponSettings weaponSettings = PlayerProfile.GetWeaponForSlotAndSlotValue((WeaponSlot)i, loadout.GetSlotValue((WeaponSlot)i));
+          this.CreateWeaponInSlotIfRequired(i, weaponSettings);
         }
       }
       // The starting weapon comes from the instance settings. Only a real gun is remembered as
@@ -908,10 +908,10 @@ namespace SquareHeroes.Entities
     {
       // GetXPDifferenceAndApplyTo is called on the live stats with lastProfileStats, so each XP
       // gain is shown only once.
-      int xPDifferenceAndApplyTo = this.Profile.Stats.GetXPDifferenceAndApplyTo(this.lastProfileStats);
-      if (xPDifferenceAndApplyTo > 0)
+      int xpGained = this.Profile.Stats.GetXPDifferenceAndApplyTo(this.lastProfileStats);
+      if (xpGained > 0)
       {
-        this.screen.TextManager.ShowXpText(xPDifferenceAndApplyTo, this.AbovePlayer, this.PlayerInstanceSettings.Color, 1.5f);
+        this.screen.TextManager.ShowXpText(xpGained, this.AbovePlayer, this.PlayerInstanceSettings.Color, 1.5f);
       }
     }
 
@@ -942,108 +942,108 @@ namespace SquareHeroes.Entities
       }
       // The victim's defence and the aggressor's attack perks combine into one multiplier. For
       // example, 0.2 defence and 0.1 attack give 1 - 0.2 + 0.1 = 0.9 times the damage.
-      float num = 1f - this.perks.GetDefenceModifier(type);
+      float damageMultiplier = 1f - this.perks.GetDefenceModifier(type);
       Player player = aggressor as Player;
       if (player != null)
       {
-        num += player.perks.GetAttackModifier(type);
+        damageMultiplier += player.perks.GetAttackModifier(type);
       }
-      damage *= num;
-      float num2 = 0f;
+      damage *= damageMultiplier;
+      float damageDone = 0f;
       // A hit from a remote player on a local player is applied here, because the local machine
       // owns its own player's health.
       if (this.IsLocalNetworkPlayer && player != null && player.IsRemoteNetworkPlayer)
       {
         if (this.isAlive)
         {
-          num2 = base.DoHit(damage, type, origin, source, aggressor, implement);
+          damageDone = base.DoHit(damage, type, origin, source, aggressor, implement);
         }
       }
       else if (this.IsRemoteNetworkPlayer)
       {
-        num2 = Math.Min(this.CurrentHP, damage);
+        damageDone = Math.Min(this.CurrentHP, damage);
         this.LastDamageSource = source;
         this.LastAttacker = aggressor;
         this.LastDamageType = type;
       }
       else
       {
-        num2 = base.DoHit(damage, type, origin, source, aggressor, implement);
+        damageDone = base.DoHit(damage, type, origin, source, aggressor, implement);
       }
       // A zero result means the hit was absorbed, the victim was dead, or TakeDamage rejected it,
       // so there are no effects.
-      if (num2 <= 0f)
+      if (damageDone <= 0f)
       {
-        return num2;
+        return damageDone;
       }
       if (this.isAlive)
       {
         this.TransitionToHitState(source, type);
         if (type == DamageType.Touch)
         {
-          this.SetVibrationFalloff(Math.Max(num2 / 5f, 0.3f), Math.Max(num2 / 5f, 0.5f));
+          this.SetVibrationFalloff(Math.Max(damageDone / 5f, 0.3f), Math.Max(damageDone / 5f, 0.5f));
         }
         else if (type == DamageType.Melee)
         {
-          this.SetVibrationFalloff(Math.Max(num2 / 20f, 0.4f), Math.Max(num2 / 20f, 0.4f));
+          this.SetVibrationFalloff(Math.Max(damageDone / 20f, 0.4f), Math.Max(damageDone / 20f, 0.4f));
         }
         else if (type == DamageType.Projectile)
         {
-          this.SetVibrationFalloff(Math.Max(num2 / 50f, 0.2f), Math.Max(num2 / 30f, 0.2f));
+          this.SetVibrationFalloff(Math.Max(damageDone / 50f, 0.2f), Math.Max(damageDone / 30f, 0.2f));
         }
         else
         {
-          this.SetVibrationFalloff(Math.Max(num2 / 30f, 0.3f), Math.Max(num2 / 50f, 0.1f));
+          this.SetVibrationFalloff(Math.Max(damageDone / 30f, 0.3f), Math.Max(damageDone / 50f, 0.1f));
         }
-        Vector2 a;
+        Vector2 spurtDirection;
         if (source == null)
         {
           if (aggressor == null)
           {
-            a = Vector2.UnitY;
+            spurtDirection = Vector2.UnitY;
           }
           else
           {
-            a = Vector2.Normalize(base.Position - aggressor.Position);
+            spurtDirection = Vector2.Normalize(base.Position - aggressor.Position);
           }
         }
         else
         {
           // A still source (a melee hit) has no direction of its own, so the spurt goes up.
           Vector2 sourceVelocity = source.GetVelocity();
-          a = sourceVelocity == Vector2.Zero ? Vector2.UnitY : Vector2.Normalize(sourceVelocity);
+          spurtDirection = sourceVelocity == Vector2.Zero ? Vector2.UnitY : Vector2.Normalize(sourceVelocity);
         }
-        this.screen.LevelController.SpawnBloodSpurt(origin, a * 6f, this, 0.12f, 0.3f);
+        this.screen.LevelController.SpawnBloodSpurt(origin, spurtDirection * 6f, this, 0.12f, 0.3f);
       }
       else
       {
-        Player player2 = aggressor as Player;
+        Player killer = aggressor as Player;
         // Kill weapons are only tracked for human killers. Projectiles are credited to the weapon
         // that fired them, and anything else counts as a bat kill.
-        if (player2 != null && !player2.IsBot)
+        if (killer != null && !killer.IsBot)
         {
           Projectile projectile = implement as Projectile;
           if (projectile != null)
           {
-            player2.LastKillWeaponType = projectile.parentWeapon.Settings.WeaponType;
+            killer.LastKillWeaponType = projectile.parentWeapon.Settings.WeaponType;
           }
           else
           {
             Weapon weapon = implement as Weapon;
             if (weapon != null)
             {
-              player2.LastKillWeaponType = weapon.Settings.WeaponType;
+              killer.LastKillWeaponType = weapon.Settings.WeaponType;
             }
             else
             {
-              player2.LastKillWeaponType = WeaponType.MeleeBat;
+              killer.LastKillWeaponType = WeaponType.MeleeBat;
             }
           }
         }
         this.TransitionToDeathState();
         this.SetVibrationFalloff(2f, 2f);
       }
-      return num2;
+      return damageDone;
     }
 
     protected void DoHitImpulse(SquareHeroesEntity source, DamageType damageType)
@@ -1052,20 +1052,20 @@ namespace SquareHeroes.Entities
       {
         return;
       }
-      Vector2 vector = base.Position - source.Position;
-      float num = vector.Length();
+      Vector2 direction = base.Position - source.Position;
+      float distance = direction.Length();
       // A near-zero distance cannot be normalised, so the push is skipped.
-      if (num < 0.001f)
+      if (distance < 0.001f)
       {
         return;
       }
-      vector /= num;
+      direction /= distance;
       float magnitude = 0f;
       if (damageType == DamageType.Explosion)
       {
         // Explosion push falls off with the square of distance and is capped at 8 within one unit.
         // For example, at 2 units it is 8 × 0.25 = 2.
-        magnitude = 8f * Math.Min(1f, 1f / (num * num));
+        magnitude = 8f * Math.Min(1f, 1f / (distance * distance));
       }
       else if (damageType == DamageType.Melee)
       {
@@ -1075,7 +1075,7 @@ namespace SquareHeroes.Entities
       {
         magnitude = 2f;
       }
-      this.NudgeDisplay(magnitude * vector);
+      this.NudgeDisplay(magnitude * direction);
     }
 
     private void TransitionToDefaultState()
@@ -1214,11 +1214,11 @@ namespace SquareHeroes.Entities
       Player.AddJointAnimColour(clipAnim, "foe-armFrontAnims.arm.0", playerColour);
       if (!string.IsNullOrEmpty(foeDeathAnim))
       {
-        ClipAnim clipAnim2 = clip.AnimSet[foeDeathAnim];
+        ClipAnim deathAnim = clip.AnimSet[foeDeathAnim];
         Color c = new Color(85, 85, 85);
-        Player.AddJointAnimColour(clipAnim2, "foe-weaponArmAnims.backArm.0", c);
-        Player.AddJointAnimColour(clipAnim2, "foe-weaponArmAnims.frontHand.0", c);
-        Player.AddJointAnimColour(clipAnim2, "foe-armFrontAnims.arm.0", c);
+        Player.AddJointAnimColour(deathAnim, "foe-weaponArmAnims.backArm.0", c);
+        Player.AddJointAnimColour(deathAnim, "foe-weaponArmAnims.frontHand.0", c);
+        Player.AddJointAnimColour(deathAnim, "foe-armFrontAnims.arm.0", c);
       }
     }
 
@@ -1230,8 +1230,8 @@ namespace SquareHeroes.Entities
       Player.AddJointAnimColour(clipAnim, "player-weaponArmAnims.backArm.0", playerColour);
       Player.AddJointAnimColour(clipAnim, "player-weaponArmAnims.frontHand.0", playerColour);
       Player.AddJointAnimColour(clipAnim, "player-armFrontAnims.arm.0", playerColour);
-      ClipAnim clipAnim2 = clip.AnimSet["death"];
-      Player.AddJointAnimColour(clipAnim2, "player.body.0", Color.White);
+      ClipAnim deathAnim = clip.AnimSet["death"];
+      Player.AddJointAnimColour(deathAnim, "player.body.0", Color.White);
     }
 
     internal static void SetRigJointColours(Clip clip, Color playerColour)
@@ -1357,18 +1357,18 @@ namespace SquareHeroes.Entities
       }
       if (this.Settings.IsFoe)
       {
-        Vector2 vector = Vector2.Zero;
+        Vector2 knockDirection = Vector2.Zero;
         if (this.LastDamageSource != null)
         {
-          vector = base.Position - this.LastDamageSource.Position;
+          knockDirection = base.Position - this.LastDamageSource.Position;
         }
         else if (this.LastAttacker != null)
         {
-          vector = base.Position - this.LastAttacker.Position;
+          knockDirection = base.Position - this.LastAttacker.Position;
         }
-        if (vector != Vector2.Zero)
+        if (knockDirection != Vector2.Zero)
         {
-          vector.Normalize();
+          knockDirection.Normalize();
         }
         this.body.IgnoreGravity = false;
         this.body.Inertia = 0.8f;
@@ -1376,8 +1376,8 @@ namespace SquareHeroes.Entities
         this.body.Restitution = 0.4f;
         // A dead foe spins toward the side it was knocked to. With a zero direction, Math.Sign
         // gives 0, so it neither spins nor moves.
-        this.SetAngularVelocity(15f * (float)Math.Sign(vector.X));
-        this.SetVelocity(10f * vector);
+        this.SetAngularVelocity(15f * (float)Math.Sign(knockDirection.X));
+        this.SetVelocity(10f * knockDirection);
       }
       else
       {
@@ -1445,16 +1445,16 @@ namespace SquareHeroes.Entities
       if (this.screen.LevelController.LevelState == LevelState.InGame && GameStatus.Instance.IsAnyStayAliveMode && this.IsLocalHumanPlayer)
       {
         // Spectating starts only when no local human is alive or has lives left.
-        bool flag = true;
+        bool noLocalHumanLeft = true;
         foreach (Player player in this.screen.AllPlayers)
         {
           if (player.IsLocalHumanPlayer && (player.IsAlive || player.HasLivesLeft))
           {
-            flag = false;
+            noLocalHumanLeft = false;
             break;
           }
         }
-        if (flag)
+        if (noLocalHumanLeft)
         {
           this.screen.LevelController.IsSpectating = true;
         }
@@ -1470,8 +1470,8 @@ namespace SquareHeroes.Entities
     private void HandleKillPlayer(Player victim)
     {
       // A self-kill takes a kill away. In team deathmatch it also takes a point from the team.
-      bool flag = victim == this;
-      if (flag)
+      bool isSuicide = victim == this;
+      if (isSuicide)
       {
         SquareHeroesGame.Instance.NotifyCombo(ComboType.Suicidal, this);
         this.PlayBonusSound(ComboType.Suicidal);
@@ -1545,9 +1545,9 @@ namespace SquareHeroes.Entities
 
     private void ApplyLevelCompletedProfileStats()
     {
-      bool flag = GameStatus.Instance.IsAnyCoopMode && this.IsWinner;
-      bool flag2 = GameStatus.Instance.IsAnyTeamMode && this.screen.LevelController.WinningFaction == this.Faction;
-      bool flag3 = !GameStatus.Instance.IsAnyTeamMode && !GameStatus.Instance.IsAnyCoopMode && this.IsWinner;
+      bool wonCoop = GameStatus.Instance.IsAnyCoopMode && this.IsWinner;
+      bool wonTeam = GameStatus.Instance.IsAnyTeamMode && this.screen.LevelController.WinningFaction == this.Faction;
+      bool wonVersus = !GameStatus.Instance.IsAnyTeamMode && !GameStatus.Instance.IsAnyCoopMode && this.IsWinner;
       if (GameStatus.Instance.IsTournament)
       {
         this.Profile.Stats.GamesPlayedTournament++;
@@ -1587,56 +1587,56 @@ namespace SquareHeroes.Entities
         {
           case GameMode.Deathmatch:
             this.Profile.Stats.GamesPlayedDeathmatch++;
-            if (flag3)
+            if (wonVersus)
             {
               this.Profile.Stats.GamesWonDeathmatch++;
             }
             break;
           case GameMode.TeamDeathmatch:
             this.Profile.Stats.GamesPlayedTeamDeathmatch++;
-            if (flag2)
+            if (wonTeam)
             {
               this.Profile.Stats.GamesWonTeamDeathmatch++;
             }
             break;
           case GameMode.GnomeHunt:
             this.Profile.Stats.GamesPlayedGnomeHunt++;
-            if (flag3)
+            if (wonVersus)
             {
               this.Profile.Stats.GamesWonGnomeHunt++;
             }
             break;
           case GameMode.TeamGnomeHunt:
             this.Profile.Stats.GamesPlayedTeamGnomeHunt++;
-            if (flag2)
+            if (wonTeam)
             {
               this.Profile.Stats.GamesWonTeamGnomeHunt++;
             }
             break;
           case GameMode.Survival:
             this.Profile.Stats.GamesPlayedCoop++;
-            if (flag)
+            if (wonCoop)
             {
               this.Profile.Stats.GamesWonCoop++;
             }
             break;
           case GameMode.Kingslayer:
             this.Profile.Stats.GamesPlayedKingslayer++;
-            if (flag)
+            if (wonCoop)
             {
               this.Profile.Stats.GamesWonKingslayer++;
             }
             break;
           case GameMode.StayAlive:
             this.Profile.Stats.GamesPlayedLastAlive++;
-            if (flag3)
+            if (wonVersus)
             {
               this.Profile.Stats.GamesWonLastAlive++;
             }
             break;
           case GameMode.TeamStayAlive:
             this.Profile.Stats.GamesPlayedTeamLastAlive++;
-            if (flag2)
+            if (wonTeam)
             {
               this.Profile.Stats.GamesWonTeamLastAlive++;
             }
@@ -1657,49 +1657,49 @@ namespace SquareHeroes.Entities
 
     private TournamentLevelResult GetTournamentResult()
     {
-      bool flag = false;
-      int num = 0;
-      int num2 = 0;
+      bool won = false;
+      int bigMargin = 0;
+      int margin = 0;
       if (GameStatus.Instance.IsAnyTeamMode)
       {
-        flag = (this.screen.LevelController.WinningFaction == this.Faction);
-        num2 = this.screen.LevelController.WinningFactionMargin;
-        num = (GameStatus.Instance.IsAnyGnomeMode ? 3 : 5);
+        won = (this.screen.LevelController.WinningFaction == this.Faction);
+        margin = this.screen.LevelController.WinningFactionMargin;
+        bigMargin = (GameStatus.Instance.IsAnyGnomeMode ? 3 : 5);
       }
       else if (!GameStatus.Instance.IsAnyCoopMode)
       {
-        flag = this.IsWinner;
-        num = (GameStatus.Instance.IsAnyGnomeMode ? 3 : 5);
+        won = this.IsWinner;
+        bigMargin = (GameStatus.Instance.IsAnyGnomeMode ? 3 : 5);
         if (GameStatus.Instance.IsAnyGnomeMode)
         {
-          num2 = this.screen.LevelController.WinningMarginScore(this);
+          margin = this.screen.LevelController.WinningMarginScore(this);
         }
         else
         {
-          num2 = this.screen.LevelController.WinningMarginKills(this);
+          margin = this.screen.LevelController.WinningMarginKills(this);
         }
       }
       else
       {
-        flag = this.IsWinner;
-        num2 = this.screen.LevelController.WinningMarginAlienKills(this);
-        num = 20;
+        won = this.IsWinner;
+        margin = this.screen.LevelController.WinningMarginAlienKills(this);
+        bigMargin = 20;
       }
       // The margin needed for a big result is 3 in gnome modes, 5 in other versus modes, and 20
       // alien kills in co-op.
-      if (flag && num2 >= num)
+      if (won && margin >= bigMargin)
       {
         return TournamentLevelResult.WinBig;
       }
-      if (flag)
+      if (won)
       {
         return TournamentLevelResult.Win;
       }
-      if (!flag && num2 >= num)
+      if (!won && margin >= bigMargin)
       {
         return TournamentLevelResult.LoseBadly;
       }
-      if (!flag)
+      if (!won)
       {
         return TournamentLevelResult.Lose;
       }
@@ -1786,20 +1786,20 @@ namespace SquareHeroes.Entities
           ProjectileWeapon projectileWeapon = this.ActiveWeapon as ProjectileWeapon;
           if (projectileWeapon != null)
           {
-            float num = projectileWeapon.Settings.Range;
+            float range = projectileWeapon.Settings.Range;
             Vector2 muzzlePosition = projectileWeapon.GetMuzzlePosition();
-            Vector2 v = this.aimDirection * num;
-            Vector2 vector = muzzlePosition + v;
-            Vector2 vector2;
+            Vector2 beam = this.aimDirection * range;
+            Vector2 beamEnd = muzzlePosition + beam;
+            Vector2 hitPoint;
             Vector2 normal;
-            float num2;
-            // The laser ray runs out to the weapon's range. If it hits terrain, num2 is the
+            float hitFraction;
+            // The laser ray runs out to the weapon's range. If it hits terrain, hitFraction is the
             // fraction of that distance, and a miss uses the full length.
-            if (this.parentScreen.Physics.RayTerrainCollide(ref muzzlePosition, ref vector, Category.Cat1 | Category.Cat2 | Category.Cat5, out num2, out vector2, out normal))
+            if (this.parentScreen.Physics.RayTerrainCollide(ref muzzlePosition, ref beamEnd, Category.Cat1 | Category.Cat2 | Category.Cat5, out hitFraction, out hitPoint, out normal))
             {
               // The target marker is pulled back slightly along the aim so it draws in front of
               // the wall.
-              this.laserTarget.Position = vector2 - 0.05f * this.aimDirection;
+              this.laserTarget.Position = hitPoint - 0.05f * this.aimDirection;
               this.laserTarget.BasisX = new Vector3(0f, 0f, -1f);
               this.laserTarget.BasisY = new Vector3(-normal.Y, normal.X, 0f);
               this.laserTarget.Scale = new Vector2(2f, 2f);
@@ -1808,14 +1808,14 @@ namespace SquareHeroes.Entities
             else
             {
               this.laserTarget.IsVisible = false;
-              num2 = 1f;
+              hitFraction = 1f;
             }
             this.laserSight.IsVisible = true;
             // The beam quad is centred halfway to the hit point and scaled to that length.
-            this.laserSight.Position = muzzlePosition + v * (num2 * 0.5f);
+            this.laserSight.Position = muzzlePosition + beam * (hitFraction * 0.5f);
             this.laserSight.BasisX = new Vector3(this.aimDirection, 0f);
             this.laserSight.BasisY = new Vector3(-this.aimDirection.Y, this.aimDirection.X, 0f);
-            this.laserSight.Scale = new Vector2(num2 * num, 0.1f);
+            this.laserSight.Scale = new Vector2(hitFraction * range, 0.1f);
             this.laserSight.IsVisible = true;
           }
         }
@@ -1882,16 +1882,16 @@ namespace SquareHeroes.Entities
 
     public bool RestrictToRegion(Vector2 min, Vector2 max)
     {
-      Vector2 v = Vector2.Zero;
+      Vector2 lastForce = Vector2.Zero;
       // The last input force is only cancelled while the player is actively moving, so idle drift
       // is simply clamped.
       if (this.inputState.MoveAmount > 0f)
       {
-        v = this.GetLastAppliedForce();
+        lastForce = this.GetLastAppliedForce();
       }
       Vector2 velocity = this.GetVelocity();
       Vector2 position = this.body.Position;
-      Vector2 zero = Vector2.Zero;
+      Vector2 counterForce = Vector2.Zero;
       bool result = false;
       if (position.X > max.X)
       {
@@ -1901,9 +1901,9 @@ namespace SquareHeroes.Entities
         {
           velocity = new Vector2(0f, velocity.Y);
         }
-        if (v.X > 0f)
+        if (lastForce.X > 0f)
         {
-          zero = new Vector2(-v.X, zero.Y);
+          counterForce = new Vector2(-lastForce.X, counterForce.Y);
         }
       }
       else if (position.X < min.X)
@@ -1914,9 +1914,9 @@ namespace SquareHeroes.Entities
         {
           velocity = new Vector2(0f, velocity.Y);
         }
-        if (v.X < 0f)
+        if (lastForce.X < 0f)
         {
-          zero = new Vector2(-v.X, zero.Y);
+          counterForce = new Vector2(-lastForce.X, counterForce.Y);
         }
       }
       if (position.Y > max.Y)
@@ -1927,9 +1927,9 @@ namespace SquareHeroes.Entities
         {
           velocity = new Vector2(velocity.X, 0f);
         }
-        if (v.Y > 0f)
+        if (lastForce.Y > 0f)
         {
-          zero = new Vector2(zero.X, -v.Y);
+          counterForce = new Vector2(counterForce.X, -lastForce.Y);
         }
       }
       else if (position.Y < min.Y)
@@ -1940,9 +1940,9 @@ namespace SquareHeroes.Entities
         {
           velocity = new Vector2(velocity.X, 0f);
         }
-        if (v.Y < 0f)
+        if (lastForce.Y < 0f)
         {
-          zero = new Vector2(zero.X, -v.Y);
+          counterForce = new Vector2(counterForce.X, -lastForce.Y);
         }
       }
       if (result)
@@ -1951,8 +1951,8 @@ namespace SquareHeroes.Entities
         this.SetVelocity(velocity);
         // An opposite force is added on each clamped axis to cancel the outward push. Inward
         // movement is left alone.
-        this.lastAppliedForce += zero;
-        this.body.ApplyForce(ref zero);
+        this.lastAppliedForce += counterForce;
+        this.body.ApplyForce(ref counterForce);
         return true;
       }
       return false;
@@ -2000,13 +2000,13 @@ namespace SquareHeroes.Entities
           else
           {
             PlayerProfile playerProfile = this.IsLocalHumanPlayer ? this.Profile : null;
-            bool flag = false;
+            bool scoredCombo = false;
             // In versus modes the kills in this burst are added to those carried over from recent
             // bursts. For example, 2 kills now plus 2 carried gives 4, which counts as a megakill.
             // The thresholds are above 4, 3, 2 and 1.
             if (this.killCounter + this.killCounterLong > 4)
             {
-              flag = true;
+              scoredCombo = true;
               this.ShowBonusAnim("devastation");
               SquareHeroesGame.Instance.NotifyCombo(ComboType.DevastationKill, this);
               this.PlayBonusSound(ComboType.DevastationKill);
@@ -2018,7 +2018,7 @@ namespace SquareHeroes.Entities
             }
             else if (this.killCounter + this.killCounterLong > 3)
             {
-              flag = true;
+              scoredCombo = true;
               this.ShowBonusAnim("megakill");
               SquareHeroesGame.Instance.NotifyCombo(ComboType.MegaKill, this);
               this.PlayBonusSound(ComboType.MegaKill);
@@ -2030,7 +2030,7 @@ namespace SquareHeroes.Entities
             }
             else if (this.killCounter + this.killCounterLong > 2)
             {
-              flag = true;
+              scoredCombo = true;
               this.ShowBonusAnim("multikill");
               SquareHeroesGame.Instance.NotifyCombo(ComboType.MultiKill, this);
               this.PlayBonusSound(ComboType.MultiKill);
@@ -2042,7 +2042,7 @@ namespace SquareHeroes.Entities
             }
             else if (this.killCounter + this.killCounterLong > 1)
             {
-              flag = true;
+              scoredCombo = true;
               this.ShowBonusAnim("doubleKill");
               SquareHeroesGame.Instance.NotifyCombo(ComboType.DoubleKill, this);
               this.PlayBonusSound(ComboType.DoubleKill);
@@ -2052,7 +2052,7 @@ namespace SquareHeroes.Entities
                 AchievementManager.OnBonusAwarded(this);
               }
             }
-            this.PlayVictorySound(0.8f, flag ? 1.5f : 0f);
+            this.PlayVictorySound(0.8f, scoredCombo ? 1.5f : 0f);
           }
           if (this.IsLocalHumanPlayer)
           {
@@ -2119,64 +2119,64 @@ namespace SquareHeroes.Entities
       {
         this.gunRotation = 3.1415927f - this.gunRotation;
       }
-      float num = 0f;
+      float armRotation = 0f;
       Vector2 linearVelocity = this.body.LinearVelocity;
-      float num2 = 0f;
+      float bodyRotation = 0f;
       if (this.Settings.IsFoe)
       {
         if (this.isFlipped)
         {
           if (this.gunRotation > 3.1415927f)
           {
-            num2 = Math.Min(0.5235988f, 6.2831855f - this.gunRotation);
+            bodyRotation = Math.Min(0.5235988f, 6.2831855f - this.gunRotation);
           }
           else if (this.gunRotation > 0f)
           {
-            num2 = -Math.Min(0.5235988f, this.gunRotation);
+            bodyRotation = -Math.Min(0.5235988f, this.gunRotation);
           }
         }
         else
         {
-          num2 = MathHelper.Clamp(this.gunRotation, -0.5235988f, 0.5235988f);
+          bodyRotation = MathHelper.Clamp(this.gunRotation, -0.5235988f, 0.5235988f);
         }
       }
       else
       {
         // The body leans against horizontal speed, up to π/8 at 4 units per second or faster. For
         // example, 2 units per second gives a lean of π/16.
-        float num3 = (float)Math.Sign(linearVelocity.X) * Math.Min(Math.Abs(linearVelocity.X) / 4f, 1f);
-        num2 = -num3 * 0.7853982f * 0.5f;
+        float lean = (float)Math.Sign(linearVelocity.X) * Math.Min(Math.Abs(linearVelocity.X) / 4f, 1f);
+        bodyRotation = -lean * 0.7853982f * 0.5f;
       }
       if (linearVelocity.Y < -0.5f && Math.Abs(linearVelocity.Y) > Math.Abs(linearVelocity.X) * 0.5f)
       {
         linearVelocity.Normalize();
-        // num is still zero here, so this branch always produces zero arm rotation.
-        num = (Math.Abs(linearVelocity.Y) - Math.Abs(linearVelocity.X)) * num;
+        // armRotation is still zero here, so this branch always produces zero arm rotation.
+        armRotation = (Math.Abs(linearVelocity.Y) - Math.Abs(linearVelocity.X)) * armRotation;
       }
       else
       {
-        num = num2 * 1.2f;
+        armRotation = bodyRotation * 1.2f;
       }
-      float num5= num;
+      float targetArmRotation = armRotation;
       if (this.isFlipped)
       {
-        num5 *= -1f;
-        num2 *= -1f;
+        targetArmRotation *= -1f;
+        bodyRotation *= -1f;
       }
       // On a flip the rotations snap straight to target, because easing from the mirrored pose
       // would swing the wrong way. Otherwise the arm eases at rate 10 and the body at rate 6.
       if (this.isFlipped != this.wasFlipped)
       {
-        this.ClipInstance.JointStates[this.frontArmJointId].Transform.Rot = num5;
-        this.Rotation = num2;
+        this.ClipInstance.JointStates[this.frontArmJointId].Transform.Rot = targetArmRotation;
+        this.Rotation = bodyRotation;
       }
       else
       {
         float rot = this.ClipInstance.JointStates[this.frontArmJointId].Transform.Rot;
-        float num6 = num5 - rot;
-        this.ClipInstance.JointStates[this.frontArmJointId].Transform.Rot =rot + num6 * dt * 10f;
-        float num4 = num2 - this.Rotation;
-        this.Rotation =this.Rotation + num4 * dt * 6f;
+        float armRotationDelta = targetArmRotation - rot;
+        this.ClipInstance.JointStates[this.frontArmJointId].Transform.Rot = rot + armRotationDelta * dt * 10f;
+        float bodyRotationDelta = bodyRotation - this.Rotation;
+        this.Rotation = this.Rotation + bodyRotationDelta * dt * 6f;
       }
       this.ClipInstance.FlipX = this.isFlipped;
       float rotation = this.Rotation;
@@ -2341,12 +2341,12 @@ namespace SquareHeroes.Entities
     internal void NetworkFireProjectileWeapon(WeaponType type, ref ProjectileFireDetail detail, float secondsBehind, float lifeLeft = float.NaN)
     {
       this.SyncWeaponType(type);
-      float projHoldingWeaponSuppressDuration;
+      float speedUpMultiplier;
       // Each remote projectile type is given a suppress duration, which is passed to NetworkFire.
       switch (this.activeWeapon.Settings.WeaponType)
       {
         case WeaponType.RocketLauncher:
-          projHoldingWeaponSuppressDuration = 3f;
+          speedUpMultiplier = 3f;
           break;
         case WeaponType.Crossbow:
         case WeaponType.Harpoon:
@@ -2354,13 +2354,13 @@ namespace SquareHeroes.Entities
         case WeaponType.StickyBomb:
         case WeaponType.Molotov:
         case WeaponType.BombLauncher:
-          projHoldingWeaponSuppressDuration = 1.6f;
+          speedUpMultiplier = 1.6f;
           break;
         default:
-          projHoldingWeaponSuppressDuration = 1.8f;
+          speedUpMultiplier = 1.8f;
           break;
       }
-      ((ProjectileWeapon)this.activeWeapon).NetworkFire(ref secondsBehind, ref detail, ref projHoldingWeaponSuppressDuration, lifeLeft);
+      ((ProjectileWeapon)this.activeWeapon).NetworkFire(ref secondsBehind, ref detail, ref speedUpMultiplier, lifeLeft);
     }
 
     private void ApplyInput(float dt)
@@ -2554,18 +2554,18 @@ namespace SquareHeroes.Entities
 
     private void PlayBonusSound(ComboType combo)
     {
-      string text = Sounds.Combos[(int)combo];
-      if (string.IsNullOrEmpty(text))
+      string cue = Sounds.Combos[(int)combo];
+      if (string.IsNullOrEmpty(cue))
       {
         return;
       }
       if (this.IsLocalHumanPlayer)
       {
-        this.parentScreen.ParentGame.Audio.Play(text);
+        this.parentScreen.ParentGame.Audio.Play(cue);
       }
       else
       {
-        this.parentScreen.ParentGame.Audio.PlayPseudo3D(text, this);
+        this.parentScreen.ParentGame.Audio.PlayPseudo3D(cue, this);
       }
       this.lastBonusSoundPlayedTime = this.parentScreen.TotalTime;
     }
@@ -2581,21 +2581,21 @@ namespace SquareHeroes.Entities
       bool result = false;
       // Slots are read as consecutive integers from Melee up to Special, which is index 4. An
       // unlock always moves to the next slot above the current one.
-      int num = (int)this.CurrentUnlock + 1;
-      Weapon weapon = this.Weapons[num];
+      int nextSlot = (int)this.CurrentUnlock + 1;
+      Weapon weapon = this.Weapons[nextSlot];
       // The loop walks slots in order and stops at the first unaffordable one. Each purchase
       // spends its own cost, so several unlocks can happen from one pickup. For example, with 7
       // loot and costs 3 then 5, only the first unlocks and 4 loot is left.
-      while (num <= 4 && weapon.LootCost <= this.CurrentLoot)
+      while (nextSlot <= 4 && weapon.LootCost <= this.CurrentLoot)
       {
         this.CurrentLoot -= weapon.LootCost;
-        this.CurrentUnlock = (WeaponSlot)num;
-        num++;
+        this.CurrentUnlock = (WeaponSlot)nextSlot;
+        nextSlot++;
         result = true;
         // The guard keeps the next lookup inside the five-slot list once Special has been bought.
-        if (num <= 4)
+        if (nextSlot <= 4)
         {
-          weapon = this.Weapons[num];
+          weapon = this.Weapons[nextSlot];
         }
       }
       return result;
@@ -2793,8 +2793,8 @@ namespace SquareHeroes.Entities
 
     public void ShowGnomesText(int value, float lifeSpan)
     {
-      Color a = GameStatus.Instance.IsAnyTeamMode ? this.Faction.GetFactionColour(null) : this.PlayerInstanceSettings.Color;
-      this.screen.TextManager.ShowGnomesText(value, this.AbovePlayer, a, lifeSpan);
+      Color colour = GameStatus.Instance.IsAnyTeamMode ? this.Faction.GetFactionColour(null) : this.PlayerInstanceSettings.Color;
+      this.screen.TextManager.ShowGnomesText(value, this.AbovePlayer, colour, lifeSpan);
     }
 
     public void DropLoot(Vector2 direction)
@@ -2918,7 +2918,7 @@ namespace SquareHeroes.Entities
           playerProfile.RaiseRoundWon(this);
         }
         ushort level = playerProfile.Level;
-        int xp2 = playerProfile.XP;
+        int profileXp = playerProfile.XP;
         StringBuilder stringBuilder = SingleStringBuilder.AcquireBuilder();
         if (playerProfile.CheckForLevelUp(this))
         {
@@ -2937,7 +2937,7 @@ namespace SquareHeroes.Entities
         }
         else
         {
-          float proportionToNextLevel = PlayerProfile.GetProportionToNextLevel(level, xp2);
+          float proportionToNextLevel = PlayerProfile.GetProportionToNextLevel(level, profileXp);
           stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgress, new object[] {playerProfile.GamerTag, xp, (int)(100f * proportionToNextLevel), level + 1}));
         }
         SquareHeroesGame.Instance.ConsoleMessage(stringBuilder, playerProfile.Colour);
@@ -3306,10 +3306,10 @@ namespace SquareHeroes.Entities
         // wraps at 256.
         if (entity.GetType() == typeof(T))
         {
-          T t = (T)entity;
-          if (t.parentWeapon.Holder == this && t.firedSeq == firedSeq)
+          T projectile = (T)entity;
+          if (projectile.parentWeapon.Holder == this && projectile.firedSeq == firedSeq)
           {
-            return t;
+            return projectile;
           }
         }
       }
