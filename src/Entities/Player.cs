@@ -397,22 +397,19 @@ namespace SquareHeroes.Entities
         {
           this.PlayerInstanceSettings.Faction = value;
           base.Faction = value;
-          Color factionColour = value.GetFactionColour(new Color?(this.PlayerInstanceSettings.Color));
+          Color factionColour = value.GetFactionColour(this.PlayerInstanceSettings.Color);
           if (!GameStatus.Instance.IsKingslayerMode)
           {
             this.SetPlayerFactionColor(factionColour);
           }
           this.CollisionCategories = CollisionCategory.Player | value.CollisionCategories();
           this.CollidesWith = CollisionCategory.PlayerCollidesWith | value.CollidesWith();
-          using (List<Weapon>.Enumerator enumerator = this.Weapons.GetEnumerator())
+          foreach (Weapon weapon in this.Weapons)
           {
-            while (enumerator.MoveNext())
+            IAligned aligned = weapon as IAligned;
+            if (aligned != null)
             {
-              IAligned aligned = enumerator.Current as IAligned;
-              if (aligned != null)
-              {
-                aligned.Faction = value;
-              }
+              aligned.Faction = value;
             }
           }
         }
@@ -751,10 +748,10 @@ namespace SquareHeroes.Entities
       this.spawnParticles.Position = new Vector3(base.Position, 0f);
       this.spawnParticles.Activate();
       this.spawnDistortParticles.Position = new Vector3(base.Position, 0f);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.Activate, delay * 0.2f), -1.0, 0);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, base.Id, CommandType.Deactivate, delay * 0.4f), -1.0, 0);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delay * 0.5f), -1.0, 0);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delay * 0.7f), -1.0, 0);
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.Activate, delay * 0.2f));
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, base.Id, CommandType.Deactivate, delay * 0.4f));
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delay * 0.5f));
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delay * 0.7f));
       this.parentScreen.ParentGame.Audio.Play("warp");
     }
 
@@ -767,12 +764,12 @@ namespace SquareHeroes.Entities
       }
       else
       {
-        this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnParticles.Id, CommandType.Activate, delayStart), -1.0, 0);
+        this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnParticles.Id, CommandType.Activate, delayStart));
       }
       this.spawnDistortParticles.Position = new Vector3(pos, 0f);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.Activate, delayStart + duration * 0.5f), -1.0, 0);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delayStart + duration), -1.0, 0);
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delayStart + duration * 1.5f), -1.0, 0);
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.Activate, delayStart + duration * 0.5f));
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delayStart + duration));
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, this.spawnDistortParticles.Id, CommandType.DeactivateWhenCurrentParticlesExpire, delayStart + duration * 1.5f));
     }
 
     private void newWeaponUpdateClip_Deactivated(Entity obj)
@@ -1376,7 +1373,7 @@ namespace SquareHeroes.Entities
         this.body.Restitution = 0.4f;
         // A dead foe spins toward the side it was knocked to. With a zero direction, Math.Sign
         // gives 0, so it neither spins nor moves.
-        this.SetAngularVelocity(15f * (float)Math.Sign(knockDirection.X));
+        this.SetAngularVelocity(15f * Math.Sign(knockDirection.X));
         this.SetVelocity(10f * knockDirection);
       }
       else
@@ -1710,7 +1707,7 @@ namespace SquareHeroes.Entities
     {
       base.UpdateHudElements();
       this.hud.HealthBar.SetAmount(base.hitPointsMaximum, base.hitPointsCurrent);
-      this.hud.AmmoBar.SetAmount((float)this.Ammo.Maximum, (float)this.Ammo.Amount);
+      this.hud.AmmoBar.SetAmount(this.Ammo.Maximum, this.Ammo.Amount);
       if (this.CurrentUnlock == WeaponSlot.Special)
       {
         this.hud.LootBar.Amount = 1f;
@@ -2114,7 +2111,7 @@ namespace SquareHeroes.Entities
       // The rig faces right when aiming right. The gun angle is mirrored so the joint rotations
       // stay in the unflipped frame.
       this.isFlipped = (this.aimDirection.X > 0f);
-      this.gunRotation = (float)Math.Atan2((double)(-(double)this.aimDirection.Y), (double)(-(double)this.aimDirection.X));
+      this.gunRotation = (float)Math.Atan2(-this.aimDirection.Y, -this.aimDirection.X);
       if (this.isFlipped)
       {
         this.gunRotation = 3.1415927f - this.gunRotation;
@@ -2144,7 +2141,7 @@ namespace SquareHeroes.Entities
       {
         // The body leans against horizontal speed, up to π/8 at 4 units per second or faster. For
         // example, 2 units per second gives a lean of π/16.
-        float lean = (float)Math.Sign(linearVelocity.X) * Math.Min(Math.Abs(linearVelocity.X) / 4f, 1f);
+        float lean = Math.Sign(linearVelocity.X) * Math.Min(Math.Abs(linearVelocity.X) / 4f, 1f);
         bodyRotation = -lean * 0.7853982f * 0.5f;
       }
       if (linearVelocity.Y < -0.5f && Math.Abs(linearVelocity.Y) > Math.Abs(linearVelocity.X) * 0.5f)
@@ -2459,7 +2456,7 @@ namespace SquareHeroes.Entities
     {
       // Ammo already at or above maximum is left unchanged. Below that, the amount is added
       // without a cap here.
-      if (this.Ammo.Amount >= (float)this.Ammo.Maximum)
+      if (this.Ammo.Amount >= this.Ammo.Maximum)
       {
         return;
       }
@@ -2691,7 +2688,7 @@ namespace SquareHeroes.Entities
 
     private void PlayVictorySound(float probability, float delay)
     {
-      if ((double)Rand.NextFloat() >= (double)probability)
+      if (Rand.NextFloat() >= probability)
       {
         return;
       }
@@ -2700,7 +2697,7 @@ namespace SquareHeroes.Entities
         this.PlayVictorySound(null);
         return;
       }
-      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, (double)delay, new EntityCommand.ExecuteDelegate(this.PlayVictorySound)), -1.0, 0);
+      this.parentScreen.AddPendingCommand(EntityCommand.CreateFromCache(this.parentScreen, delay, new EntityCommand.ExecuteDelegate(this.PlayVictorySound)));
     }
 
     private void PlayVictorySound(EntityCommand cmd)
@@ -3130,12 +3127,12 @@ namespace SquareHeroes.Entities
 
     public void ApplyStatistics(PlayerStatistics stats)
     {
-      this.playerKills = (int)stats.Kills;
-      this.score = (int)stats.Score;
-      this.playerDeaths = (int)stats.Deaths;
+      this.playerKills = stats.Kills;
+      this.score = stats.Score;
+      this.playerDeaths = stats.Deaths;
       if (GameStatus.Instance.IsAnyCoopMode)
       {
-        this.AlienKills = (int)stats.AlienKills;
+        this.AlienKills = stats.AlienKills;
       }
     }
 
