@@ -95,7 +95,7 @@ namespace SquareHeroes.Entities
 
     private string faceDefaultAnim;
 
-    public double LastDeathTime = -1.7976931348623157E+308;
+    public double LastDeathTime = double.MinValue;
 
     private double lastBonusSoundPlayedTime;
 
@@ -728,7 +728,7 @@ namespace SquareHeroes.Entities
       this.spawnDistortParticles = base.GetChildByName<ParticleEmitterEntity>("spawnDistortParticles", true);
       if (GameStatus.Instance.IsAnyCoopMode && this.IsLocalHumanPlayer)
       {
-        this.alienKillXPTimer = new SimpleTimer(0.24f);
+        this.alienKillXPTimer = new SimpleTimer(ALIEN_KILL_XP_ACCUMULATOR_INTERVAL);
       }
       this.teamHaloFlashTimer = new SimpleTimer(0.2f);
     }
@@ -1084,7 +1084,7 @@ namespace SquareHeroes.Entities
     private void TransitionToHitState(SquareHeroesEntity source, DamageType type)
     {
       this.currentState = State.Hit;
-      this.stateTransitionTimer.Reset(0.24f);
+      this.stateTransitionTimer.Reset(STATE_TIME_HIT);
       this.PlayNextHitAnim();
       if (Rand.NextDouble() < 0.4f)
       {
@@ -1097,7 +1097,7 @@ namespace SquareHeroes.Entities
     {
       this.currentState = State.Happy;
       this.PlayHappyAnim();
-      this.stateTransitionTimer.Reset(1f);
+      this.stateTransitionTimer.Reset(STATE_TIME_HAPPY);
     }
 
     private void TransitionToDeathState()
@@ -1159,9 +1159,9 @@ namespace SquareHeroes.Entities
 
     private bool body_OnCollision(Fixture fixtureA, Fixture fixtureB, Contact contact)
     {
-      // Category bit 16 marks enemies and bit 512 marks crates. Touching either triggers their
+      // The Enemy bit marks enemies and the Crate bit marks crates. Touching either triggers their
       // effect, and returning false cancels the physical contact.
-      if (((int)fixtureB.CollisionCategories & 16) != 0)
+      if (((int)fixtureB.CollisionCategories & (int)CollisionCategory.Enemy) != 0)
       {
         Enemy enemy = fixtureB.Body.UserData as Enemy;
         // In team deathmatch, enemies of the same faction are passed through without triggering a
@@ -1175,7 +1175,7 @@ namespace SquareHeroes.Entities
       }
       else
       {
-        if (((int)fixtureB.CollisionCategories & 512) != 0)
+        if (((int)fixtureB.CollisionCategories & (int)CollisionCategory.Crate) != 0)
         {
           Crate crate = fixtureB.Body.UserData as Crate;
           // Dealing the crate's full maximum HP breaks it on the first touch.
@@ -1297,7 +1297,7 @@ namespace SquareHeroes.Entities
       // Infinite inertia and no gravity keep the live player upright and steered only by input.
       // OnKilled loosens these so a foe can tumble.
       this.body.IgnoreGravity = true;
-      this.body.Inertia = 3.40282347E+38f;
+      this.body.Inertia = float.MaxValue;
       this.body.LinearDamping = 6f;
       this.body.Restitution = 0f;
       this.body.Rotation = 0f;
@@ -1507,8 +1507,8 @@ namespace SquareHeroes.Entities
           this.Profile.Stats.DeathsPlayer++;
         }
       }
-      // The chance is zero, so the revenge chat line never fires.
-      if (this.IsBot && this.IsLocalPlayer && (double)Rand.NextFloat() < 0.0)
+      // BOT_CHATTINESS is zero, so the revenge chat line never fires.
+      if (this.IsBot && this.IsLocalPlayer && Rand.NextFloat() < BOT_CHATTINESS)
       {
         SquareHeroesGame.Instance.ChatNotify(this, ChatMessageType.Revenge);
       }
@@ -1829,11 +1829,11 @@ namespace SquareHeroes.Entities
       }
       // After a team spawn the halo toggles visibility every 0.2 seconds. On the tenth tick it is
       // left visible.
-      if (this.teamHaloFlashTimer != null && this.teamHaloFlashCount < 10 && this.teamHaloFlashTimer.Update(dt))
+      if (this.teamHaloFlashTimer != null && this.teamHaloFlashCount < TEAM_HALO_FLASH_COUNT && this.teamHaloFlashTimer.Update(dt))
       {
         this.teamHaloFlashTimer.Reset();
         this.teamHaloFlashCount++;
-        if (this.teamHaloFlashCount == 10)
+        if (this.teamHaloFlashCount == TEAM_HALO_FLASH_COUNT)
         {
           this.teamHalo.IsVisible = true;
           return;
@@ -2114,7 +2114,7 @@ namespace SquareHeroes.Entities
       this.gunRotation = (float)Math.Atan2(-this.aimDirection.Y, -this.aimDirection.X);
       if (this.isFlipped)
       {
-        this.gunRotation = 3.1415927f - this.gunRotation;
+        this.gunRotation = MathHelper.Pi - this.gunRotation;
       }
       float armRotation = 0f;
       Vector2 linearVelocity = this.body.LinearVelocity;
@@ -2123,9 +2123,9 @@ namespace SquareHeroes.Entities
       {
         if (this.isFlipped)
         {
-          if (this.gunRotation > 3.1415927f)
+          if (this.gunRotation > MathHelper.Pi)
           {
-            bodyRotation = Math.Min(0.5235988f, 6.2831855f - this.gunRotation);
+            bodyRotation = Math.Min(0.5235988f, MathHelper.TwoPi - this.gunRotation);
           }
           else if (this.gunRotation > 0f)
           {
@@ -2142,7 +2142,7 @@ namespace SquareHeroes.Entities
         // The body leans against horizontal speed, up to π/8 at 4 units per second or faster. For
         // example, 2 units per second gives a lean of π/16.
         float lean = Math.Sign(linearVelocity.X) * Math.Min(Math.Abs(linearVelocity.X) / 4f, 1f);
-        bodyRotation = -lean * 0.7853982f * 0.5f;
+        bodyRotation = -lean * MathHelper.PiOver4 * 0.5f;
       }
       if (linearVelocity.Y < -0.5f && Math.Abs(linearVelocity.Y) > Math.Abs(linearVelocity.X) * 0.5f)
       {
@@ -2622,7 +2622,7 @@ namespace SquareHeroes.Entities
           this.KillStreak++;
           PlayerProfile playerProfile = this.IsLocalHumanPlayer ? this.Profile : null;
           // The streak effects fire exactly once, when the fifth consecutive kill is reached.
-          if (this.KillStreak == 5)
+          if (this.KillStreak == KILLS_FOR_STREAK)
           {
             if (playerProfile != null)
             {
@@ -2636,7 +2636,7 @@ namespace SquareHeroes.Entities
           }
           // Breaking a streak means killing a victim who had 5 or more kills in a row. Their
           // streak is reset later in their own OnKilled.
-          if (victim.KillStreak >= 5)
+          if (victim.KillStreak >= KILLS_FOR_STREAK)
           {
             if (playerProfile != null)
             {
@@ -2677,8 +2677,8 @@ namespace SquareHeroes.Entities
           }
         }
         this.BeHappy();
-        // The chance is zero, so the victory chat line never fires.
-        if (this.IsBot && this.IsLocalPlayer && (double)Rand.NextFloat() < 0.0)
+        // BOT_CHATTINESS is zero, so the victory chat line never fires.
+        if (this.IsBot && this.IsLocalPlayer && Rand.NextFloat() < BOT_CHATTINESS)
         {
           SquareHeroesGame.Instance.ChatNotify(this, ChatMessageType.Victory);
         }
@@ -2719,7 +2719,7 @@ namespace SquareHeroes.Entities
     {
       // Adding the smallest positive float pushes damage just past current HP, so the kill goes
       // through TakeDamage.
-      float damageTaken = this.CurrentHP + 1.401298E-45f;
+      float damageTaken = this.CurrentHP + float.Epsilon;
       this.ApplyNetworkDamage(damageTaken, attackingPlayer);
     }
 
@@ -2776,7 +2776,7 @@ namespace SquareHeroes.Entities
       // timer only when it actually plays.
       if (this.FinishedCurrentAnim)
       {
-        this.stateTransitionTimer.Reset(0.24f);
+        this.stateTransitionTimer.Reset(STATE_TIME_HIT);
         base.PlayNextHitAnim();
         return;
       }
@@ -3269,7 +3269,7 @@ namespace SquareHeroes.Entities
       {
         // LastDeathTime starts at the lowest double, so players who have never died are never
         // marked AFK.
-        return this.LastDeathTime > 0.0 && this.InactiveTime > 20f;
+        return this.LastDeathTime > 0.0 && this.InactiveTime > INACTIVE_TIME_AFK;
       }
     }
 
