@@ -45,9 +45,9 @@ namespace SquareHeroes.Entities.PlayerControllers
 					
 					// attempt to predict aim
 					Vector2 estTargetVelocity = currentTargetEntity.GetVelocity() - player.GetVelocity() * rWeap.Settings.HolderVelocityFactor;
-					// Uses a gravity of -40 in the aim solution unless the projectile's first body
+					// Uses the game's gravity in the aim solution unless the projectile's first body
 					// ignores gravity.
-					float gravity = rWeap.Settings.ProjectileSettings.Physics.Bodies[0].IgnoreGravity ? 0 : -40;
+					float gravity = rWeap.Settings.ProjectileSettings.Physics.Bodies[0].IgnoreGravity ? 0 : SquareHeroesGame.GRAVITY;
 					float speed = rWeap.Settings.WeaponType == WeaponType.RocketLauncher ? 30 : rWeap.Settings.ProjectileSettings.FireSpeed;
 					Vector2 predSource = PredictiveAim(player.Position, speed, currentTargetEntity.Position, estTargetVelocity, gravity);
 					float aimTowardsAngle = VectorUtils.GetRotationAngle(predSource);

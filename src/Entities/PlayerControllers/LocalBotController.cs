@@ -584,14 +584,14 @@ namespace SquareHeroes.Entities.PlayerControllers
 
                 // check for changing HP
                 if (lastHPRatioSent != player.CurrentHP &&
-                    Math.Abs(player.CurrentHPRatio - lastHPRatioSent) >= 0.05f)
+                    Math.Abs(player.CurrentHPRatio - lastHPRatioSent) >= MIN_HP_RATIO_DELTA)
                 {
                     updates |= PlayerStates.HPRatio;
                 }
 
                 // check for ammo changes
                 if (lastAmmoRatioSent != player.Ammo.AmountAsRatio &&
-                    Math.Abs(player.Ammo.AmountAsRatio - lastAmmoRatioSent) >= 0.05f)
+                    Math.Abs(player.Ammo.AmountAsRatio - lastAmmoRatioSent) >= MIN_AMMO_RATIO_DELTA)
                 {
                     updates |= PlayerStates.AmmoRatio;
                 }
@@ -1181,7 +1181,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             foreach (Enemy e in player.screen.Enemies)
             {
                 // check faction
-                if (e.Faction != 0 && e.Faction == player.Faction && !player.IsAlienKing) { continue; }
+                if (e.Faction != Faction.None && e.Faction == player.Faction && !player.IsAlienKing) { continue; }
 
                 Vector2 finalDelta = player.Position - e.Position;
                 float distSq = finalDelta.LengthSquared();
@@ -1358,7 +1358,7 @@ namespace SquareHeroes.Entities.PlayerControllers
         }
 
         /// <summary>
-        /// Skips self, the dead, and teammates (faction 0 means no team). Reports the nearest
+        /// Skips self, the dead, and teammates (Faction.None means no team). Reports the nearest
         /// remaining player and the one with the most kills; on a tie the first one found is kept.
         /// </summary>
         private void FindClosestEnemyPlayer(out Player closestPlayer, out float distToClosestPlayer, out Player winningPlayer)
@@ -1372,7 +1372,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                 if (thisPlayer == player) { continue; }
                 if (!thisPlayer.IsAlive) { continue; }
 
-                if (player.Faction != 0 && player.Faction == thisPlayer.Faction) { continue; }
+                if (player.Faction != Faction.None && player.Faction == thisPlayer.Faction) { continue; }
 
                 if (winningPlayer == null || winningPlayer.PlayerKills < thisPlayer.PlayerKills)
                 {

@@ -322,10 +322,10 @@ namespace SquareHeroes.Entities.PlayerControllers
 
                 // Ratios are sent only on a change of at least 0.05, e.g. 0.50 to 0.53 is held
                 // back and 0.50 to 0.55 is sent.
-                if (lastHPRatioSent != player.CurrentHPRatio && System.Math.Abs(player.CurrentHPRatio - lastHPRatioSent) >= 0.05f)
+                if (lastHPRatioSent != player.CurrentHPRatio && System.Math.Abs(player.CurrentHPRatio - lastHPRatioSent) >= MIN_HP_RATIO_DELTA)
                     flags |= PlayerStates.HPRatio;
 
-                if (lastAmmoRatioSent != player.Ammo.AmountAsRatio && System.Math.Abs(player.Ammo.AmountAsRatio - lastAmmoRatioSent) >= 0.05f)
+                if (lastAmmoRatioSent != player.Ammo.AmountAsRatio && System.Math.Abs(player.Ammo.AmountAsRatio - lastAmmoRatioSent) >= MIN_AMMO_RATIO_DELTA)
                     flags |= PlayerStates.AmmoRatio;
 
                 // Counts are cast to byte, so values above 255 wrap on the wire.

@@ -47,7 +47,7 @@ public class NetworkBotController : PlayerControllerBase
         if (pathManager == null)
             return;
 
-        currentPath = new BezierSegment(pathManager, false, 5);
+        currentPath = new BezierSegment(pathManager, false, LocalBotController.PATH_HISTORY_LENGTH);
     }
 
     public override void OnActivate()

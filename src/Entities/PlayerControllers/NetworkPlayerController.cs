@@ -83,8 +83,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             else if (diffLength > SMOOTHING_DIST_MIN)
             {
                 diff /= diffLength;
-                // The literal 2.0f has the same value as SMOOTHING_SPEED.
-                player.SetPosition(player.body.Position + diff * 2.0f * dt);
+                player.SetPosition(player.body.Position + diff * SMOOTHING_SPEED * dt);
             }
         }
 
