@@ -67,11 +67,11 @@ namespace SquareHeroes.Entities.PlayerControllers
 	        float b = targetVelocity.LengthSquared();
 	        float c = (float) Math.Sqrt(b);
 
-	        Vector2 targetMinusSootingPos = muzzlePosition - targetPosition;
-	        float d = targetMinusSootingPos.LengthSquared();
+	        Vector2 targetToShootingPos = muzzlePosition - targetPosition;
+	        float d = targetToShootingPos.LengthSquared();
 	        float e = (float) Math.Sqrt(d);
 
-	        Vector2 aimTargetToShootingPos = targetMinusSootingPos;
+	        Vector2 aimTargetToShootingPos = targetToShootingPos;
 	        aimTargetToShootingPos.Normalize();
 
 	        Vector2 normalisedTargetVelocity = targetVelocity;
@@ -89,10 +89,10 @@ namespace SquareHeroes.Entities.PlayerControllers
 	        float yy = -d;
 
 	        // quadratic formula
-	        float xSquared = (xy * xy) - 4 * xx * yy;
+	        float discriminant = (xy * xy) - 4 * xx * yy;
 	        // Taking the absolute value turns a negative discriminant into an approximate solution
 	        // instead of NaN.
-	        float roota = (float) Math.Sqrt(Math.Abs(xSquared));
+	        float roota = (float) Math.Sqrt(Math.Abs(discriminant));
 
 	        float? t1 = (0.5f * (-xy + roota)) / xx;
 	        float? t2 = (0.5f * (-xy - roota)) / xx;
@@ -106,7 +106,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 	        Vector2 localGravity = gravity * Vector2.UnitY;
 	        // Gives the launch vector needed to meet the target after t, with gravity adding a
 	        // half g·t term.
-	        Vector2 returnValue = (targetVelocity - 0.5f * localGravity * t.Value + -targetMinusSootingPos / t.Value);
+	        Vector2 returnValue = (targetVelocity - 0.5f * localGravity * t.Value + -targetToShootingPos / t.Value);
             
 	        return returnValue;
 		}

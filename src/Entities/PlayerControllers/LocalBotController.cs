@@ -705,19 +705,17 @@ namespace SquareHeroes.Entities.PlayerControllers
             {
                 // find closest player
                 Player closestPlayer = null;
-                // Despite the name this holds a plain distance, not a squared one; the 15-unit
-                // check below relies on that.
-                float distFromClosestPlayerSq = float.MaxValue;
+                float distFromClosestPlayer = float.MaxValue;
                 foreach (var p in player.screen.AllPlayers)
                 {
                     // Only living human players count; other bots are ignored.
                     if (p.IsAlive && !p.IsBot)
                     {
-                        var distsq = Vector2.Distance(p.Position, player.Position);
-                        if (distsq < distFromClosestPlayerSq)
+                        var dist = Vector2.Distance(p.Position, player.Position);
+                        if (dist < distFromClosestPlayer)
                         {
                             closestPlayer = p;
-                            distFromClosestPlayerSq = distsq;
+                            distFromClosestPlayer = dist;
                         }
                     }
                 }
@@ -729,7 +727,7 @@ namespace SquareHeroes.Entities.PlayerControllers
                     {
                         // An alien king below 20% HP within 15 units of a human flees to a point
                         // 20 units past that human, on the bot's side.
-                        if (player.CurrentHPRatio < 0.2f && distFromClosestPlayerSq < 15f)
+                        if (player.CurrentHPRatio < 0.2f && distFromClosestPlayer < 15f)
                         {
                             Vector2 delta = player.Position - closestPlayer.Position;
                             lastDestinationEntity = null;
@@ -1124,7 +1122,7 @@ namespace SquareHeroes.Entities.PlayerControllers
 
             // With no loot or no aliens these are roots of float.MaxValue, so their range checks
             // fail and the null entities are never used.
-            float distTargetDist = (float)Math.Sqrt(distanceSqClosestJewel);
+            float distToJewelDist = (float)Math.Sqrt(distanceSqClosestJewel);
             float distToEnemyDist = (float)Math.Sqrt(distToEnemySq);
 
             // prefer to attack close by enemy
@@ -1146,7 +1144,7 @@ namespace SquareHeroes.Entities.PlayerControllers
             }
 
             // if there is a jewel nearby
-            if (distTargetDist < 20f)
+            if (distToJewelDist < 20f)
             {
                 lastDestinationEntity = closestJewel;
                 return closestJewel.Position;

@@ -125,8 +125,8 @@ namespace SquareHeroes.Entities.PlayerControllers
             {
                 // The Gundash devices are numbered from KeyboardMouseGundash1, so the difference
                 // indexes Input.GundashKeys.
-                int index1 = player.PlayerInstanceSettings.InputDevice - InputDevice.KeyboardMouseGundash1;
-                player.inputState.FromKeyboardAndMouse(Input.GundashKeys[index1], player.inputState.AimDirection, player, dt);
+                int gundashIndex = player.PlayerInstanceSettings.InputDevice - InputDevice.KeyboardMouseGundash1;
+                player.inputState.FromKeyboardAndMouse(Input.GundashKeys[gundashIndex], player.inputState.AimDirection, player, dt);
             }
             else
             {
