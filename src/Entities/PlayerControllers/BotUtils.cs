@@ -94,21 +94,19 @@ namespace SquareHeroes.Entities.PlayerControllers
 	        // instead of NaN.
 	        float roota = (float) Math.Sqrt(Math.Abs(discriminant));
 
-	        float? t1 = (0.5f * (-xy + roota)) / xx;
-	        float? t2 = (0.5f * (-xy - roota)) / xx;
+	        float t1 = (0.5f * (-xy + roota)) / xx;
+	        float t2 = (0.5f * (-xy - roota)) / xx;
 
 	        // use minimum positive - can occasionally produce zero or negative values
-	        float? t = Math.Min(t1.Value, (float) t2);
+	        float t = Math.Min(t1, t2);
 	        if (t < 0)
-	            t = Math.Max(t1.Value, t2.Value);
+	            t = Math.Max(t1, t2);
 
 	        // vector force for projectile to meet target in time t
 	        Vector2 localGravity = gravity * Vector2.UnitY;
 	        // Gives the launch vector needed to meet the target after t, with gravity adding a
 	        // half g·t term.
-	        Vector2 returnValue = (targetVelocity - 0.5f * localGravity * t.Value + -targetToShootingPos / t.Value);
-            
-	        return returnValue;
+	        return targetVelocity - 0.5f * localGravity * t + -targetToShootingPos / t;
 		}
 		
 		static float GetAimDeviation(int aimDeviationSeed, float accuracy)
