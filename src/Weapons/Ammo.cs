@@ -24,8 +24,7 @@ namespace SquareHeroes.Weapons
         {
             // percent is a fraction. For example, 0.25 of 90 adds 22.5, and the total is then
             // clamped.
-            var added = Maximum * percent;
-            Amount += added;
+            Amount += Maximum * percent;
         }
         public void Fill()
         {

@@ -108,8 +108,9 @@ namespace SquareHeroes.Weapons
 				Enemy closest = null;
 				foreach( Enemy e in Holder.screen.Enemies )
 				{
-					// Enemies on another faction, or on the Cape faction, are always targetable.
-					bool targetable = e.Faction == Faction.None || e.Faction != Holder.Faction || (ushort) Holder.PlayerInstanceSettings.BotInstance.Character == 0;
+					// Enemies on another faction, or on the Cape faction, are always targetable, and an
+					// Alien King holder may target any enemy.
+					bool targetable = e.Faction == Faction.None || e.Faction != Holder.Faction || Holder.PlayerInstanceSettings.BotInstance.Character == TournamentCharacter.AlienKing;
 					if( targetable )
 					{
 						Vector2 delta = Holder.Position - e.Position;
@@ -163,14 +164,7 @@ namespace SquareHeroes.Weapons
 					}
 				}
 
-				if( closest != null )
-				{
-					return closest;
-				}
-				else
-				{
-					return null;
-				}
+				return closest;
 			}
 		}
 

@@ -53,7 +53,7 @@ namespace SquareHeroes.Weapons
                     // In MOBA mode, the Enemy bits are masked out of the Projectile part.
                     // Otherwise the mask int.MaxValue leaves Projectile unchanged.
                     CollisionCategory enemy = GameStatus.Instance.IsMobaMode ? ~CollisionCategory.Enemy : (CollisionCategory)int.MaxValue;
-                    attackBody.CollidesWith = (Category)((int)CollisionCategory.PlayerMeleeCollidesWith & (int)enemy | (int)faction.Next().CollisionCategories());
+                    attackBody.CollidesWith = (Category)(CollisionCategory.PlayerMeleeCollidesWith & enemy | faction.Next().CollisionCategories());
                 }
             }
         }
@@ -82,7 +82,7 @@ namespace SquareHeroes.Weapons
         /// </summary>
         private bool attackBody_OnCollision(Fixture fixtureA, Fixture fixtureB, FarseerPhysics.Dynamics.Contacts.Contact contact)
         {
-            Entities.SquareHeroesEntity hitEntity = fixtureB.Body.UserData as Entities.SquareHeroesEntity;
+            SquareHeroesEntity hitEntity = fixtureB.Body.UserData as SquareHeroesEntity;
             if (hitEntity == Holder)
             {
                 // Can't hit self

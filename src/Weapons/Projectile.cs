@@ -81,7 +81,7 @@ namespace SquareHeroes.Weapons
 
         WeldJoint stickJoint;
 
-        internal SquareHeroes.Entities.SquareHeroesEntity stickToEntity;
+        internal SquareHeroesEntity stickToEntity;
 
         bool hasUpdateRunSinceActivated;
 
@@ -683,8 +683,7 @@ namespace SquareHeroes.Weapons
                     else
                     {
                         // Proximity mines skip catch-up, and secondsBehind is not used for them.
-                        if(projectileWeaponSettings.WeaponType == Weapons.WeaponType.
-                            ProximityMine)
+                        if(projectileWeaponSettings.WeaponType == WeaponType.ProximityMine)
                         {
                             // instantaneous for now
                             secondsTillCaughtUp = 0f;
