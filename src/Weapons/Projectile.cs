@@ -832,24 +832,24 @@ namespace SquareHeroes.Weapons
                 {
                     if (bombStateRecieved || predictionBodyCollided)
                     {
-                        Vector2 presumedPos = predictionBody.Position - Position;
+                        Vector2 toPrediction = predictionBody.Position - Position;
 
-                        float seplength = presumedPos.Length();
-                        float maxSepeparationChange = 10f * dt;
+                        float seplength = toPrediction.Length();
+                        float maxSeparationChange = 10f * dt;
 
                         // Snaps to the prediction when it is more than 6 units away or already
                         // within one step. Otherwise it slides toward it at 10 units per second,
                         // so small corrections are not visible as jumps.
-                        if (seplength > 6f || seplength < maxSepeparationChange)
+                        if (seplength > 6f || seplength < maxSeparationChange)
                         {
                             SetPosition(predictionBody.Position);
                             SetVelocity(predictionBody.LinearVelocity);
                         }
                         else
                         {
-                            presumedPos /= seplength;
+                            toPrediction /= seplength;
 
-                            SetPosition(Position + presumedPos * maxSepeparationChange);
+                            SetPosition(Position + toPrediction * maxSeparationChange);
                         }
                     }
                 }
@@ -943,7 +943,7 @@ namespace SquareHeroes.Weapons
                         // distance covered matches: boosted speed for the remaining time, normal
                         // speed for the rest of the 1/60 s. tempVelocity is set again so the next
                         // subtraction restores normal speed.
-                        Vector2 initalPos = body.LinearVelocity * secondsTillCaughtUp +
+                        Vector2 distanceThisFrame = body.LinearVelocity * secondsTillCaughtUp +
                             (body.LinearVelocity - tempVelocity) *
                             (0.016666668f - secondsTillCaughtUp);
 
@@ -951,7 +951,7 @@ namespace SquareHeroes.Weapons
 
                         Vector2 currentVelocity = body.LinearVelocity;
 
-                        body.LinearVelocity = initalPos / 0.016666668f;
+                        body.LinearVelocity = distanceThisFrame / 0.016666668f;
 
                         tempVelocity = body.LinearVelocity - currentVelocity;
                     }
