@@ -14,7 +14,7 @@ using SquareHeroes.Weapons;
 
 namespace SquareHeroes.AI.Path
 {
-    public class AIPathManager : Gnomic.Entities.Entity, Gnomic.Diagnostics.IEditablePolygon, IDiagnosticsProvider
+    public class AIPathManager : Entity, IEditablePolygon, IDiagnosticsProvider
     {
         /// <summary>
         /// Size of the pool handed to DynamicWaypoints.
@@ -95,7 +95,7 @@ namespace SquareHeroes.AI.Path
             float shortestDist = float.MaxValue;
             foreach (var iwp in Waypoints)
             {
-                if (canPassThroughTerrain || !parentScreen.Physics.RayTerrainCollide(ref pos, ref iwp.Pos, FarseerPhysics.Dynamics.Category.Cat1))
+                if (canPassThroughTerrain || !parentScreen.Physics.RayTerrainCollide(ref pos, ref iwp.Pos, Category.Cat1))
                 {
                     float dist;
                     Vector2.DistanceSquared(ref iwp.Pos, ref pos, out dist);
@@ -136,7 +136,7 @@ namespace SquareHeroes.AI.Path
                     // Coincident points (zero distance), over-long pairs and pairs blocked by
                     // terrain are not connected.
                     if (distSqr >= float.Epsilon && distSqr < maxDistSqr
-                        && !parentScreen.Physics.RayTerrainCollide(ref v1, ref v2, FarseerPhysics.Dynamics.Category.Cat1))
+                        && !parentScreen.Physics.RayTerrainCollide(ref v1, ref v2, Category.Cat1))
                     {
                         ConnectWaypoints(Waypoints[o], Waypoints[w]);
                         ConnectWaypoints(Waypoints[w], Waypoints[o]);
@@ -209,7 +209,7 @@ namespace SquareHeroes.AI.Path
                 // Each curve is sampled at 30 points, from t=0 to t=1 in steps of 1/29.
                 for(int i = 0;  i < 30; i++)
                 {
-                    float prop = (float)i / (float)(29);
+                    float prop = (float)i / 29f;
                     diagSegmentVerts[i].Position = new Vector3(seg.GetPosition(prop), 0);
                     // The part past LastProp is drawn green and the rest red.
                     if (prop > seg.LastProp)
