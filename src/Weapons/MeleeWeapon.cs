@@ -50,8 +50,8 @@ namespace SquareHeroes.Weapons
                 {
                     faction = value;
                     attackBody.CollisionCategories = faction.Next().CollidesWith();
-                    // In MOBA mode, the Enemy bits are masked out of the Projectile part.
-                    // Otherwise the mask int.MaxValue leaves Projectile unchanged.
+                    // In MOBA mode, the Enemy bits are masked out of the melee part.
+                    // Otherwise the mask int.MaxValue leaves the melee part unchanged.
                     CollisionCategory enemy = GameStatus.Instance.IsMobaMode ? ~CollisionCategory.Enemy : (CollisionCategory)int.MaxValue;
                     attackBody.CollidesWith = (Category)(CollisionCategory.PlayerMeleeCollidesWith & enemy | faction.Next().CollisionCategories());
                 }
