@@ -2919,23 +2919,23 @@ namespace SquareHeroes.Entities
         StringBuilder stringBuilder = SingleStringBuilder.AcquireBuilder();
         if (playerProfile.CheckForLevelUp(this))
         {
-          stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerLevelUp, new object[] {playerProfile.GamerTag, xp, playerProfile.Level}));
+          stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerLevelUp, playerProfile.GamerTag, xp, playerProfile.Level));
         }
         else if (playerProfile.Level == PlayerProfile.HighestLevel)
         {
           if (GameStatus.Instance.Options.CurrentLanguage == GameOptions.Languages.English)
           {
-            stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgressMaxDemo, new object[] {playerProfile.GamerTag, xp, PlayerProfile.HighestLevel}));
+            stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgressMaxDemo, playerProfile.GamerTag, xp, PlayerProfile.HighestLevel));
           }
           else
           {
-            stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgressMax, new object[] {playerProfile.GamerTag, xp, PlayerProfile.HighestLevel}));
+            stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgressMax, playerProfile.GamerTag, xp, PlayerProfile.HighestLevel));
           }
         }
         else
         {
           float proportionToNextLevel = PlayerProfile.GetProportionToNextLevel(level, profileXp);
-          stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgress, new object[] {playerProfile.GamerTag, xp, (int)(100f * proportionToNextLevel), level + 1}));
+          stringBuilder.Append(string.Format(Strings.ConsoleNotify_PlayerProgress, playerProfile.GamerTag, xp, (int)(100f * proportionToNextLevel), level + 1));
         }
         SquareHeroesGame.Instance.ConsoleMessage(stringBuilder, playerProfile.Colour);
         AchievementManager.OnLevelCompleted(this);
@@ -3310,7 +3310,7 @@ namespace SquareHeroes.Entities
           }
         }
       }
-      return default(T);
+      return null;
     }
 
     public bool IsAlienKing
