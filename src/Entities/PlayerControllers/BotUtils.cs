@@ -45,9 +45,9 @@ namespace SquareHeroes.Entities.PlayerControllers
 					
 					// attempt to predict aim
 					Vector2 estTargetVelocity = currentTargetEntity.GetVelocity() - player.GetVelocity() * rWeap.Settings.HolderVelocityFactor;
-					// Uses a gravity of -40 in the aim solution unless the projectile's first body
+					// Uses the game's gravity in the aim solution unless the projectile's first body
 					// ignores gravity.
-					float gravity = rWeap.Settings.ProjectileSettings.Physics.Bodies[0].IgnoreGravity ? 0 : -40;
+					float gravity = rWeap.Settings.ProjectileSettings.Physics.Bodies[0].IgnoreGravity ? 0 : SquareHeroesGame.GRAVITY;
 					float speed = rWeap.Settings.WeaponType == WeaponType.RocketLauncher ? 30 : rWeap.Settings.ProjectileSettings.FireSpeed;
 					Vector2 predSource = PredictiveAim(player.Position, speed, currentTargetEntity.Position, estTargetVelocity, gravity);
 					float aimTowardsAngle = VectorUtils.GetRotationAngle(predSource);
@@ -67,11 +67,11 @@ namespace SquareHeroes.Entities.PlayerControllers
 	        float b = targetVelocity.LengthSquared();
 	        float c = (float) Math.Sqrt(b);
 
-	        Vector2 targetMinusSootingPos = muzzlePosition - targetPosition;
-	        float d = targetMinusSootingPos.LengthSquared();
+	        Vector2 targetToShootingPos = muzzlePosition - targetPosition;
+	        float d = targetToShootingPos.LengthSquared();
 	        float e = (float) Math.Sqrt(d);
 
-	        Vector2 aimTargetToShootingPos = targetMinusSootingPos;
+	        Vector2 aimTargetToShootingPos = targetToShootingPos;
 	        aimTargetToShootingPos.Normalize();
 
 	        Vector2 normalisedTargetVelocity = targetVelocity;
@@ -89,26 +89,24 @@ namespace SquareHeroes.Entities.PlayerControllers
 	        float yy = -d;
 
 	        // quadratic formula
-	        float xSquared = (xy * xy) - 4 * xx * yy;
+	        float discriminant = (xy * xy) - 4 * xx * yy;
 	        // Taking the absolute value turns a negative discriminant into an approximate solution
 	        // instead of NaN.
-	        float roota = (float) Math.Sqrt(Math.Abs(xSquared));
+	        float roota = (float) Math.Sqrt(Math.Abs(discriminant));
 
-	        float? t1 = (0.5f * (-xy + roota)) / xx;
-	        float? t2 = (0.5f * (-xy - roota)) / xx;
+	        float t1 = (0.5f * (-xy + roota)) / xx;
+	        float t2 = (0.5f * (-xy - roota)) / xx;
 
 	        // use minimum positive - can occasionally produce zero or negative values
-	        float? t = Math.Min(t1.Value, (float) t2);
+	        float t = Math.Min(t1, t2);
 	        if (t < 0)
-	            t = Math.Max(t1.Value, t2.Value);
+	            t = Math.Max(t1, t2);
 
 	        // vector force for projectile to meet target in time t
 	        Vector2 localGravity = gravity * Vector2.UnitY;
 	        // Gives the launch vector needed to meet the target after t, with gravity adding a
 	        // half g·t term.
-	        Vector2 returnValue = (targetVelocity - 0.5f * localGravity * t.Value + -targetMinusSootingPos / t.Value);
-            
-	        return returnValue;
+	        return targetVelocity - 0.5f * localGravity * t + -targetToShootingPos / t;
 		}
 		
 		static float GetAimDeviation(int aimDeviationSeed, float accuracy)
