@@ -210,11 +210,6 @@ namespace Gnomic.Inputs
             return Mapped(button, true);
         }
 
-        public static bool ButtonJustDownMapped(int button)
-        {
-            return Mapped((MappedButtons)button, true);
-        }
-
         public static bool ButtonDownMapped(Enum button)
         {
             return Mapped(button, false);
