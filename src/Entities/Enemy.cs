@@ -235,13 +235,13 @@ namespace SquareHeroes.Entities
         MoveTowards(directionToTargetMovePosition);
         if (targetPlayer != null)
         {
-          Vector2 dirT = targetPlayer.Position - this.Position;
-          float distT = dirT.LengthSquared();
+          Vector2 toTargetPlayer = targetPlayer.Position - this.Position;
+          float distSqToTargetPlayer = toTargetPlayer.LengthSquared();
           // Within 5 units, the enemy faces the player instead of its path.
-          if (distT < (5.0f) * (5.0f) &&
-              distT > 0.00001f)
+          if (distSqToTargetPlayer < 5.0f * 5.0f &&
+              distSqToTargetPlayer > 0.00001f)
           {
-            Facing = Vector2.Normalize(dirT);
+            Facing = Vector2.Normalize(toTargetPlayer);
           }
           else
             Facing = directionToTargetMovePosition;

@@ -83,9 +83,9 @@ namespace SquareHeroes.Entities
                     Max = Vector2.One * float.MinValue;
                     Min = Vector2.One * float.MaxValue;
                     for (int i = 0; i < 4; ++i) {
-                        var v = value[i];
-                        Vector2.Max(ref Max, ref v, out Max);
-                        Vector2.Min(ref Min, ref v, out Min);
+                        var corner = value[i];
+                        Vector2.Max(ref Max, ref corner, out Max);
+                        Vector2.Min(ref Min, ref corner, out Min);
                     }
                 }
                 

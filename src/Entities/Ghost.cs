@@ -53,11 +53,11 @@ namespace SquareHeroes.Entities
             Position = startPos;
             start = startPos;
             target = targetPos;
-            Vector2 v = startPos - targetPos;
-            v.Normalize();
+            Vector2 awayFromTarget = startPos - targetPos;
+            awayFromTarget.Normalize();
             // The sprite faces along the start-minus-target vector turned by a quarter turn. A
             // zero vector, when start equals target, cannot be normalized to a direction.
-            Rotation = VectorUtils.GetRotationAngle(v) + MathHelper.PiOver2;
+            Rotation = VectorUtils.GetRotationAngle(awayFromTarget) + MathHelper.PiOver2;
         }
 
         protected override void OnActivate()

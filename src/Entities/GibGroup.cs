@@ -59,11 +59,11 @@ namespace SquareHeroes.Entities
                 if (!gib.IsAvailable)
                     continue;
 
-                float a = angle - (angleInc * i);
+                float gibAngle = angle - (angleInc * i);
                 // Placed before activation, so the gib and its trail start at the burst.
                 gib.SetPosition(Position);
                 gib.Activate(parentScreen);
-                gib.SetVelocity(new Vector2((float)Math.Cos(a), (float)Math.Sin(a)) * Settings.GibSpeed);
+                gib.SetVelocity(new Vector2((float)Math.Cos(gibAngle), (float)Math.Sin(gibAngle)) * Settings.GibSpeed);
                 // Spin impulse lies in [-0.5, 0.5), taken from the fractional part of angle*10, so
                 // all gibs in a burst share it.
                 gib.body.ApplyAngularImpulse((angle * 10) % 1 - 0.5f);

@@ -175,10 +175,10 @@ namespace SquareHeroes.Entities
 
             if (currentPlayerCapturing != null)
             {
-                var list = currentPlayerCapturing.Settings.VictorySounds;
+                var victorySounds = currentPlayerCapturing.Settings.VictorySounds;
                 // Picks one of the first four victory sounds, so the list is expected to hold at
                 // least four entries.
-                game.Audio.PlayPseudo3D(list[Gnomic.Util.Rand.Next(4)], this);
+                game.Audio.PlayPseudo3D(victorySounds[Gnomic.Util.Rand.Next(4)], this);
             }
 
             // Reset runs before Deactivate and the manager callback so a respawned gnome does not

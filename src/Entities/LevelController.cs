@@ -1022,11 +1022,11 @@ namespace SquareHeroes.Entities
 			GameStatus.Instance.TournamentLevelId = -2;
 
 			DisableInputAndFadeToGrey();
-            List<TournamentDialogEntry> oldDialog = null;
+            List<TournamentDialogEntry> endingDialogs = null;
 
             if (won)
             {
-                oldDialog = new List<TournamentDialogEntry>()
+                endingDialogs = new List<TournamentDialogEntry>()
                 {
                     new TournamentDialogEntry()
                     {
@@ -1058,7 +1058,7 @@ namespace SquareHeroes.Entities
             }
             else
             {
-                oldDialog = new List<TournamentDialogEntry>()
+                endingDialogs = new List<TournamentDialogEntry>()
                 {
                     new TournamentDialogEntry()
                     {
@@ -1071,7 +1071,7 @@ namespace SquareHeroes.Entities
             // The normal tournament dialog is swapped for the ending one and put back when the
             // dialog screen closes.
             List<TournamentDialogEntry> introDialogs = GameStatus.Instance.Scenario.TournamentDialogs;
-            GameStatus.Instance.Scenario.TournamentDialogs = oldDialog;
+            GameStatus.Instance.Scenario.TournamentDialogs = endingDialogs;
 
             // Set before the dialog so the usual end-of-match checks stop running.
             LevelState = LevelState.PostGame;
@@ -2576,10 +2576,10 @@ namespace SquareHeroes.Entities
                 pss.Bodies[0].IsStatic = true;
 
                 List<Vector2[]> verts = parentScreen.Content.Load<List<Vector2[]>>(Settings.CollisionFile);
-                foreach (Vector2[] v in verts)
+                foreach (Vector2[] polygon in verts)
                 {
                     FixtureSettings fs = new FixtureSettings();
-                    fs.Verts = v;
+                    fs.Verts = polygon;
                     fs.CollisionCategories = Category.Cat1;
                     pss.Bodies[0].Fixtures.Add(fs);
                 }
@@ -2779,7 +2779,7 @@ namespace SquareHeroes.Entities
 			nextLevelCountdownText = NextLevelStartingText.CreateInstance(parentScreen, SCREEN_TEXT_FONT);
 
 			var leaderboardScreen = parentScreen.ParentGame.GetScreen<InGameLeaderboard>();
-			string str = GameStatus.Instance.Scenario.GetDescription();
+			string description = GameStatus.Instance.Scenario.GetDescription();
 			if (leaderboardScreen != null)
 			{
 				if (GameStatus.Instance.IsTimeWinCondition || GameStatus.Instance.IsTournamentHubLevel)
@@ -2788,10 +2788,10 @@ namespace SquareHeroes.Entities
 				}
 				else
 				{
-					leaderboardScreen.HeadingText = str;
+					leaderboardScreen.HeadingText = description;
 				}
 			}
-			this.scenarioDescText = parentScreen.AddText(SCREEN_TEXT_FONT, str, Color.White, new Vector2(0.05f),
+			this.scenarioDescText = parentScreen.AddText(SCREEN_TEXT_FONT, description, Color.White, new Vector2(0.05f),
                 new Vector2(-0.45f, -0.46f), new Vector2(0.9f, 0.06f), HorizontalAlignment.Center, true, !GameStatus.Instance.IsTournamentHubLevel);
 
 			// The mini leaderboard appears only in free-for-all modes outside the hub and
@@ -2801,13 +2801,13 @@ namespace SquareHeroes.Entities
 				!GameStatus.Instance.IsKingslayerMode)
 		    {
 		        string path = "Screens/MiniLeaderboard";
-		        var ql = ((this.parentScreen.ParentGame.Content as ContentTracker).LoadFromData<List<EntitySettings>>(path));
-				ImageSettings bgSettings = ql[0] as ImageSettings;
-				GridSettings gridSettings = ql[1] as GridSettings;
-				float x = this.parentScreen.ParentGame.ScreenAspectRatio * 0.5f;
+		        var miniLeaderboardSettings = (this.parentScreen.ParentGame.Content as ContentTracker).LoadFromData<List<EntitySettings>>(path);
+				ImageSettings bgSettings = miniLeaderboardSettings[0] as ImageSettings;
+				GridSettings gridSettings = miniLeaderboardSettings[1] as GridSettings;
+				float rightEdge = this.parentScreen.ParentGame.ScreenAspectRatio * 0.5f;
                 // Anchors the leaderboard background to the top-right corner: half the aspect
                 // ratio gives the right edge, and -0.5 is the top.
-                Vector2 translate = new Vector2(x - bgSettings.Size.X * 0.5f, -0.5f + bgSettings.Size.Y * 0.5f);
+                Vector2 translate = new Vector2(rightEdge - bgSettings.Size.X * 0.5f, -0.5f + bgSettings.Size.Y * 0.5f);
                 bgSettings.Transform(bgSettings, Vector2.One, translate);
                 Entity baseEntity = bgSettings.CreateEntity();
 				baseEntity.Initialize(parentScreen);
