@@ -337,7 +337,7 @@ namespace SquareHeroes.Entities
 
       // prevent multiple hits
       // fixes laser
-      int key = (implement.LastUsageSequence << 16) ^ ((Object)implement).GetHashCode() ^ ((int)type);
+      int key = (implement.LastUsageSequence << 16) ^ implement.GetHashCode() ^ ((int)type);
       if (hitByList.Contains(key))
         return 0;
       hitByList.Add(key);
@@ -546,7 +546,7 @@ namespace SquareHeroes.Entities
 
     public Player GetClosestPlayer()
     {
-      return screen.GetClosestTargetPlayer(this.Position, this.Faction, 9999f);
+      return screen.GetClosestTargetPlayer(this.Position, this.Faction);
     }
 
     public void MoveTowards(Vector2 direction)

@@ -243,13 +243,11 @@ namespace SquareHeroes.Entities
 
         public GnomeSpawnManagerStatus GetStatus()
         {
-            var status = new GnomeSpawnManagerStatus
+            return new GnomeSpawnManagerStatus
             {
                 IsGnomeSpawned = gnome.IsActivated,
                 CurrentSpawnLevelMarkerIndex = currentSpawnLevelMarkerIndex,
             };
-
-            return status;
         }
 
         public override void ApplySettings(EntitySettings settings)

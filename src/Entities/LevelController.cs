@@ -997,9 +997,7 @@ namespace SquareHeroes.Entities
             for (int i = 0; i < levelScreen.AllPlayers.Count; i++)
             {
                 Player p = levelScreen.AllPlayers[i];
-                KeyValuePair<ushort, PlayerState> pair = new KeyValuePair<ushort, PlayerState>(p.NetworkId, p.GetState());
-
-                states[i] = pair;
+                states[i] = new KeyValuePair<ushort, PlayerState>(p.NetworkId, p.GetState());
             }
             return states;
         }
@@ -2557,8 +2555,7 @@ namespace SquareHeroes.Entities
 			// key.
 			foreach (Faction faction in Enum.GetValues(typeof(Faction)))
             {
-                int f = (int)faction;
-                factionSpawns.Add(f, new FactionSpawns(levelScreen));
+                factionSpawns.Add((int)faction, new FactionSpawns(levelScreen));
             }
 
             List<LevelMarker> spawns = parentScreen.GetAllEntities<LevelMarker>().FindAll(m => m.MarkerType == LevelMarkerType.PlayerSpawn);
