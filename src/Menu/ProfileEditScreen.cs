@@ -191,12 +191,12 @@ namespace SquareHeroes.Menu
 		{
 			var playerInst = GameStatus.Instance.GetPlayerByProfile(gamerCard.CurrentProfile);
 			// The controller that gave the most recent input is the one handed to this player.
-			var newControllerPriorOwner = Input.LastNormalisedInputDevice;
+			var newInputDevice = Input.LastNormalisedInputDevice;
 			PlayerInstanceSettings playerToClear = null;
 			// find prior owner of the new controller
 			foreach(var player in GameStatus.Instance.Players)
 			{
-				if(player.InputDevice == newControllerPriorOwner)
+				if(player.InputDevice == newInputDevice)
 				{
 					playerToClear = player;
 					break;
@@ -206,10 +206,10 @@ namespace SquareHeroes.Menu
 			// swap controller if there was a prior owner
 			if(playerToClear != null && playerToClear != playerInst)
 				playerToClear.InputDevice = playerInst.InputDevice;
-			playerInst.InputDevice = newControllerPriorOwner;
+			playerInst.InputDevice = newInputDevice;
 			
 			// update card
-			gamerCard.ChangeInputDevice(newControllerPriorOwner);
+			gamerCard.ChangeInputDevice(newInputDevice);
 		}
 		
 		void OnEditHero(MenuItem obj)
