@@ -231,9 +231,9 @@ namespace SquareHeroes.Menu
 					ButtonGeneric key;
 					if ( TryGetSingleKeyJustDown ( out key ) )
 					{
-						InputKey tmp = gridSourceKeys [ gridInputs.SelectedRowId ].InputKey;
+						InputKey selectedKey = gridSourceKeys [ gridInputs.SelectedRowId ].InputKey;
 
-						GameStatus.Instance.Options.SetInputKey ( tmp.Input, key );
+						GameStatus.Instance.Options.SetInputKey ( selectedKey.Input, key );
 
 						// Clearing the selection ends capture mode before the grid is refilled
 						// with the new binding.
@@ -247,9 +247,9 @@ namespace SquareHeroes.Menu
 					GamePadButton button;
 					if ( TryGetSingleButtonJustDown ( out button ) )
 					{
-						InputButton tmp = gridSourceButtons [gridInputs.SelectedRowId].InputButton;
+						InputButton selectedButton = gridSourceButtons [gridInputs.SelectedRowId].InputButton;
 
-						GameStatus.Instance.Options.SetInputButton ( tmp.Input, button );
+						GameStatus.Instance.Options.SetInputButton ( selectedButton.Input, button );
 
 						gridInputs.SelectedRowId = -1;
 

@@ -122,16 +122,16 @@ namespace SquareHeroes.Menu
 
         protected override void LoadObjectSettings()
         {
-            var c = ParentGame.Content as ContentTracker;
-            var list = c.LoadFromData<List<EntitySettings>>(ObjectSettingsFile);
-            ObjectSettings.AddRange(list);
-            foreach (var obj in ObjectSettings)
+            var content = ParentGame.Content as ContentTracker;
+            var fromContent = content.LoadFromData<List<EntitySettings>>(ObjectSettingsFile);
+            ObjectSettings.AddRange(fromContent);
+            foreach (var setting in ObjectSettings)
             {
-                var s = obj as UIEntitySettings;
-                if (s == null)
+                var uiSetting = setting as UIEntitySettings;
+                if (uiSetting == null)
                     backupSettings.Add(null);
                 else
-                    backupSettings.Add(s.Clone() as UIEntitySettings);    
+                    backupSettings.Add(uiSetting.Clone() as UIEntitySettings);    
             }
         }
         
@@ -142,11 +142,11 @@ namespace SquareHeroes.Menu
             // entities.
             for (var i = 0; i < backupSettings.Count; i++)
             {
-                var s = backupSettings[i] as UIEntitySettings;
-                if (s != null)
+                var uiBackup = backupSettings[i] as UIEntitySettings;
+                if (uiBackup != null)
                 {
-                    var os = ObjectSettings[i] as UIEntitySettings;
-                    s.Transform(os, Vector2.One, Offset);
+                    var uiSetting = ObjectSettings[i] as UIEntitySettings;
+                    uiBackup.Transform(uiSetting, Vector2.One, Offset);
                 }
             }
 			base.OnActivate();

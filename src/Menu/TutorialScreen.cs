@@ -352,7 +352,7 @@ namespace SquareHeroes.Menu
                         SetStateEntitiesVisible(currentState, false);
                         SetStateEntitiesVisible(nextState, true);
 
-                        Transition(nextState, true, (UIEntityAnimator a2) =>
+                        Transition(nextState, true, (UIEntityAnimator animIn) =>
                         {
                             OnStateStarted(nextState);
                         });
@@ -364,7 +364,7 @@ namespace SquareHeroes.Menu
             {
                 //Transition straight in.
                 SetStateEntitiesVisible(nextState, true);
-                Transition(nextState, true, (UIEntityAnimator a2) =>
+                Transition(nextState, true, (UIEntityAnimator animIn) =>
                 {
                     OnStateStarted(nextState);
                 });
