@@ -450,7 +450,7 @@ namespace SquareHeroes.Menu
             };
             // The slide-out starts 2.5s after the call, counting from the start of the 0.75s
             // card-back slide-in, so a card stays on screen for about 1.75s.
-            AddPendingCommand(EntityCommand.CreateFromCache(this, 2.5f, (c) =>
+            AddPendingCommand(EntityCommand.CreateFromCache(this, CARD_SLIDE_IN_DURATION + UNLOCK_WAIT_DURATION, (c) =>
             {
                 if (showItem)
                 {
