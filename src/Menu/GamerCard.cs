@@ -70,7 +70,7 @@ namespace SquareHeroes.Menu
                     imgBackground.Tint = value.Colour;
                     txtName.TextValue = value.GamerTag;
                     txtLevel.ClearBuilder ();
-                    txtLevel.AppendNumber ((int)value.Level);
+                    txtLevel.AppendNumber (value.Level);
                     RefreshLevelBar ();
 
                     imgSignedOut.IsVisible = false;

@@ -628,13 +628,13 @@ namespace SquareHeroes.Menu
 				// Splits the whole seconds into hh:mm:ss. Example: 3725 s gives 1 hour, then 125 s
 				// left, which is 2 minutes and 5 seconds, shown as "01:02:05". The cast drops the
 				// fraction, so 59.9 s shows as 59.
-				int hours = totalSeconds / (3600);
+				int hours = totalSeconds / 3600;
 				
 				totalSeconds -= hours * (60 * 60);
 				
-				int minutes = totalSeconds / (60);
+				int minutes = totalSeconds / 60;
 				
-				totalSeconds -= minutes * (60);
+				totalSeconds -= minutes * 60;
 				
 				txtBonusHourVal.ClearBuilder();
 				txtBonusHourVal.AppendNumber(hours, 2);
