@@ -82,7 +82,7 @@ namespace SquareHeroes.Hud
             text.VelocityFalloff = 0.5f;
             Vector2 floatVelocity = new Vector2(0.0f, -1.0f);
 
-            text.SpawnAt(worldPosition, floatVelocity, tint, 0.0f, 255);
+            text.SpawnAt(worldPosition, floatVelocity, tint);
             return true;
         }
 
@@ -106,7 +106,7 @@ namespace SquareHeroes.Hud
             // spawned at the same spot.
             Vector2 floatVelocity = new Vector2(0.0f, -0.5f);
 
-            text.SpawnAt(worldPosition, floatVelocity, tint, 0.0f, 255);
+            text.SpawnAt(worldPosition, floatVelocity, tint);
             return true;
         }
 
@@ -121,7 +121,7 @@ namespace SquareHeroes.Hud
             text.VelocityFalloff = 0.5f;
             Vector2 floatVelocity = new Vector2(0.0f, -1.0f);
 
-            text.SpawnAt(worldPosition, floatVelocity, tint, 0.0f, 255);
+            text.SpawnAt(worldPosition, floatVelocity, tint);
             return true;
         }
 
