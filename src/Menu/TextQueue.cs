@@ -22,7 +22,7 @@ namespace SquareHeroes.Menu
         private class TextQueueItem
         {
             /// <summary>
-            /// Display time of the message queue.
+            /// Screen time (TotalTime) at which the message was added.
             /// </summary>
             public double TimeAdded;
 
