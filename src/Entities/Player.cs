@@ -2339,7 +2339,7 @@ namespace SquareHeroes.Entities
     {
       this.SyncWeaponType(type);
       float speedUpMultiplier;
-      // Each remote projectile type is given a suppress duration, which is passed to NetworkFire.
+      // Each remote projectile type has its own catch-up speed multiplier, passed to NetworkFire.
       switch (this.activeWeapon.Settings.WeaponType)
       {
         case WeaponType.RocketLauncher:
