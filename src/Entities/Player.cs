@@ -2125,16 +2125,16 @@ namespace SquareHeroes.Entities
         {
           if (this.gunRotation > MathHelper.Pi)
           {
-            bodyRotation = Math.Min(0.5235988f, MathHelper.TwoPi - this.gunRotation);
+            bodyRotation = Math.Min(MathHelper.Pi / 6f, MathHelper.TwoPi - this.gunRotation);
           }
           else if (this.gunRotation > 0f)
           {
-            bodyRotation = -Math.Min(0.5235988f, this.gunRotation);
+            bodyRotation = -Math.Min(MathHelper.Pi / 6f, this.gunRotation);
           }
         }
         else
         {
-          bodyRotation = MathHelper.Clamp(this.gunRotation, -0.5235988f, 0.5235988f);
+          bodyRotation = MathHelper.Clamp(this.gunRotation, -MathHelper.Pi / 6f, MathHelper.Pi / 6f);
         }
       }
       else

@@ -599,16 +599,16 @@ namespace SquareHeroes.Weapons
             // the shot lives at least one update.
             lifeLeft -= secondsBehind;
 
-            if (lifeLeft <= 0.016666668f)
+            if (lifeLeft <= 1f / 60f)
             {
-                lifeLeft = 0.017666668f;
+                lifeLeft = 1f / 60f + 0.001f;
             }
 
             #endregion
 
             #region Speed up time if late
 
-            if (secondsBehind > 0.016666668f)
+            if (secondsBehind > 1f / 60f)
             {
                 if (isAffectedByGravity)
                 {
@@ -902,7 +902,7 @@ namespace SquareHeroes.Weapons
 
                         // Boosted force ends when under one 60 Hz frame remains. Normal force
                         // applies from that frame on.
-                        if(secondsTillCaughtUp < 0.016666668f)
+                        if(secondsTillCaughtUp < 1f / 60f)
                         {
                             isApplyingTempForce = false;
                             secondsTillCaughtUp = 0f;
@@ -930,14 +930,14 @@ namespace SquareHeroes.Weapons
                     secondsTillCaughtUp -= dt;
 
                     // Under half a frame left, the boost is removed outright.
-                    if (secondsTillCaughtUp < 0.008333334f)
+                    if (secondsTillCaughtUp < 1f / 120f)
                     {
                         SubtractLinearVelocity(tempVelocity);
 
                         isApplyingTempVelocity = false;
                         secondsTillCaughtUp = 0f;
                     }
-                    else if (secondsTillCaughtUp < 0.016666668f)
+                    else if (secondsTillCaughtUp < 1f / 60f)
                     {
                         // Under a full frame left, this frame's velocity is blended so that the
                         // distance covered matches: boosted speed for the remaining time, normal
@@ -945,13 +945,13 @@ namespace SquareHeroes.Weapons
                         // subtraction restores normal speed.
                         Vector2 distanceThisFrame = body.LinearVelocity * secondsTillCaughtUp +
                             (body.LinearVelocity - tempVelocity) *
-                            (0.016666668f - secondsTillCaughtUp);
+                            (1f / 60f - secondsTillCaughtUp);
 
                         SubtractLinearVelocity(tempVelocity);
 
                         Vector2 currentVelocity = body.LinearVelocity;
 
-                        body.LinearVelocity = distanceThisFrame / 0.016666668f;
+                        body.LinearVelocity = distanceThisFrame / (1f / 60f);
 
                         tempVelocity = body.LinearVelocity - currentVelocity;
                     }
