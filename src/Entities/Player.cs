@@ -1715,7 +1715,7 @@ namespace SquareHeroes.Entities
       else
       {
         int costOfNextUnlock = this.GetCostOfNextUnlock();
-        this.hud.LootBar.SetAmount((float)costOfNextUnlock, (float)Math.Min(this.CurrentLoot, costOfNextUnlock));
+        this.hud.LootBar.SetAmount(costOfNextUnlock, Math.Min(this.CurrentLoot, costOfNextUnlock));
       }
       if (this.bonusClip != null && this.bonusClip.IsActivated)
       {
@@ -2659,7 +2659,7 @@ namespace SquareHeroes.Entities
           }
           if (playerProfile != null)
           {
-            playerProfile.Stats.KillStreakMax = (ushort)Math.Max((int)this.Profile.Stats.KillStreakMax, this.KillStreak);
+            playerProfile.Stats.KillStreakMax = (ushort)Math.Max(this.Profile.Stats.KillStreakMax, this.KillStreak);
             if (victim.IsBot)
             {
               this.Profile.Stats.KillsBot++;

@@ -35,11 +35,11 @@ namespace SquareHeroes.Weapons
         {
             switch (this.WeaponType)
             {
-                case Weapons.WeaponType.BagNuke:
+                case WeaponType.BagNuke:
                     return string.Format(SquareHeroes.Resources.Strings.StatsText_NukeBag, NUKE_DAMAGE);
-                case Weapons.WeaponType.BagAmmo:
+                case WeaponType.BagAmmo:
                     return string.Format(SquareHeroes.Resources.Strings.StatsText_AmmoBag, this.RateOfEffect.ToString("f0"), this.SecondsActive.ToString("f0"));
-                case Weapons.WeaponType.BagHealth:
+                case WeaponType.BagHealth:
                     return string.Format(SquareHeroes.Resources.Strings.StatsText_HealthBag, this.RateOfEffect.ToString("f0"), this.SecondsActive.ToString("f0"));
             }
 
