@@ -2501,17 +2501,17 @@ namespace SquareHeroes.Entities
       this.BeHappy();
     }
 
-    public void CollectLoot(int p, PickupType jewelType)
+    public void CollectLoot(int amount, PickupType jewelType)
     {
       // In tournaments, bots below Heavy get an extra loot point on a one-in-three roll to speed
       // up their unlocks.
       if (GameStatus.Instance.IsTournament && this.IsBot && this.CurrentUnlock < WeaponSlot.Heavy && Rand.Next(0, 3) == 0)
       {
-        p++;
+        amount++;
       }
-      this.CurrentLoot += p;
+      this.CurrentLoot += amount;
       this.jackpotTimer.Reset();
-      this.jackpotCounter += p;
+      this.jackpotCounter += amount;
       if (this.jackpotCounter >= this.Settings.JackpotLootCount)
       {
         if (this.IsLocalHumanPlayer && this.Profile != null)

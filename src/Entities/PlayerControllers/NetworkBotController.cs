@@ -82,8 +82,8 @@ public class NetworkBotController : PlayerControllerBase
             }
             // Speed follows distance to the path point: 0 gives half max speed, 5 or more gives
             // 1.5x, and 2.5 gives exactly max speed, so the bot catches up or eases off.
-            float distAmt1 = MathHelper.Clamp(dist*0.2f, 0, 1);
-            player.defaultMaxSpeed = MathHelper.Lerp(player.Settings.MaxSpeed*0.5f, player.Settings.MaxSpeed*1.5f, distAmt1);
+            float speedBlend = MathHelper.Clamp(dist*0.2f, 0, 1);
+            player.defaultMaxSpeed = MathHelper.Lerp(player.Settings.MaxSpeed*0.5f, player.Settings.MaxSpeed*1.5f, speedBlend);
 
             // The 0.05 dead zone stops jitter around the target point and keeps posDiff / dist
             // away from a near-zero divisor.
