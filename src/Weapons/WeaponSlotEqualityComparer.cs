@@ -27,8 +27,7 @@ namespace SquareHeroes.Weapons
 
         public int GetHashCode(WeaponSlot obj)
         {
-            // The hash is the slot value cast to byte. Values that differ only above the low byte
-            // would share a hash.
+            // WeaponSlot is a byte enum, so each slot's value is its own hash.
             return (byte)obj;
         }
     }
