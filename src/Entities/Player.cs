@@ -1715,7 +1715,7 @@ namespace SquareHeroes.Entities
       else
       {
         int costOfNextUnlock = this.GetCostOfNextUnlock();
-        this.hud.LootBar.SetAmount((float)costOfNextUnlock, (float)Math.Min(this.CurrentLoot, costOfNextUnlock));
+        this.hud.LootBar.SetAmount(costOfNextUnlock, Math.Min(this.CurrentLoot, costOfNextUnlock));
       }
       if (this.bonusClip != null && this.bonusClip.IsActivated)
       {
@@ -2125,16 +2125,16 @@ namespace SquareHeroes.Entities
         {
           if (this.gunRotation > MathHelper.Pi)
           {
-            bodyRotation = Math.Min(0.5235988f, MathHelper.TwoPi - this.gunRotation);
+            bodyRotation = Math.Min(MathHelper.Pi / 6f, MathHelper.TwoPi - this.gunRotation);
           }
           else if (this.gunRotation > 0f)
           {
-            bodyRotation = -Math.Min(0.5235988f, this.gunRotation);
+            bodyRotation = -Math.Min(MathHelper.Pi / 6f, this.gunRotation);
           }
         }
         else
         {
-          bodyRotation = MathHelper.Clamp(this.gunRotation, -0.5235988f, 0.5235988f);
+          bodyRotation = MathHelper.Clamp(this.gunRotation, -MathHelper.Pi / 6f, MathHelper.Pi / 6f);
         }
       }
       else
@@ -2339,7 +2339,7 @@ namespace SquareHeroes.Entities
     {
       this.SyncWeaponType(type);
       float speedUpMultiplier;
-      // Each remote projectile type is given a suppress duration, which is passed to NetworkFire.
+      // Each remote projectile type has its own catch-up speed multiplier, passed to NetworkFire.
       switch (this.activeWeapon.Settings.WeaponType)
       {
         case WeaponType.RocketLauncher:
@@ -2501,17 +2501,17 @@ namespace SquareHeroes.Entities
       this.BeHappy();
     }
 
-    public void CollectLoot(int p, PickupType jewelType)
+    public void CollectLoot(int amount, PickupType jewelType)
     {
       // In tournaments, bots below Heavy get an extra loot point on a one-in-three roll to speed
       // up their unlocks.
       if (GameStatus.Instance.IsTournament && this.IsBot && this.CurrentUnlock < WeaponSlot.Heavy && Rand.Next(0, 3) == 0)
       {
-        p++;
+        amount++;
       }
-      this.CurrentLoot += p;
+      this.CurrentLoot += amount;
       this.jackpotTimer.Reset();
-      this.jackpotCounter += p;
+      this.jackpotCounter += amount;
       if (this.jackpotCounter >= this.Settings.JackpotLootCount)
       {
         if (this.IsLocalHumanPlayer && this.Profile != null)
@@ -2659,7 +2659,7 @@ namespace SquareHeroes.Entities
           }
           if (playerProfile != null)
           {
-            playerProfile.Stats.KillStreakMax = (ushort)Math.Max((int)this.Profile.Stats.KillStreakMax, this.KillStreak);
+            playerProfile.Stats.KillStreakMax = (ushort)Math.Max(this.Profile.Stats.KillStreakMax, this.KillStreak);
             if (victim.IsBot)
             {
               this.Profile.Stats.KillsBot++;
