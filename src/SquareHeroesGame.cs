@@ -961,10 +961,10 @@ namespace SquareHeroes
             {
                 // After the penultimate level is first cleared, the final level 18 loads directly
                 // instead of the hub.
-                int lastLevelId = 18;
-                GameStatus.Instance.TournamentLevelId = lastLevelId;
+                int finalLevelId = 18;
+                GameStatus.Instance.TournamentLevelId = finalLevelId;
                 GameStatus.Instance.TournamentLastResult = TournamentLevelResult.None;
-                GameStatus.Instance.Scenario = TournamentHubManager.GetScenario(lastLevelId);
+                GameStatus.Instance.Scenario = TournamentHubManager.GetScenario(finalLevelId);
 
                 foreach (PlayerInstanceSettings player in GameStatus.Instance.Players)
                 {
@@ -1182,9 +1182,8 @@ namespace SquareHeroes
                 if (isFirstRun)
                 {
                     GameStatus.Instance.Options.IsFirstRunEver = false;
-                    // Saved here because, as the comment notes, the first-run flag would not
-                    // otherwise persist if the process is killed during the network session
-                    // shutdown path.
+                    // Saved here because the first-run flag would not otherwise persist if the
+                    // process is killed during the network session shutdown path.
                     GameOptionsStorage.Save(); // Persist here since it will not be applied if killed in condition NetworkSessionState.Ended -> OnNetworkSessionLifecycleEvent -> result.IsSignedInToLive() == false
                     SetBackBufferSize(false);
                     Graphics.ApplyChanges();
