@@ -61,7 +61,7 @@ namespace SquareHeroes {
 				packetWriter.WriteByte((byte)VoteType.KickPlayer);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				packetWriter.WriteUInt16(kickPlayer.NetworkId);
-				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
+				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
 				// Runs before Vote so the start message comes before the vote line. On a small
 				// enough game the starter's yes alone can pass the vote at once.
 				OnVoteKickPlayerStarted(kickPlayer, startingPlayer);
@@ -111,7 +111,7 @@ namespace SquareHeroes {
 				packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
 				packetWriter.WriteByte((byte)VoteType.AddBots);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
-				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
+				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
 				OnVoteAddBotsStarted(startingPlayer);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
 				Vote(startingPlayer, true, false);
@@ -144,7 +144,7 @@ namespace SquareHeroes {
 				packetWriter.WriteByte((byte)NetworkPacketType.VoteStarted);
 				packetWriter.WriteByte((byte)VoteType.RemoveBots);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
-				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
+				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
 				OnVoteRemoveBotsStarted(startingPlayer);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
 				Vote(startingPlayer, true, false);
@@ -180,7 +180,7 @@ namespace SquareHeroes {
 				packetWriter.WriteByte((byte)VoteType.ChangeScenario);
 				packetWriter.WriteUInt16(startingPlayer.NetworkId);
 				scenario.WriteToPacket(packetWriter);
-				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
+				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
 				OnVoteChangeModeStarted(startingPlayer, scenario);
 				if (OnIsVoteInProgressChanged != null) { OnIsVoteInProgressChanged(true); }
 				Vote(startingPlayer, true, false);
@@ -250,7 +250,7 @@ namespace SquareHeroes {
 			Player startingPlayer;
 			if (!NetworkLevelManager.TryGetPlayer(startingPlayerID, out startingPlayer)) { return; }
 			// The starter's yes is implied by VoteStarted, so a local starter on a client is
-			// marked as having voted without any VoteSent.
+			// marked as having voted without any Vote packet.
 			if (startingPlayer.IsLocalHumanPlayer) { hasVotedInCurrentVote = true; }
 			switch (activeVote.Value) {
 				case VoteType.KickPlayer:
@@ -293,7 +293,7 @@ namespace SquareHeroes {
 							Player player = voteData as Player;
 							// A vote never kicks the host's own first local gamer.
 							if (player.NetworkGamer != Network.FirstLocalGamer) {
-								SquareHeroesGame.Instance.KickPlayer(voteData as Player, false);
+								SquareHeroesGame.Instance.KickPlayer(player);
 							}
 							break;
 						case VoteType.ChangeScenario:
@@ -364,14 +364,14 @@ namespace SquareHeroes {
 				PacketWriter packetWriter = Network.PacketWriter;
 				packetWriter.WriteByte((byte)NetworkPacketType.Vote);
 				packetWriter.WriteBool(voteYes);
-				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
+				Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
 			}
 			OnPlayerVoted(player, voteYes);
 		}
 
 		private static void OnPlayerVoted(Player player, bool voteYes) {
 			if (player.IsLocalHumanPlayer) { hasVotedInCurrentVote = true; }
-			// One vote is applied to every human on the sender's machine, because the VoteSent
+			// One vote is applied to every human on the sender's machine, because the Vote
 			// packet carries no player id and a receiver can only tell which machine sent it.
 			ApplyVoteFromMachine(player.PlayerInstanceSettings.NetworkGamer.Machine, voteYes);
 
@@ -403,7 +403,7 @@ namespace SquareHeroes {
 			PacketWriter packetWriter = Network.PacketWriter;
 			packetWriter.WriteByte((byte)NetworkPacketType.VoteEnded);
 			packetWriter.WriteBool(voteSucceeded);
-			Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder, null);
+			Network.SendDataToAll(packetWriter, SendDataOptions.ReliableInOrder);
 		}
 
 		private static void ApplyVoteFromMachine(NetworkMachine networkMachine, bool voteYes) {
