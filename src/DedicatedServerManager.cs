@@ -40,7 +40,7 @@ namespace SquareHeroes
 
         private void Log(string msg, params object[] args)
         {
-            System.Console.WriteLine(msg, args);
+            Console.WriteLine(msg, args);
         }
 
         #endregion

@@ -201,7 +201,7 @@ namespace SquareHeroes
 
         public string GetDescription()
         {
-            string modeString = EnumExtensionMethods.GetTranslatedValue(this.Mode, SquareHeroesGame.Instance.Resources, false);
+            string modeString = EnumExtensionMethods.GetTranslatedValue(this.Mode, SquareHeroesGame.Instance.Resources);
 
             // Kingslayer has no win-condition text, so only the mode name is shown.
             if (Mode == GameMode.Kingslayer)

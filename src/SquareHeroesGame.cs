@@ -484,7 +484,7 @@ namespace SquareHeroes
             GameStatus.Instance.AssignPlayerInstanceDefaultFactions();
             GameStatus.Instance.RecreateBotInstances(scenario);
 
-            LoadScenario(scenario, null);
+            LoadScenario(scenario);
             if (GameStatus.Instance.IsNetworkHost)
             {
                 Network.SendSwitchLevel(scenario);
@@ -496,7 +496,7 @@ namespace SquareHeroes
         /// </summary>
         private void LoadScenario()
         {
-            LoadScenario(GameStatus.Instance.Scenario, null);
+            LoadScenario(GameStatus.Instance.Scenario);
             if (GameStatus.Instance.IsNetworkHost)
             {
                 Network.SendSwitchLevel(GameStatus.Instance.Scenario);

@@ -206,7 +206,7 @@ namespace SquareHeroes.Profile
         {
             // A stored slot value with no matching weapon falls back to SlotId 0 for that slot.
             // The result is still null if that slot has no SlotId 0 weapon.
-            WeaponSettings foundWeapon = PlayerProfile.GetWeaponForSlotAndSlotValue(slot, Loadout.GetSlotValue(slot));
+            WeaponSettings foundWeapon = GetWeaponForSlotAndSlotValue(slot, Loadout.GetSlotValue(slot));
 
             // if we found no weapon, return default
             if (foundWeapon == null)
@@ -406,7 +406,7 @@ namespace SquareHeroes.Profile
                         profile.ColourAsInt = profileRead.ReadInt32();
                         profile.Hat = profileRead.ReadUInt16();
                         // Nested readers get the version so they follow the same layout history.
-                        profile.Loadout = SquareHeroes.Profile.Loadout.FromBinary(profileRead, serializeVersion);
+                        profile.Loadout = Loadout.FromBinary(profileRead, serializeVersion);
                         profile.Stats = PlayerStats.FromBinary(profileRead, serializeVersion);
                         profile.Achievements = AchievementStatus.FromBinary(profileRead, serializeVersion);
 
