@@ -123,9 +123,9 @@ namespace SquareHeroes.Profile
                 colourField = value;
                 // Alpha is dropped: packed as R | G<<8 | B<<16, the inverse of the getter, e.g. R
                 // 0x10, G 0x20, B 0x30 gives 0x302010.
-                ColourAsInt = (Int32)(colourField.Value.R |
-                                      colourField.Value.G << 8 |
-                                      colourField.Value.B << 16);
+                ColourAsInt = colourField.Value.R |
+                              colourField.Value.G << 8 |
+                              colourField.Value.B << 16;
             }
         }
 
@@ -240,7 +240,7 @@ namespace SquareHeroes.Profile
         public static PlayerProfile CreateDefault(string gamertag)
         {
             // Colour goes through its setter so ColourAsInt, the saved form, is filled too.
-            var profile = new PlayerProfile()
+            return new PlayerProfile()
             {
                 GamerTag = gamertag,
                 XP = 0,
@@ -249,8 +249,6 @@ namespace SquareHeroes.Profile
                 Hat = 0,
                 LastUpdatedUTC = DateTime.UtcNow
             };
-            
-            return profile;
         }
 
         public static PlayerProfile CreateGuest()
