@@ -123,9 +123,9 @@ namespace SquareHeroes.Profile
                 colourField = value;
                 // Alpha is dropped: packed as R | G<<8 | B<<16, the inverse of the getter, e.g. R
                 // 0x10, G 0x20, B 0x30 gives 0x302010.
-                ColourAsInt = (Int32)(colourField.Value.R |
-                                      colourField.Value.G << 8 |
-                                      colourField.Value.B << 16);
+                ColourAsInt = colourField.Value.R |
+                              colourField.Value.G << 8 |
+                              colourField.Value.B << 16;
             }
         }
 
@@ -206,7 +206,7 @@ namespace SquareHeroes.Profile
         {
             // A stored slot value with no matching weapon falls back to SlotId 0 for that slot.
             // The result is still null if that slot has no SlotId 0 weapon.
-            WeaponSettings foundWeapon = PlayerProfile.GetWeaponForSlotAndSlotValue(slot, Loadout.GetSlotValue(slot));
+            WeaponSettings foundWeapon = GetWeaponForSlotAndSlotValue(slot, Loadout.GetSlotValue(slot));
 
             // if we found no weapon, return default
             if (foundWeapon == null)
@@ -240,7 +240,7 @@ namespace SquareHeroes.Profile
         public static PlayerProfile CreateDefault(string gamertag)
         {
             // Colour goes through its setter so ColourAsInt, the saved form, is filled too.
-            var profile = new PlayerProfile()
+            return new PlayerProfile()
             {
                 GamerTag = gamertag,
                 XP = 0,
@@ -249,8 +249,6 @@ namespace SquareHeroes.Profile
                 Hat = 0,
                 LastUpdatedUTC = DateTime.UtcNow
             };
-            
-            return profile;
         }
 
         public static PlayerProfile CreateGuest()
@@ -406,7 +404,7 @@ namespace SquareHeroes.Profile
                         profile.ColourAsInt = profileRead.ReadInt32();
                         profile.Hat = profileRead.ReadUInt16();
                         // Nested readers get the version so they follow the same layout history.
-                        profile.Loadout = SquareHeroes.Profile.Loadout.FromBinary(profileRead, serializeVersion);
+                        profile.Loadout = Loadout.FromBinary(profileRead, serializeVersion);
                         profile.Stats = PlayerStats.FromBinary(profileRead, serializeVersion);
                         profile.Achievements = AchievementStatus.FromBinary(profileRead, serializeVersion);
 
