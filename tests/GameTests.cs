@@ -92,7 +92,7 @@ namespace SquareHeroes.Tests
 
         /// <summary>
         /// What a player does in CreateGameMenu: steps to offline, mode and level to the wanted ones, bots to
-        /// auto-fill, then Play; then Ready on the loadout, and the round's countdown.
+        /// auto-fill, then Play; then Ready on each local player's loadout, and the round's countdown.
         /// </summary>
         void StartOfflineGame(GameMode mode, int levelId)
         {
@@ -125,7 +125,8 @@ namespace SquareHeroes.Tests
             });
             g.Choose(menu, "mnuPlay");
             Assert.True(g.RunUntil(() => Game.GetActiveScreen<LoadoutScreen>() != null, 5), "loadout of " + mode);
-            g.Choose(Game.GetActiveScreen<LoadoutScreen>(), "mnuReady");
+            foreach (LoadoutScreen loadout in g.Get(() => Game.ActiveScreens.OfType<LoadoutScreen>().ToArray()))
+                g.Choose(loadout, "mnuReady");
             Assert.True(g.RunUntil(() => Level.LevelController.LevelState == LevelState.InGame, 10), mode + " did not start");
         }
 
@@ -794,6 +795,29 @@ namespace SquareHeroes.Tests
             var xs = new System.Collections.Generic.List<float>();
             g.RunUntil(() => { xs.Add(ticker.Position.X); return false; }, 25);
             Assert.Contains(Enumerable.Range(2, xs.Count - 2), i => xs[i - 2] < xs[i - 1] && xs[i - 1] < xs[i]);
+        }
+
+        [Fact]
+        public void SecondLocalPlayerSignedInOnTheNextCardPlaysAnOfflineMatch()
+        {
+            // With no pad connected: card 1 opens the sign-in, whose last row is the guest.
+            LeaveLevel();
+            g.Choose(Screen<MainMenu>(), "mnuProfile1");
+            g.Run(0.2f);
+            g.Do(() => { Grid grid = Game.GetActiveScreen<ProfileSelectScreen>().GetEntity<Grid>("grdProfiles"); grid.SelectedRowId = grid.DataRowCount - 1; });
+            Assert.True(g.RunUntil(() => GameStatus.Instance.Players.Count(p => p.IsLocalHumanPlayer) == 2, 2));
+            try
+            {
+                StartOfflineGame(GameMode.Deathmatch, 0);
+                g.Run(1);
+                Assert.Equal(2, g.Get(() => Level.AllPlayers.Count(p => p.IsLocalHumanPlayer)));
+            }
+            finally
+            {
+                LeaveLevel();
+                g.Choose(Screen<MainMenu>(), "mnuProfileSignOut1");
+                g.Run(0.2f);
+            }
         }
     }
 }

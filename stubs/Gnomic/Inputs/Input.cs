@@ -219,7 +219,9 @@ namespace Gnomic.Inputs
         {
             if ((int)d < PadCount)
                 return CurrentPadState[(int)d].IsConnected;
-            return d >= InputDevice.KeyMouse && d <= InputDevice.KeyboardMouseGundash3;
+            // Only the devices the game can read here: the keyboard and mouse, and the Gundash key
+            // sets once SetGundashGenericMappings has made them.
+            return d == InputDevice.KeyMouse || (GundashKeys != null && d >= InputDevice.KeyboardMouseGundash1 && d <= InputDevice.KeyboardMouseGundash3);
         }
 
         public static void SetPadVibration(int pad, float l, float r)
